@@ -1,0 +1,14 @@
+using System;
+using System.Threading.Tasks;
+
+
+namespace SymeBex.FenreRia.Services
+{
+    public interface IRTSPCamera
+    {
+        /// <summary>
+        /// The result is null when no address is available.
+        /// </summary>
+        Task<Uri?> GetRTSPAddress();
+    }
+}

@@ -1,0 +1,11 @@
+namespace SymeBex.FenreRia.Services
+{
+    /// <summary>
+    /// Exposes the credentials used to reach a network camera stream.
+    /// </summary>
+    public interface IRTSPCamera
+    {
+        string Username { get; }
+        string Password { get; }
+    }
+}

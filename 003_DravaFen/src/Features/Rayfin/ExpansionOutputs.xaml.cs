@@ -1,0 +1,18 @@
+using System.Windows.Controls;
+
+namespace DravaFen.Features.Rayfin;
+
+/// <summary>
+/// Interaction logic for ExpansionOutputs.xaml
+/// </summary>
+public partial class ExpansionOutputs : UserControl
+{
+	/// <summary>
+	/// Builds the control from its XAML; the view model is supplied through DataContext, not
+	/// created here.
+	/// </summary>
+	public ExpansionOutputs()
+	{
+		InitializeComponent();
+	}
+}

@@ -1,0 +1,15 @@
+using Microsoft.AspNetCore.SignalR.Client;
+
+namespace DravaFen.Models;
+
+/// <summary>
+/// Retries without limit: never returning null means the SignalR client keeps reconnecting at a
+/// fixed 5-second interval.
+/// </summary>
+public class ForeverRetryPolicy : IRetryPolicy
+{
+    public TimeSpan? NextRetryDelay(RetryContext retryContext)
+    {
+        return TimeSpan.FromSeconds(5);
+    }
+}

@@ -1,0 +1,26 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Forms;
+using DravaFen.Features.BlackBox.Models;
+using SymeBex.SubCUI.Themes.Classes;
+using HorizontalAlignment = System.Windows.HorizontalAlignment;
+using TextBox = System.Windows.Controls.TextBox;
+using VerticalAlignment = System.Windows.VerticalAlignment;
+
+namespace DravaFen.Views
+{
+    /// <summary>
+    /// Interaction logic for BlackBoxSettings.xaml
+    /// </summary>
+    public partial class BlackBoxSettings : UserControl
+    {
+        /// <summary>
+        /// The code-behind only builds the tree declared in BlackBoxSettings.xaml; no other wiring
+        /// happens here.
+        /// </summary>
+        public BlackBoxSettings()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace DravaFen.API.Interfaces
+{
+    public interface IPictureSource
+    {
+        bool IsFramegrab { get; set; }
+    }
+}

@@ -1,0 +1,13 @@
+using SoldeNia.Core.Enums;
+using System.Threading.Tasks;
+
+namespace DravaFen.API.Interfaces
+{
+    public interface IPictureTaker
+    {
+        Task TakePicture();
+
+        Task TakePicture(ImageFileTypes type);
+    }
+
+}

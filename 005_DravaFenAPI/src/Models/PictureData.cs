@@ -1,0 +1,7 @@
+namespace DravaFen.API.Models
+{
+    public class PictureData
+    {
+        public string? Path { get; set; }
+    }
+}

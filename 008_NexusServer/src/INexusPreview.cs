@@ -1,0 +1,6 @@
+using NexusServer;
+
+public interface INexusPreview
+{
+	bool IsStarted { get; }
+}
