@@ -1,7 +1,6 @@
 using CommonServiceLocator;
 using SoldeNia.Core.Desktop.IOC;
 using DravaFen.Services;
-using DravaFen.ViewModels;
 using SymeBex.Helpers;
 using SymeBex.Settings;
 using SymeBex.Settings.Interfaces;

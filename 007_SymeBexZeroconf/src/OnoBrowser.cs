@@ -1,7 +1,7 @@
 using SymeBex.Droid;
 using SymeBex.Extensions;
 using SymeBex.Interfaces;
-using SymeBex.Models;
+using SymeBex.Communicators.DataTypes;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -1,3 +1,8 @@
+using SoldeNia.Mixing;
+using SoldeNiaFrameIssueResolver;
+using SoldeNiaInspector;
+using SoldeNiaProduction.Common;
+
 namespace DravaFen.MLProtect;
 
 public static class MLProtect

@@ -1,7 +1,6 @@
 using EmbedIO;
 using EmbedIO.Routing;
 using EmbedIO.WebApi;
-using EmbedIO.WebSockets;
 using DravaFen.API.Interfaces;
 using SoldeNia.Core.Enums;
 using System;
@@ -9,7 +8,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using SoldeNia.Core.API;
 using Newtonsoft.Json;
 using DravaFen.API.Models;
 

@@ -1,7 +1,6 @@
 using EmbedIO;
 using EmbedIO.Routing;
 using EmbedIO.WebApi;
-using EmbedIO.WebSockets;
 using Newtonsoft.Json;
 using DravaFen.API.Interfaces;
 using System.Collections.Generic;

@@ -2,14 +2,12 @@ using EmbedIO;
 using EmbedIO.Routing;
 using EmbedIO.WebApi;
 using SoldeNia.Core.Enums;
-using SoldeNia.Core.Networking;
 using DravaFen.API.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using DravaFen.API.Models;
 using System.IO;
-using SoldeNia.Core.API;
 using Newtonsoft.Json;
 
 namespace DravaFen.API.Controllers

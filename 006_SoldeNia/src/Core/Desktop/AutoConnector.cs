@@ -86,6 +86,9 @@ namespace SoldeNia.Core.Desktop
         /// </summary>
         protected async Task Connect()
         {
+            // a communicator that is already up is not connected again
+            IsConnected = Communicator.IsConnected || await Communicator.ConnectAsync();
+
             if (IsConnected)
             {
                 // if conected first disable the timer to stop it from walking into any future connection attempts

@@ -1,3 +1,4 @@
+using System;
 namespace SoldeNia.Core.Desktop.Attributes
 {
     /// <summary>

@@ -1,5 +1,6 @@
 using GalaSoft.MvvmLight.CommandWpf;
 using SymeBex.Communicators;
+using SymeBex.Communicators.DataTypes;
 using SymeBex.Communicators.Interfaces;
 using SymeBex.Messaging.Models;
 using SymeBex.Models;

@@ -9,6 +9,9 @@ using SymeBex.Communicators.Interfaces;
 using SymeBex.Messaging.Interfaces;
 using SymeBex.Messaging.Models;
 using SymeBex.Models;
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
 
 namespace SoldeNia.Core.Desktop.Communicators
 {

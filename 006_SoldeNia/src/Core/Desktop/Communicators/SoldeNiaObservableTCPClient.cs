@@ -11,6 +11,8 @@ using GalaSoft.MvvmLight.CommandWpf;
 using Microsoft.Win32;
 
 using System.Net;
+using System;
+using System.Threading.Tasks;
 
 namespace SoldeNia.Core.Desktop.Communicators
 {

@@ -12,6 +12,8 @@ using Microsoft.Win32;
 
 using System.Net;
 using System.Net.Sockets;
+using System;
+using System.Threading.Tasks;
 
 namespace SoldeNia.Core.Desktop.Communicators
 {

@@ -11,6 +11,7 @@ using SymeBex.Communicators.Interfaces;
 using SymeBex.Messaging.Interfaces;
 using SymeBex.Messaging.Models;
 using SymeBex.Models;
+using System.Threading.Tasks;
 
 namespace SoldeNia.Core.Desktop.Communicators
 {

@@ -5,6 +5,7 @@ using GalaSoft.MvvmLight;
 
 using System.Net;
 using System.Net.Sockets;
+using System;
 
 namespace SoldeNia.Core.Desktop.Communicators
 {

@@ -7,11 +7,14 @@ using Newtonsoft.Json;
 
 using SymeBex.Communicators;
 using SymeBex.Communicators.DataTypes;
+using SymeBex.Communicators.Interfaces;
 using SymeBex.Messaging.Interfaces;
 using SymeBex.Messaging.Models;
 using SymeBex.Models;
 
 using System.Net;
+using System;
+using System.Threading.Tasks;
 
 namespace SoldeNia.Core.Desktop.Communicators
 {

@@ -4,6 +4,9 @@ using System.IO.Compression;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Text;
+using System;
+using System.Collections.Generic;
+using System.Threading;
 
 namespace SoldeNia.Core.Desktop.Helpers;
 

@@ -1,4 +1,5 @@
 using CommonServiceLocator;
+using System;
 
 namespace SoldeNia.Core.Desktop.IOC
 {

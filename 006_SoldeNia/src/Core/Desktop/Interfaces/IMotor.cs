@@ -2,6 +2,7 @@ using SoldeNia.Core.Desktop.Devices.Models;
 
 using SymeBex.Messaging.Interfaces;
 using SymeBex.Messaging.Models;
+using System;
 
 namespace SoldeNia.Core.Desktop.Interfaces
 {

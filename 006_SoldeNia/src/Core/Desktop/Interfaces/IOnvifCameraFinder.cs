@@ -1,4 +1,6 @@
 using SoldeNia.Core.Desktop.Models;
+using System;
+using System.Threading.Tasks;
 
 
 namespace SoldeNia.Core.Desktop.Interfaces

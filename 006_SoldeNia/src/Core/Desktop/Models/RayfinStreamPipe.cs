@@ -3,6 +3,10 @@ using System.Drawing;
 using System.IO.Pipes;
 using System.Net;
 using SoldeNia.Core.Desktop.Communicators;
+using System;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace SoldeNia.Core.Desktop.Models;
 

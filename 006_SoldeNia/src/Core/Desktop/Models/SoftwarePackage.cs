@@ -1,5 +1,6 @@
 using System.Text.RegularExpressions;
 using GalaSoft.MvvmLight;
+using System;
 
 namespace SoldeNia.Core.Desktop.Models;
 

@@ -1,4 +1,5 @@
 using SymeBex.Enums;
+using System;
 
 namespace SoldeNia.Core.Desktop.Models;
 

@@ -1,6 +1,5 @@
 using System;
 using GalaSoft.MvvmLight;
-using SoldeNia.Core.Desktop.Messaging.Models.Communication;
 using SymeBex.Communicators.DataTypes;
 using SymeBex.Communicators.Interfaces;
 using SymeBex.Extensions;

@@ -2,7 +2,6 @@ using SoldeNia.Core.Desktop.Settings;
 using SymeBex.Interfaces;
 using SymeBex.Settings;
 using SymeBex.Settings.Interfaces;
-using SymeBex.Watchers;
 using System;
 using System.Threading.Tasks;
 using System.ComponentModel;
@@ -28,6 +27,18 @@ namespace SoldeNia.Core.Desktop.ViewModels
         public MatcherVM(IDispatcher dispatcher)
             : this(null, string.Empty, dispatcher)
         {
+        }
+
+        /// <summary>
+        /// Takes each match of the inner matcher as LatestMatch. No settings service is given, so
+        /// the Savable properties are kept under the id but not saved.
+        /// </summary>
+        public MatcherVM(IMatcher matcher, string id, IDispatcher dispatcher)
+            : base(null, id, dispatcher)
+        {
+            this.matcher = matcher;
+            if (matcher is not null)
+                matcher.MatchUpdated += Matcher_MatchUpdated;
         }
 
         public event EventHandler<string> MatchUpdated;

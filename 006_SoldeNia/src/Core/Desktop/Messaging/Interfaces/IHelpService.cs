@@ -3,6 +3,8 @@ using SoldeNia.Core.Desktop.EventArgsLibrary;
 using GalaSoft.MvvmLight.CommandWpf;
 
 using SymeBex.Settings.Interfaces;
+using System;
+using System.Threading.Tasks;
 
 namespace SoldeNia.Core.Desktop.Messaging.Interfaces
 {

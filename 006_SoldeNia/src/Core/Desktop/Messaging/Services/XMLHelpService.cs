@@ -5,6 +5,10 @@ using SymeBex.Interfaces;
 using SymeBex.Messaging.Interfaces;
 using SymeBex.Messaging.Models;
 using SymeBex.Settings.Interfaces;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
 using MessageTypes = SymeBex.Messaging.Models.MessageTypes;
 
 namespace SoldeNia.Core.Desktop.Messaging.Services;

@@ -1,0 +1,48 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace SymeBex.Helpers
+{
+    public static class SystemCommandHelper
+    {
+        /// <summary>
+        /// Ends every process of the program named, with or without its ".exe". A process that
+        /// cannot be ended, or has already ended, is passed over.
+        /// </summary>
+        public static void CloseAllProcesses(string processName)
+        {
+            var name = processName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)
+                ? Path.GetFileNameWithoutExtension(processName)
+                : processName;
+
+            KillAllProcesses(name);
+        }
+
+        /// <summary>
+        /// Ends every process of the given name; the running program itself is ended too only
+        /// when <paramref name="includeCurrent"/> is set.
+        /// </summary>
+        public static void KillAllProcesses(string processName, bool includeCurrent = true)
+        {
+            var current = Environment.ProcessId;
+            foreach (var process in Process.GetProcessesByName(processName))
+            {
+                using (process)
+                {
+                    if (!includeCurrent && process.Id == current) continue;
+                    try
+                    {
+                        process.Kill();
+                        process.WaitForExit();
+                    }
+                    catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception or NotSupportedException)
+                    {
+                    }
+                }
+            }
+        }
+
+        public static bool IsProcessRunning(string processName) => Process.GetProcessesByName(processName).Length > 0;
+    }
+}
