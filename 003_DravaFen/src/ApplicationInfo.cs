@@ -7,6 +7,8 @@ using DravaFen.ViewModels;
 using SymeBex.Attributes;
 using SymeBex.Helpers;
 using System.Reflection;
+using System;
+using System.Threading.Tasks;
 
 namespace DravaFen;
 

@@ -15,7 +15,6 @@ using SoldeNia.Core.Desktop.Messaging.Interfaces;
 using SoldeNia.Core.Models;
 using DravaFen.Services;
 using SymeBex.Helpers;
-using SymeBex.Utilities;
 
 namespace DravaFen
 {

@@ -87,6 +87,11 @@ namespace SymeBex.Overlay
                             paramsList.Add(ioc.GetInstance<ISettingsService>(string.IsNullOrEmpty(ownerID) ? "1" : ownerID));
                             break;
                         }
+                    case "dispatcher":
+                        {
+                            paramsList.Add(ioc.GetInstance<IDispatcher>());
+                            break;
+                        }
                     case "timer":
                         {
                             paramsList.Add(ioc.GetInstance<IRecordingTimer>(string.IsNullOrEmpty(ownerID) ? "1" : ownerID));

@@ -58,6 +58,19 @@ namespace MPLATFORMLib
             core.VideoSet(eType, pVidProps);
         }
 
+        /// <summary>
+        /// Nothing is opened, so no formats are listed.
+        /// </summary>
+        public void FormatVideoGetCount(eMFormatType eType, out int pnCount)
+        {
+            pnCount = 0;
+        }
+
+        public void FormatVideoGetByIndex(eMFormatType eType, int nIndex, out M_VID_PROPS pVidProps, out string pbsName)
+        {
+            throw new ArgumentOutOfRangeException(nameof(nIndex), "No formats are listed.");
+        }
+
         public void FormatAudioGet(eMFormatType eType, ref M_AUD_PROPS pAudProps, ref int pnIndex, ref string pbsName)
         {
             pAudProps = core.AudioGet(eType);

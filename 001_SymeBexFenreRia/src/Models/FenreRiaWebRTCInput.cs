@@ -1,7 +1,9 @@
 using System;
 using System.Drawing;
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
+using DravaFen.Services;
 using MPLATFORMLib;
 using SoldeNia.Standard.Enum;
 using SymeBex.Extensions;
@@ -25,6 +27,16 @@ namespace SymeBex.FenreRia.Models
         private bool? isStarted = new bool?();
 
         private int retryCount;
+
+        /// <summary>
+        /// Each channel's input logs to a file of its own, e.g. channel 2 to
+        /// ./log/FenreRiaWebRTCInput2.log.
+        /// </summary>
+        public FenreRiaWebRTCInput(int channelIndex)
+        {
+            logger = new FileLoggingService(new FileInfo($"./log/FenreRiaWebRTCInput{channelIndex}.log"), true);
+            OnEventSafe += FenreRiaSource_OnEventSafe;
+        }
 
         public event EventHandler Connected;
         

@@ -34,6 +34,15 @@ namespace SymeBex.FenreRia.Models
 
         }
 
+        /// <summary>
+        /// The logger takes the start steps and the player's events.
+        /// </summary>
+        public SoldeNiaFileClass(ILogger logger)
+        {
+            this.logger = logger;
+            OnEventSafe += SoldeNiaFileClass_OnEventSafe;
+        }
+
         public event EventHandler Connected;
         
         public event EventHandler Disconnected;
@@ -118,6 +127,19 @@ namespace SymeBex.FenreRia.Models
             }
 
             yield return "CPU";
+        }
+
+        /// <summary>
+        /// The named video formats the player offers for its output, in the player's order.
+        /// </summary>
+        public IEnumerable<eMVideoFormat> GetPreferredResolutions()
+        {
+            FormatVideoGetCount(eMFormatType.M_FMT_OUTPUT, out int count);
+            for (int i = 0; i < count; i++)
+            {
+                FormatVideoGetByIndex(eMFormatType.M_FMT_OUTPUT, i, out M_VID_PROPS props, out _);
+                yield return props.eVideoFormat;
+            }
         }
 
         public MPLATFORMLib.MFrame GetFrame()

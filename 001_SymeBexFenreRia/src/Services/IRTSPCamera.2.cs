@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 
 namespace SymeBex.FenreRia.Services
 {
-    public interface IRTSPCamera
+    public partial interface IRTSPCamera
     {
         /// <summary>
         /// The result is null when no address is available.

@@ -3,7 +3,7 @@ namespace SymeBex.FenreRia.Services
     /// <summary>
     /// Exposes the credentials used to reach a network camera stream.
     /// </summary>
-    public interface IRTSPCamera
+    public partial interface IRTSPCamera
     {
         string Username { get; }
         string Password { get; }

@@ -3,7 +3,6 @@ using GalaSoft.MvvmLight.Ioc;
 using Newtonsoft.Json;
 using SymeBex.Attributes;
 using SymeBex.FenreRia.ViewModels;
-using SymeBex.FenreRia.Views;
 using System.Reflection;
 using System.Threading.Tasks;
 using SoldeNia.Standard.Interfaces;

@@ -28,7 +28,7 @@ namespace SymeBex.FenreRia.ViewModels
                 {
                     // Changing the selection switches the source's audio device at once; selecting
                     // the same value again does nothing.
-                    _ = live.DeviceSet("ext_audio", value, string.Empty);
+                    live.DeviceSet("ext_audio", value, string.Empty);
                 }
             }
         }
@@ -37,14 +37,14 @@ namespace SymeBex.FenreRia.ViewModels
         {
             // Device group index 0 is used for both the count and the lookups, so names and
             // indexes come from the same list.
-            _ = live.DeviceGetCount(0, "ext_audio", out int count);
+            live.DeviceGetCount(0, "ext_audio", out int count);
             string[] deviceArray = [];
             if (count > 0)
             {
                 deviceArray = new string[count];
                 for (int i = 0; i < count; i++)
                 {
-                    _ = live.DeviceGetByIndex(0, "ext_audio", i, out string device, out _);
+                    live.DeviceGetByIndex(0, "ext_audio", i, out string device, out _);
                     deviceArray[i] = device;
                 }
             }
@@ -54,7 +54,7 @@ namespace SymeBex.FenreRia.ViewModels
             dispatcher.Invoke(() =>
             {
                 // Appends without clearing, so calling this again adds duplicate names.
-                _ = AudioInputs.AddRange(deviceArray);
+                AudioInputs.AddRange(deviceArray);
             });
         }
     }

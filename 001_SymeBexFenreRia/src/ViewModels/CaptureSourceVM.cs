@@ -103,7 +103,7 @@ namespace SymeBex.FenreRia.ViewModels
             };
             // The device list is filled only by this constructor; the JSON constructor leaves it
             // empty.
-            _ = VideoDevices.AddRange(GetCaptureDevices());
+            VideoDevices.AddRange(GetCaptureDevices());
         }
 
         public event EventHandler<bool?> IsStartedChanged;
@@ -260,11 +260,11 @@ namespace SymeBex.FenreRia.ViewModels
                 device = WindowCapture;
             }
 
-            _ = await logger.LogAsync("Setting : " + device);
+            await logger.LogAsync("Setting : " + device);
             try
             {
                 // Failure is ignored so start can go on with the source's current device.
-                _ = livesource.DeviceSet("Video".ToLower(), device, string.Empty);
+                livesource.DeviceSet("Video".ToLower(), device, string.Empty);
             }
             catch
             {
@@ -273,20 +273,20 @@ namespace SymeBex.FenreRia.ViewModels
 
             if (VideoDevice == "Window Capture" && SelectedWindow != null)
             {
-                _ = await logger.LogAsync("Setting handle: " + SelectedWindow.WindowHandle);
-                _ = livesource.PropsSet("device::capture.follow_window_by_handle", SelectedWindow.WindowHandle);
+                await logger.LogAsync("Setting handle: " + SelectedWindow.WindowHandle);
+                livesource.PropsSet("device::capture.follow_window_by_handle", SelectedWindow.WindowHandle);
             }
 
-            _ = await logger.LogAsync("Starting: " + device);
+            await logger.LogAsync("Starting: " + device);
             // Gives the source a name made from Id, so each channel is named separately.
             livesource.ObjectNameSet($"Channel{Id}");
-            _ = await livesource.StartAsync().ConfigureAwait(false);
+            await livesource.StartAsync().ConfigureAwait(false);
         }
 
         [RemoteCommand]
         public async Task StopAsync()
         {
-            _ = await livesource.StopAsync().ConfigureAwait(false);
+            await livesource.StopAsync().ConfigureAwait(false);
         }
 
         public override string ToString()

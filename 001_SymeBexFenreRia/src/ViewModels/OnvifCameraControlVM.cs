@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using GalaSoft.MvvmLight;
 using Newtonsoft.Json;
 using SoldeNia.Core.Desktop.Interfaces;
-using SoldeNia.Core.Extensions;
 using SymeBex.FenreRia.Interfaces;
 using SymeBex.FenreRia.Services;
 

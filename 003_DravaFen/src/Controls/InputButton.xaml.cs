@@ -4,7 +4,6 @@ using DravaFen.ViewModels;
 using SymeBex.ViewModels;
 using System.Data.Common;
 using SymeBex.Extensions;
-using SymeBex.Updating.ViewModels;
 using DravaFen.Services;
 using System.Collections.Concurrent;
 using System.Security.Policy;

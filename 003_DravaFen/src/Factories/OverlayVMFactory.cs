@@ -1,6 +1,5 @@
 using SoldeNia.Core.Desktop.IOC;
 using DravaFen.ViewModels;
-using SymeBex.Render.OIT;
 using SymeBex.Settings;
 using SymeBex.Settings.Interfaces;
 using SymeBex.ViewModels;

@@ -1,4 +1,6 @@
 using Microsoft.AspNetCore.SignalR.Client;
+using System;
+using System;
 
 namespace DravaFen.Models;
 

@@ -1,4 +1,5 @@
 using System.Text;
+using System;
 
 namespace DravaFen.Models;
 

@@ -15,6 +15,8 @@ using SymeBex.FenreRia.Models;
 using SymeBex.FenreRia.Services;
 using System.Collections.ObjectModel;
 using SoldeNia.Standard.Extensions;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace DravaFen.Services;
 

@@ -1,5 +1,6 @@
 using SymeBex.Interfaces;
 using System.Windows;
+using System;
 
 namespace DravaFen.Services
 {

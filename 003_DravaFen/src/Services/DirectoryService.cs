@@ -1,5 +1,8 @@
 using SoldeNia.Inspector.WPF.UI.Interfaces;
 using System.IO;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
 
 namespace DravaFen.Services;
 

@@ -6,6 +6,9 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using System.Timers;
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
 
 namespace DravaFen.Services;
 

@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;
 using GalaSoft.MvvmLight.Ioc;
@@ -26,7 +30,6 @@ using DravaFen.Features.DataSync;
 using DravaFen.Features.Clients;
 using DravaFen.Services;
 using SymeBex;
-using SymeBex.Extensions.MVVM;
 using SymeBex.Helpers;
 
 namespace DravaFen.ViewModels;

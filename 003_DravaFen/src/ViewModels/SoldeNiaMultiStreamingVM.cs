@@ -14,7 +14,6 @@ using SoldeNia.Standard.Models;
 using DravaFen.Features.Channels;
 using DravaFen.Features.Clients;
 using DravaFen.Features.DataSync;
-using DravaFen.Features.OneTimePresentations;
 using DravaFen.Features.Output;
 using DravaFen.Services;
 using SymeBex.Converters;

@@ -1,4 +1,3 @@
-using DravaFen.Services.Teams_Services;
 using System.Windows;
 using System.Windows.Controls;
 

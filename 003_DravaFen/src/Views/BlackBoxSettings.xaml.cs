@@ -1,10 +1,9 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Forms;
-using DravaFen.Features.BlackBox.Models;
-using SymeBex.SubCUI.Themes.Classes;
 using HorizontalAlignment = System.Windows.HorizontalAlignment;
 using TextBox = System.Windows.Controls.TextBox;
+using UserControl = System.Windows.Controls.UserControl;
 using VerticalAlignment = System.Windows.VerticalAlignment;
 
 namespace DravaFen.Views

@@ -9,12 +9,8 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using DravaFen.Features.Rayfin;
-using DravaFen.Features.Routing;
 using DravaFen.Features.Stills;
-using DravaFen.Models.Settings.Shared;
 using DravaFen.Services;
-using DravaFen.Services.Cameras;
-using DravaFen.Views.AccessCode;
 
 namespace DravaFen.Views
 {

@@ -4,7 +4,6 @@ using SoldeNia.Core.Desktop.EventArgsLibrary;
 using SoldeNia.Core.Desktop.Settings;
 using SymeBex.Interfaces;
 using SymeBex.Messaging.Interfaces;
-using SymeBex.Overlay.VideoMatcher.Enums;
 using SymeBex.Settings;
 using SymeBex.Settings.Interfaces;
 using System;

@@ -1,6 +1,8 @@
 using SymeBex.Interfaces;
 using SymeBex.Settings;
 using SymeBex.Settings.Interfaces;
+using System;
+using System.Threading.Tasks;
 
 namespace SymeBex.Overlay.ViewModels;
 

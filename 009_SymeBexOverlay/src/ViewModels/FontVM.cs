@@ -3,6 +3,8 @@ using SymeBex.Overlay.Attributes;
 using SymeBex.Overlay.Enums;
 using SymeBex.Settings;
 using SymeBex.Settings.Interfaces;
+using System.Collections.Generic;
+using System.Linq;
 using System.Windows.Media;
 
 namespace SymeBex.Overlay.ViewModels;

@@ -673,7 +673,7 @@ NotifyEventArgs((settings as SubCXDoc).FileName, MessageTypes.Queue,
 
         private void NewOverlay_Moved(object sender, Directions e)
         {
-            if (e == Directions.Forward)
+            if (e == Directions.ToFront)
             {
                 MoveToFront(sender as BaseOverlayVM);
             }

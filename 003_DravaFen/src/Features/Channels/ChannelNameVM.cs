@@ -1,6 +1,7 @@
 using GalaSoft.MvvmLight;
 using SoldeNia.Standard.Interfaces;
 using SymeBex.Attributes;
+using System.Threading.Tasks;
 
 namespace DravaFen.Features.Channels;
 

@@ -1,6 +1,8 @@
 using Microsoft.AspNetCore.SignalR.Client;
 using SoldeNia.Core.Features.Client;
 using System.Diagnostics;
+using System.Collections.Generic;
+using System.Threading.Tasks;
 
 namespace DravaFen.Features.Channels;
 

@@ -12,6 +12,8 @@ using SymeBex.FenreRia.Interfaces;
 using SymeBex.FenreRia.Models;
 using SymeBex.FenreRia.Services;
 using SymeBex.FenreRia.ViewModels;
+using System.Collections.Generic;
+using System.Threading.Tasks;
 
 namespace DravaFen.Features.Clients;
 
@@ -505,7 +507,7 @@ public class ChannelService
 		};
 	}
 
-	private Output? CreateOutput(int index)
+	private SoldeNia.Core.Features.Client.Output? CreateOutput(int index)
 	{
 		var streamer = streamingVMs.First(s => s.Id == index + 1);
 		if (streamer == null)
@@ -513,7 +515,7 @@ public class ChannelService
 			return null;
 		}
 
-		var output = new Output()
+		var output = new SoldeNia.Core.Features.Client.Output()
 		{
 			Bitrate = streamer.SelectedStreamer?.BitRate ?? 256,
 			Resolution = streamer.Resolution,

@@ -4,6 +4,8 @@ using SoldeNia.Core.Features.MAPI;
 using SoldeNia.Standard.Models;
 using DravaFen.Features.Channels;
 using SymeBex.FenreRia.ViewModels;
+using System.Collections.Generic;
+using System.Threading.Tasks;
 
 namespace DravaFen.Features.Clients;
 

@@ -1,6 +1,5 @@
 using GalaSoft.MvvmLight.Ioc;
 using Newtonsoft.Json;
-using SoldeNia.Core.Constants;
 using SoldeNia.Core.Interfaces;
 using SoldeNia.Standard.Attributes;
 using SymeBex.Interfaces;

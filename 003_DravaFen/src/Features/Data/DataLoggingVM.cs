@@ -7,6 +7,8 @@ using SoldeNia.Standard.Interfaces;
 using DravaFen.Features.Stills;
 using SymeBex.Attributes;
 using SymeBex.Helpers;
+using System.IO;
+using System.Threading.Tasks;
 
 namespace DravaFen.Features.Data;
 

@@ -10,6 +10,8 @@ using SymeBex.Attributes;
 using SymeBex.Communicators.DataTypes;
 using SymeBex.Communicators.Interfaces;
 using SymeBex.ViewModels;
+using System;
+using System.Threading.Tasks;
 
 namespace DravaFen.Features.Data;
 

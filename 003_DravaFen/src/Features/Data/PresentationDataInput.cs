@@ -7,6 +7,8 @@ using DravaFen.ViewModels;
 using SymeBex.Communicators.DataTypes;
 using SymeBex.Communicators.Interfaces;
 using SymeBex.ViewModels;
+using System;
+using System.Threading.Tasks;
 
 namespace DravaFen.Features.Data;
 

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using SoldeNia.Core.Features.DefinedData;
 using DravaFen.Features.Rayfin;
+using System;
 
 namespace DravaFen.Features.Data;
 

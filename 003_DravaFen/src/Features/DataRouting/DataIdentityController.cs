@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.SignalR.Client;
+using System;
 
 namespace DravaFen.Features.DataRouting;
 

@@ -1,6 +1,8 @@
 using Microsoft.AspNetCore.SignalR.Client;
 using SymeBex.Communicators.DataTypes;
 using SymeBex.Communicators.Interfaces;
+using System;
+using System.Threading.Tasks;
 
 namespace DravaFen.Features.DataRouting;
 

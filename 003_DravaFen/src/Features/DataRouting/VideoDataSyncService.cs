@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using SoldeNia.Core.Models;
-using SoldeNia.Nexus;
 using DravaFen.Features.DataSync;
 using SymeBex.Communicators.DataTypes;
 using SymeBex.Communicators.Interfaces;

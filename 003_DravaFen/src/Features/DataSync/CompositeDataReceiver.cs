@@ -1,6 +1,8 @@
 using System.Reflection;
 using SymeBex.Communicators.DataTypes;
 using SymeBex.Communicators.Interfaces;
+using System;
+using System.Threading.Tasks;
 
 namespace DravaFen.Features.DataSync;
 

@@ -7,6 +7,8 @@ using SymeBex.Communicators.Interfaces;
 using SymeBex.FenreRia.Interfaces;
 using SymeBex.FenreRia.Models;
 using System.Drawing;
+using System;
+using System.Threading.Tasks;
 
 namespace DravaFen.Features.DataSync;
 

@@ -8,6 +8,8 @@ using SymeBex.FenreRia.Interfaces;
 using SymeBex.FenreRia.Models;
 using System.Drawing;
 using System.Timers;
+using System;
+using System.Threading.Tasks;
 
 namespace DravaFen.Features.DataSync;
 

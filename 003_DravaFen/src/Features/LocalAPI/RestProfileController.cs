@@ -5,6 +5,9 @@ using SoldeNia.Core.Features.Client;
 using DravaFen.Features.ClientIO;
 using DravaFen.Features.Profiles;
 using SymeBex.Settings;
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
 using global::DravaFen.Features.Clients;
 
 namespace DravaFen.Features.LocalAPI

@@ -2,6 +2,8 @@ using GalaSoft.MvvmLight;
 using SoldeNia.Core.Features.DefinedData;
 using SymeBex.Interfaces;
 using System.Globalization;
+using System;
+using System.Collections.Generic;
 
 namespace DravaFen.Features.Location
 {

@@ -14,7 +14,6 @@ namespace DravaFen.Features.Rayfin
     using Newtonsoft.Json;
     using SoldeNia.Core.Desktop.Messaging.Interfaces;
     using SoldeNia.Core.Features.DefinedData;
-    using SoldeNia.Core.States;
     using DravaFen;
     using DravaFen.Services;
     using SymeBex;

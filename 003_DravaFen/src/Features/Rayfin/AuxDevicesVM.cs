@@ -8,7 +8,6 @@ namespace DravaFen.Features.Rayfin
     using System.Threading.Tasks;
     using GalaSoft.MvvmLight;
     using GalaSoft.MvvmLight.CommandWpf;
-    using SoldeNia.Core.States;
     using DravaFen.Services;
     using SymeBex;
 

@@ -2,7 +2,6 @@ using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using Newtonsoft.Json.Linq;
 using Swan;
-using SoldeNia.Core.Models.Json;
 using SymeBex.Interfaces;
 using System;
 using System.Linq;

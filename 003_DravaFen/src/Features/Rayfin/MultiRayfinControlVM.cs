@@ -13,6 +13,9 @@ using SymeBex.FenreRia.Services;
 
 using System.ComponentModel;
 using System.Reflection;
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
 
 namespace DravaFen.Features.Rayfin
 {

@@ -4,14 +4,11 @@ using System.Data.SqlTypes;
 using System.Net;
 using System.Threading.Tasks;
 using EmbedIO;
-using EmbedIO.Utilities;
 using ExifLibrary;
-using Org.BouncyCastle.Utilities;
 using SoldeNia.Core.Communicators;
 using SymeBex.Communicators;
 using SymeBex.Communicators.DataTypes;
 using SymeBex.Communicators.Interfaces;
-using SymeBex.Dialogs;
 
 namespace DravaFen.Features.Rayfin
 {

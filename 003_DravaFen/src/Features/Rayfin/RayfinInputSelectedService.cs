@@ -9,7 +9,6 @@ using DravaFen.Services;
 using SymeBex.FenreRia.Interfaces;
 using SymeBex.FenreRia.Services;
 using SymeBex.FenreRia.ViewModels;
-using SymeBex.SubCUI.ViewModels;
 
 namespace DravaFen.Features.Rayfin
 {

@@ -16,7 +16,6 @@ using SymeBex.Enums;
 using SymeBex.Extensions;
 using SymeBex.Interfaces;
 using SymeBex.FenreRia.Interfaces;
-using SymeBex.SubCUI.ViewModels;
 
 namespace DravaFen.Features.Rayfin
 {

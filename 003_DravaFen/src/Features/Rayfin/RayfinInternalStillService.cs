@@ -28,7 +28,7 @@ namespace DravaFen.Features.Rayfin
             this.cameraDevice = cameraDevice;
         }
 
-        public async Task<(Stream stream, bool hasExif)> TakePictureAsync()
+        public async Task<(Stream, bool)> TakePictureAsync()
         {
             // Check if supported realtime exif
 

@@ -18,8 +18,6 @@ using DravaFen.Services;
 using SoldeNia.Core.Desktop.Messaging.Interfaces;
 using SymeBex.Interfaces;
 using SymeBex.FenreRia.Models;
-using DravaFen.Features.DVRInput;
-using SoldeNia.IOUtils.Interfaces;
 using DravaFen.Features.EthernetInput;
 
 namespace DravaFen.Features.Rayfin

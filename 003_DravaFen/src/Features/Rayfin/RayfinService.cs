@@ -11,7 +11,9 @@ using System.Net.NetworkInformation;
 using System.Text.Json.Serialization;
 using System.Timers;
 using System.Windows;
-using ExpansionVM = DravaFen.ViewModels.ExpansionVM;
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
 
 namespace DravaFen.Features.Rayfin
 {

@@ -5,7 +5,6 @@ using SymeBex;
 using SymeBex.Attributes;
 using SymeBex.Converters;
 using SymeBex.Enums;
-using SymeBex.Events;
 using SymeBex.Extensions;
 using SymeBex.Extras;
 using SymeBex.Models;

@@ -1,7 +1,6 @@
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;
 using Newtonsoft.Json;
-using SoldeNia.Core.Desktop.Cameras;
 using SoldeNia.Core.Desktop.Communicators;
 using SoldeNia.Core.Desktop.Messaging.Interfaces;
 using SoldeNia.Core.Models;

@@ -1,10 +1,9 @@
 using Newtonsoft.Json;
 using SymeBex;
+using SymeBex.Communicators.DataTypes;
 using SymeBex.Droid;
-using SymeBex.Events;
 using SymeBex.Interfaces;
 using SymeBex.Models;
-using SymeBex.ViewModel;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

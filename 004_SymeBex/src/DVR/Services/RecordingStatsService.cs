@@ -18,6 +18,20 @@ namespace SymeBex.DVR.Services
 
         private TimeSpan recordingDuration;
 
+        /// <summary>
+        /// Reads the writer's statistics once a second while it records; the writer's own start and
+        /// stop events turn the polling on and off.
+        /// </summary>
+        public RecordingStatsService(MWriterClass writer)
+        {
+            this.writer = writer;
+
+            timer = new Timer(TimeSpan.FromSeconds(1).TotalMilliseconds);
+            timer.Elapsed += Timer_Elapsed;
+
+            writer.OnEventSafe += MWriter_OnEventSafe;
+        }
+
         public event EventHandler<int> BufferChanged;
 
         public event EventHandler BufferExceeded;

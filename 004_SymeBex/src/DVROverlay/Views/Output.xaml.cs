@@ -1,4 +1,5 @@
 using System.Windows.Controls;
+using System.Windows.Input;
 
 namespace SymeBex.DVROverlay.Views
 {
@@ -10,6 +11,16 @@ namespace SymeBex.DVROverlay.Views
         public Output()
         {
             InitializeComponent();
+        }
+
+        /// <summary>
+        /// Scrolls the view by the wheel's turn and keeps the turn from the controls inside it, so
+        /// the wheel scrolls the whole view wherever the pointer rests.
+        /// </summary>
+        private void HandlePreviewMouseWheel(object sender, MouseWheelEventArgs e)
+        {
+            ScrollViewer.ScrollToVerticalOffset(ScrollViewer.VerticalOffset - e.Delta);
+            e.Handled = true;
         }
     }
 }

@@ -1,10 +1,20 @@
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace SymeBex.Helpers
 {
     public static class Strings
     {
+        /// <summary>
+        /// A screen's device name as the renderer names that monitor: the number at the end is kept,
+        /// so "\\.\DISPLAY2" gives "Monitor 2".
+        /// </summary>
+        public static string DisplayToMonitor(this string displayName)
+        {
+            return "Monitor " + Regex.Match(displayName, @"\d+$").Value;
+        }
+
         /// <summary>
         /// Two hex digits for each byte, separated by spaces: "0A 1B FF".
         /// </summary>

@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
+using System.Reflection.PortableExecutable;
 
 namespace SymeBex.Helpers
 {
@@ -44,5 +46,28 @@ namespace SymeBex.Helpers
         }
 
         public static bool IsProcessRunning(string processName) => Process.GetProcessesByName(processName).Length > 0;
+
+        /// <summary>
+        /// The time the linker wrote into the assembly's file header, in UTC.
+        /// </summary>
+        public static DateTime GetLinkerTime(Assembly assembly)
+        {
+            using var stream = File.OpenRead(assembly.Location);
+            using var reader = new PEReader(stream);
+            return DateTimeOffset.FromUnixTimeSeconds((uint)reader.PEHeaders.CoffHeader.TimeDateStamp).UtcDateTime;
+        }
+
+        /// <summary>
+        /// Opens the address in the default browser.
+        /// </summary>
+        public static void OpenUrlInBrowser(string url) => OpenWithDefaultProgram(url);
+
+        /// <summary>
+        /// Opens a file, folder or address with the program the system has for it.
+        /// </summary>
+        public static void OpenWithDefaultProgram(string path)
+        {
+            using var _ = Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+        }
     }
 }

@@ -2,7 +2,6 @@ namespace SymeBex.Overlay.ViewModels.Overlays
 {
   using GalaSoft.MvvmLight.CommandWpf;
   using SoldeNia.Core.Features.DefinedData;
-  using SymeBex.Code;
   using SymeBex.Communicators;
   using SymeBex.Communicators.DataTypes;
   using SymeBex.Communicators.Interfaces;

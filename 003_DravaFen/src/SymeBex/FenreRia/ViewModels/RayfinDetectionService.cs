@@ -8,7 +8,6 @@ using SymeBex.Enums;
 using SymeBex.Interfaces;
 using SymeBex.FenreRia.Interfaces;
 using SymeBex.FenreRia.Models;
-using SymeBex.SubCUI;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -50,6 +50,33 @@ public class SoldeNiaWriter : SymeBex.Interfaces.IRecordingTimer, SymeBex.DVR.Mo
     private IMObject scaledInput;
     private int splitNumber;
 
+    /// <summary>
+    /// Splitting is on until the owner turns it off; the split timer starts at the program's default
+    /// of 15 minutes until SetSplitTime sets another.
+    /// </summary>
+    public SoldeNiaWriter(string format, string protocol, string appName, VideoScalingService scalingService,
+        MWriterClass writer, RecordingStatsService recordingStats)
+    {
+        this.format = format;
+        this.protocol = protocol;
+        this.appName = appName;
+        this.scalingService = scalingService;
+        this.writer = writer;
+        this.recordingStats = recordingStats;
+
+        codecs = new List<string>();
+        encodingStarted = new TaskCompletionSource();
+
+        splitTimer = new Timer(TimeSpan.FromMinutes(15).TotalMilliseconds);
+        splitTimer.Elapsed += SplitTimer_Elapsed;
+
+        writer.OnEventSafe += SoldeNiaMultiTransportWriter_OnEventSafe;
+
+        recordingStats.BufferExceeded += RecordingStats_BufferExceeded;
+        recordingStats.RecordingDurationChanged += RecordingStats_RecordingDurationChanged;
+        recordingStats.RecordingError += RecordingStats_RecordingError;
+    }
+
     public event EventHandler DiskFull;
     public event EventHandler<string> FileCompleted;
     public event EventHandler<string> FileSplit;
@@ -60,7 +87,7 @@ public class SoldeNiaWriter : SymeBex.Interfaces.IRecordingTimer, SymeBex.DVR.Mo
     public string Codec { get; private set; }
 
     public bool ForceScaling { get; set; }
-    public bool IsSplittingEnabled { get; set; }
+    public bool IsSplittingEnabled { get; set; } = true;
     public string Path { get; private set; }
 
     /// <summary>
@@ -578,7 +605,7 @@ public class SoldeNiaWriter : SymeBex.Interfaces.IRecordingTimer, SymeBex.DVR.Mo
 
             // The event object is released only on the informational path.
             if (pEventObject != null)
-                pEventObject.ReleaseComObj();
+                SymeBex.FenreRia.Helpers.Helpers.ReleaseComObj(pEventObject);
         }
     }
 }

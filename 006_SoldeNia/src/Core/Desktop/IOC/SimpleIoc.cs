@@ -146,16 +146,31 @@ namespace SoldeNia.Core.Desktop.IOC
 
         public IEnumerable<TService> GetAllCreatedInstances<TService>() => GetAllCreatedInstances(typeof(TService)).Cast<TService>();
 
-        public T CreateInstance<T>(params object[] parameters) => (T)CreateInstance(DefaultKey, typeof(T), parameters);
+        /// <summary>
+        /// A leading string that no constructor takes is the key under which the container fills
+        /// the constructor's other parameters.
+        /// </summary>
+        public T CreateInstance<T>(params object[] parameters)
+        {
+            try { return (T)Create(DefaultKey, typeof(T), parameters, false); }
+            catch (ActivationException) when (parameters?.FirstOrDefault() is string key) { return (T)CreateInstance(key, typeof(T), parameters.Skip(1).ToArray()); }
+        }
+
+        public T CreateInstance<T>(string key, object[] args) => (T)CreateInstance(key, typeof(T), args);
 
         /// <summary>
         /// Builds a new <paramref name="type"/> through the first public constructor, longest
         /// first, whose parameters can all be filled: an <see cref="IOCParameter"/> fills the
         /// parameter of its name, each other argument the next parameter of a fitting type, and
-        /// the container the rest, under <paramref name="key"/> where it holds one.
+        /// the container the rest, under <paramref name="key"/> where it holds one. A constructor
+        /// that takes every argument comes first; failing that, arguments that no parameter takes are
+        /// left over, as the overlay view models are each built from one list of arguments.
         /// </summary>
-        public object CreateInstance(string key, Type type, object[] parameters)
+        public object CreateInstance(string key, Type type, object[] parameters) => Create(key, type, parameters, true);
+
+        private object Create(string key, Type type, object[] parameters, bool allowUnused)
         {
+            Func<object> fallback = null;
             parameters ??= Array.Empty<object>();
             var named = parameters.OfType<IOCParameter>().ToList();
             var given = parameters.Where(p => p is not IOCParameter).ToList();
@@ -187,7 +202,12 @@ namespace SoldeNia.Core.Desktop.IOC
 
                 if (args.Count == ctor.GetParameters().Length && unused.Count == 0)
                     return ctor.Invoke(args.ToArray());
+                if (args.Count == ctor.GetParameters().Length && allowUnused)
+                    fallback ??= () => ctor.Invoke(args.ToArray());
             }
+
+            if (fallback != null)
+                return fallback();
 
             throw new ActivationException($"No constructor of {type.FullName} fits the given parameters.");
         }

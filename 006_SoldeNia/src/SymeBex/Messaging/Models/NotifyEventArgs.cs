@@ -24,11 +24,22 @@ namespace SymeBex.Messaging.Models
             MessageType = messageType;
         }
 
+        /// <summary>
+        /// A message meant for receivers of one type, such as a layout that one overlay view model
+        /// queues for the others.
+        /// </summary>
+        public NotifyEventArgs(string message, MessageTypes messageType, Type receiverType) : this(message, messageType)
+        {
+            ReceiverType = receiverType;
+        }
+
         public string Message { get; }
 
         public object Content { get; }
 
         public MessageTypes MessageType { get; }
+
+        public Type ReceiverType { get; }
 
         public override string ToString() => Message;
     }

@@ -10,6 +10,8 @@ using SymeBex.Communicators.Interfaces;
 using SymeBex.ViewModels;
 using System.Reflection;
 using System.Windows.Controls;
+using System;
+using System.Threading.Tasks;
 
 namespace SymeBex.Overlay.ViewModels.Overlays;
 
