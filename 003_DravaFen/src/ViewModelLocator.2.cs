@@ -43,8 +43,6 @@ using SymeBex.FenreRia.Models;
 using SymeBex.FenreRia.Services;
 using SymeBex.FenreRia.ViewModels;
 using SymeBex.SubCUI.Controls;
-using SymeBex.SubCUI.Services;
-using SymeBex.SubCUI.ViewModels;
 using SymeBex.ViewModels;
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using ExtensionMethods;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Messaging;
 using GalaSoft.MvvmLight.Ioc;
@@ -6,13 +5,8 @@ using Microsoft.AspNetCore.SignalR.Client;
 using SoldeNia.Core.Desktop.Interfaces;
 using SoldeNia.Core.Desktop.Messaging.Interfaces;
 using SoldeNia.Core.Features.DefinedData;
-using SoldeNia.Core.Features.Messaging.Interfaces;
-using SoldeNia.Core.Features.Messaging.Messages.DataSelect;
 using SoldeNia.Core.Interfaces;
-using SoldeNia.Core.Managers;
-using SoldeNia.Core.Messaging;
 using SoldeNia.Core.Models;
-using SoldeNia.Core.ViewModels;
 using SoldeNia.WPF.Converters;
 using DravaFen.API.Interfaces;
 using DravaFen.Features;
@@ -24,30 +18,21 @@ using DravaFen.Features.DataSync;
 using DravaFen.Features.Edge;
 using DravaFen.Features.EthernetInput;
 using DravaFen.Features.Grid;
-using DravaFen.Features.Inspection;
 using DravaFen.Features.Inspector;
-using DravaFen.Features.Local;
-using DravaFen.Features.Mode;
-using DravaFen.Features.Mode.LocalMedia;
-using DravaFen.Features.Multi;
 using DravaFen.Features.Nexus;
-using DravaFen.Features.Onvif;
 using DravaFen.Features.RDI;
 using DravaFen.Features.Recording;
 using DravaFen.Features.Reconnection;
 using DravaFen.Features.Rayfin;
 using DravaFen.Features.Stills;
-using DravaFen.Features.Updates;
 using DravaFen.MediaCaptureWizard;
 using DravaFen.Services;
-using DravaFen.Theming;
 using DravaFen.ViewModels;
 using SymeBex.Communicators.DataTypes;
 using SymeBex.Communicators.Interfaces;
 using SymeBex.DVR.Features.Encoding;
 using SymeBex.DVR.Models;
 using SymeBex.DVR.ViewModels;
-using SymeBex.Encryptions;
 using SymeBex.Interfaces;
 using SymeBex.FenreRia.Interfaces;
 using SymeBex.FenreRia.Models;
@@ -63,13 +48,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Security.Cryptography;
-using SoldeNia.Core.Features.Preferences.Interfaces;
-using SymeBex.DVR.Models.Encoding.Bitmaps.Overlay.JSON;
 using System.Windows.Automation;
-using DravaFen.Features.Tours;
-using DravaFen.Features.Info;
-using DravaFen.Features.Overlay.IDS;
-using SymeBex.FenreRia.ViewModels.Interfaces;
 using System.Collections;
 using System.Security.Principal;
 
@@ -98,9 +77,9 @@ namespace DravaFen
             // The input configuration must finish starting before camera discovery and channel
             // creation begin, so channels see the loaded configuration.
             await config.StartAsync();
-            // Discovery runs on a 20 second period and is registered as a single shared finder for
+            // Discovery runs in repeated rounds and is registered as a single shared finder for
             // every channel.
-            SoldeNiaOnvifCameraFinder cameraFinder = new SoldeNiaOnvifCameraFinder(TimeSpan.FromSeconds(20));
+            OnvifCameraFinder cameraFinder = new OnvifCameraFinder();
             cameraFinder.Start();
             EventLog.WriteEntry(SKUVM.ApplicationTitle + ":" + nameof(RegisterVideoServices), "2137", EventLogEntryType.Information);
             ioc.Register<SoldeNia.Core.Desktop.Interfaces.IOnvifCameraFinder>(() =>

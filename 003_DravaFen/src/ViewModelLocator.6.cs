@@ -5,29 +5,20 @@ using SoldeNia.Core.Features.Identity;
 using SoldeNia.Core.Features.MAPI;
 using SoldeNia.Core.Models;
 using DravaFen.Controls;
-using DravaFen.Dialogs;
 using DravaFen.Features.Clients;
 using DravaFen.Features.Edge;
-using DravaFen.Features.HID;
 using DravaFen.Features.Rayfin;
 using DravaFen.Features.Toast;
-using DravaFen.Features.Undo;
 using DravaFen.Helpers;
 using DravaFen.Services;
-using DravaFen.Services.StreamProviders;
 using DravaFen.ViewModels;
 using DravaFen.Views;
-using DravaFen.Windows;
 using SymeBex;
 using SymeBex.DVR;
-using SymeBex.Idevo;
-using SymeBex.Ioc;
 using SymeBex.Interfaces;
 using SymeBex.FenreRia;
 using SymeBex.FenreRia.Helpers;
-using SymeBex.FenreRia.Obsolete;
 using SymeBex.FenreRia.Services;
-using SymeBex.FenreRia.Settings;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -44,18 +35,12 @@ using ToastNotificationsMessageOptions = ToastNotifications.Core.MessageOptions;
 using System.Collections.Concurrent;
 using SoldeNia.Standard.Models;
 using SymeBex.Enums;
-using DravaFen.Services.StreamConsumers;
 using SoldeNia.Inspector.WPF.UI;
 using SymeBex.Services;
 using Microsoft.Win32;
 using SymeBex.FenreRia.ViewModels;
-using SoldeNia.Core.Models.Settings;
 using SymeBex.FenreRia.Models;
-using DravaFen.Utilities;
 using DravaFen.Features.MSAL;
-using DravaFen.Models.FenreRia;
-using DravaFen.Features.Command;
-using DravaFen.Attributes;
 
 namespace DravaFen
 {
@@ -254,7 +239,7 @@ namespace DravaFen
             var baseServices = RegisterBaseServicesAsync();
             await (baseServices);
             
-            using Notifier notifier = new(cfg =>
+            Notifier notifier = new(cfg =>
             {
                 // Toasts sit 10 px from the right edge and 50 px from the bottom edge of the main
                 // window.

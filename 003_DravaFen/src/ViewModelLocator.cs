@@ -47,8 +47,6 @@ using SymeBex.FenreRia.Services;
 using SymeBex.Services;
 using SymeBex.Settings;
 using SymeBex.FenreRia.ViewModels;
-using SymeBex.SubCUI.Services;
-using SymeBex.SubCUI.ViewModels;
 using SymeBex.ViewModels;
 using System;
 using System.Collections.Concurrent;

@@ -254,7 +254,7 @@ namespace SymeBex.FenreRia.Models
             }).ConfigureAwait(false);
         }
 
-        private SoldeNiaWebRTCOutput(MWebRTC_PluginClass webRtc, ILogger logger)
+        public SoldeNiaWebRTCOutput(MWebRTC_PluginClass webRtc, ILogger logger)
         {
             this.webRtc = webRtc ?? throw new ArgumentNullException(nameof(webRtc));
             this.logger = logger ?? throw new ArgumentNullException(nameof(logger));

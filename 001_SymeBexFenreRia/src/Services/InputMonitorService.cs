@@ -36,7 +36,7 @@ namespace SymeBex.FenreRia.Services
             }
         }
 
-        public InputMonitorService(IEnumerable<IPreviewInputVM> inputs, IPreviewInputVM defaultSelected)
+        public InputMonitorService(IEnumerable<IPreviewInputVM> inputs, IPreviewInputVM defaultSelected = null)
         {
             foreach (IPreviewInputVM item in inputs)
             {

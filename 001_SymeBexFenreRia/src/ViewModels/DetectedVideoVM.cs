@@ -84,8 +84,8 @@ namespace SymeBex.FenreRia.ViewModels
             // The device has to be chosen before the source starts, while line-in and format are
             // applied after it is running.
             live.SetDevice("Video", videoDevice);
-            _ = await live.StartAsync().ConfigureAwait(false);
-            _ = live.DeviceSet("video::line-in", input, string.Empty);
+            await live.StartAsync().ConfigureAwait(false);
+            live.DeviceSet("video::line-in", input, string.Empty);
             live.SetFormat(format);
             if (PreviewVM != null)
             {

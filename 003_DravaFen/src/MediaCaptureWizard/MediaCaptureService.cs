@@ -10,7 +10,6 @@ using GalaSoft.MvvmLight.Messaging;
 using SoldeNia.Core.Desktop.Extensions;
 using SoldeNia.Core.Desktop.Messaging;
 using SoldeNia.Core.Desktop.Messaging.Interfaces;
-using SoldeNia.Core.Desktop.Messages;
 using SoldeNia.Core.Desktop.Services;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -21,7 +20,6 @@ using DravaFen.ViewModels;
 using SymeBex.Attributes;
 using SymeBex.DVR.ViewModels;
 using SymeBex.Enums;
-using SymeBex.EventMessages;
 using SymeBex.Extensions;
 using SymeBex.Helpers;
 using SymeBex.Interfaces;
@@ -32,6 +30,10 @@ using SymeBex.FenreRia.ViewModels;
 using DravaFen.Features.Rayfin;
 using DravaFen.Features.Recording;
 using DravaFen.Features.RDI;
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using System.Linq;
 
 namespace DravaFen.MediaCaptureWizard;
 

@@ -8,6 +8,7 @@ using System.Text.RegularExpressions;
 using System.Timers;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 
 namespace DravaFen.Services;

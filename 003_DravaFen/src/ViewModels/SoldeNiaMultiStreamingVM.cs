@@ -858,7 +858,7 @@ namespace DravaFen.ViewModels
         private string GetAddress()
         {
             string address = string.Empty;
-            this.SelectedStreamer?.PropsGet("soldenia:address", ref address);
+            this.SelectedStreamer?.PropsGet("soldenia:address", out address);
             return address ?? string.Empty;
         }
 
@@ -894,7 +894,7 @@ namespace DravaFen.ViewModels
             if (e.PropertyName == nameof(stats.Latency))
             {
                 // default is 3 times latency
-                this.ReRequestFactor = (int)Math.Floor(SelectedStreamer.Latency / (stats.Latency * 3));
+                this.ReRequestFactor = (int)Math.Floor((double)(SelectedStreamer.Latency / (stats.Latency * 3)));
             }
         }
 

@@ -10,6 +10,8 @@ using SymeBex.FenreRia.Extensions;
 using SymeBex.FenreRia.Models;
 using System.Collections.ObjectModel;
 using System.Timers;
+using System.Threading.Tasks;
+using System.Linq;
 
 namespace DravaFen.Features.AudioInput;
 

@@ -6,6 +6,8 @@ using SymeBex.Attributes;
 using System.Diagnostics;
 using System.IO;
 using System.Text.RegularExpressions;
+using System;
+using System.Threading.Tasks;
 
 namespace DravaFen.Features.AudioInput;
 

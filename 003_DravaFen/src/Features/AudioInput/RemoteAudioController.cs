@@ -2,6 +2,8 @@ using EmbedIO;
 using EmbedIO.WebApi;
 using System.Net.Http;
 using SymeBex.FenreRia.Models;
+using System.Threading.Tasks;
+using System.Collections.Generic;
 
 namespace DravaFen.Features.AudioInput;
 

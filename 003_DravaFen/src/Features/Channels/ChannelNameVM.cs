@@ -2,6 +2,7 @@ using GalaSoft.MvvmLight;
 using SoldeNia.Standard.Interfaces;
 using SymeBex.Attributes;
 using System.Threading.Tasks;
+using System;
 
 namespace DravaFen.Features.Channels;
 

@@ -3,6 +3,7 @@ using SoldeNia.Core.Features.Client;
 using System.Diagnostics;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using System;
 
 namespace DravaFen.Features.Channels;
 

@@ -6,6 +6,8 @@ using DravaFen.Features.Channels;
 using SymeBex.FenreRia.ViewModels;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using System;
+using System.Linq;
 
 namespace DravaFen.Features.Clients;
 

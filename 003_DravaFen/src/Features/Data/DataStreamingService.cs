@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.SignalR.Client;
 using DravaFen.ViewModels;
 using SymeBex.Communicators.DataTypes;
 using SymeBex.Services;
+using System;
 
 namespace DravaFen.Features.Data;
 

@@ -12,6 +12,7 @@ using SymeBex.Communicators.Interfaces;
 using SymeBex.ViewModels;
 using System;
 using System.Threading.Tasks;
+using System.Linq;
 
 namespace DravaFen.Features.Data;
 

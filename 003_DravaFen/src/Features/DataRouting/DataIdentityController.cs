@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.SignalR.Client;
 using System;
+using System.Collections.Generic;
 
 namespace DravaFen.Features.DataRouting;
 

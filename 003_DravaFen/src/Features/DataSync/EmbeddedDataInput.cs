@@ -9,6 +9,7 @@ using SymeBex.FenreRia.Models;
 using System.Drawing;
 using System;
 using System.Threading.Tasks;
+using System.Linq;
 
 namespace DravaFen.Features.DataSync;
 

@@ -4,8 +4,6 @@ using System.Drawing.Imaging;
 using System.Threading.Tasks;
 using SoldeNia.Standard.Enum;
 using SymeBex.DVR;
-using static SymeBex.FenreRia.FenreRiaFrameReceiver;
-using static SymeBex.FenreRia.FenreRiaStreamReceiver;
 
 namespace DravaFen.Features.DataSync
 {

@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using SoldeNia.Standard.Attributes;
 using DravaFen.Services;
-using SymeBex.Common;
 using SymeBex.FenreRia.Interfaces;
 using SymeBex.FenreRia.Models;
 using SymeBex.FenreRia.Services;

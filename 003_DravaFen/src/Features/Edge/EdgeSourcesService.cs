@@ -10,6 +10,7 @@ using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
 using DravaFen.Features.Channels;
+using DravaFen.Models;
 
 namespace DravaFen.Features.Edge
 {

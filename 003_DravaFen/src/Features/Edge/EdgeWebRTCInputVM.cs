@@ -6,7 +6,6 @@ using SoldeNia.Core.Desktop.Messaging.Interfaces;
 using SoldeNia.Standard.Interfaces;
 using SoldeNia.WPF.Converters;
 using DravaFen.Features.DataSync;
-using SymeBex.Networking;
 using SymeBex.FenreRia.Interfaces;
 using System.Collections.Generic;
 using System.Collections.Specialized;

@@ -1,5 +1,4 @@
 using MPLATFORMLib;
-using SoldeNia.WPF.Extensions;
 using DravaFen.Features.Rayfin;
 using GaldeLio;
 using SymeBex.FenreRia.Interfaces;
@@ -9,7 +8,6 @@ using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using GalaSoft.MvvmLight.Command;
-using DravaFen.Features.Overlay.IndiePlay;
 using SymeBex.FenreRia.ViewModels;
 using DravaFen.Features.Stills;
 

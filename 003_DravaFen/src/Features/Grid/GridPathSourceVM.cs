@@ -16,7 +16,6 @@ using System.Threading.Tasks;
 using System;
 using GalaSoft.MvvmLight.Ioc;
 using SymeBex.Attributes;
-using SoldeNia.Standard.Enums;
 
 namespace DravaFen.Features.Grid;
 

@@ -2,7 +2,6 @@ using SoldeNia.Core.Interfaces;
 using DravaFen.Features.RDI;
 using DravaFen.Features.Stills;
 using DravaFen.Services;
-using SymeBex.Clients;
 using System;
 using System.Collections.Generic;
 using System.Linq;

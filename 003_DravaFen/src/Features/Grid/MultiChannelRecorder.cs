@@ -106,6 +106,8 @@ public class MultiChannelRecorder : IRecorder
         return this.filename;
     }
 
+    public string GetStatus() => this.RecordingState.ToString();
+
     /// <summary>
     ///     Gets the individual status of each channel.
     /// </summary>

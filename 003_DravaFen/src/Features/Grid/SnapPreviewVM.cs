@@ -13,7 +13,6 @@ using System;
 using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows;
-using SymeBex.Structs;
 using System.Windows.Controls;
 using System.Windows.Media;
 

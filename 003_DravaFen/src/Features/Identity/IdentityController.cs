@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.SignalR.Client;
 using SoldeNia.Core.Features.Client;
 using DravaFen.Services;
-using SymeBex.DiveLog;
 using SymeBex.Helpers;
 using System;
 using System.Collections.Generic;

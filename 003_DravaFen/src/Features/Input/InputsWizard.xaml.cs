@@ -6,6 +6,8 @@ using SymeBex.FenreRia.Services;
 using SymeBex.FenreRia.ViewModels;
 using System.Windows;
 using System.Windows.Controls;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace DravaFen.Features.Input;
 

@@ -182,7 +182,7 @@ namespace DravaFen.Features.Inspector
                     var incomingEvent = new InspectionEvent("", Enumerable.Empty<string>());
                     // Lines that cannot be parsed are skipped silently and do not stop the rest
                     // from loading.
-                    if (InspectionEvent.TryParse(line, ref incomingEvent))
+                    if (InspectionEvent.TryParse(line, out incomingEvent))
                     {
                         loadedEvents.Add(incomingEvent);
                     }

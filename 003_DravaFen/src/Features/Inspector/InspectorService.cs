@@ -8,7 +8,6 @@ using SoldeNia.Core.Interfaces;
 using SoldeNia.Inspector.WPF.UI.Interfaces;
 using SoldeNia.Inspector.WPF.UI.Models;
 using SoldeNia.Standard.Helpers;
-using DravaFen.AppController;
 using DravaFen.Features.Grid;
 using DravaFen.ViewModels;
 using SymeBex.Enums;

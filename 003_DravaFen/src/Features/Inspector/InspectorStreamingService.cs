@@ -1,8 +1,6 @@
-using SoldeNia.Core.Features.Channels;
 using DravaFen.Features.Channels;
 using DravaFen.Features.Grid;
 using DravaFen.Features.Output;
-using DravaFen.Features.Overlaid;
 using SymeBex.Enums;
 using SymeBex.Helpers;
 using SymeBex.FenreRia.Interfaces;

@@ -1,5 +1,4 @@
 using GalaSoft.MvvmLight.CommandWpf;
-using SoldeNia.Core.Features.Events;
 using SoldeNia.Inspector.WPF.UI.Interfaces;
 using DravaFen.API.Interfaces;
 using SymeBex.Enums;

@@ -4,6 +4,10 @@ using EmbedIO.WebApi;
 using DravaFen.Features.Recording;
 using DravaFen.Services;
 using System.Reflection;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using System.IO;
+using System.Linq;
 
 namespace DravaFen.Features.Inspector;
 

@@ -8,6 +8,9 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using System.Net;
 using System.Reflection;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using System;
 
 namespace DravaFen.Features.Inspector;
 

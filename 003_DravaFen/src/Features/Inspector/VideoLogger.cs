@@ -3,6 +3,8 @@ using DravaFen.Features.Recording;
 using SymeBex.Interfaces;
 using SoldeNia.Core.Interfaces;
 using DravaFen.Services;
+using System;
+using System.IO;
 
 namespace DravaFen.Features.Inspector;
 

@@ -1,6 +1,7 @@
 using MLCHARGENLib;
 using DravaFen.API.Interfaces;
 using SymeBex.FenreRia.ViewModels;
+using System;
 using System.Drawing;
 
 namespace DravaFen.Features.IntegrityElements

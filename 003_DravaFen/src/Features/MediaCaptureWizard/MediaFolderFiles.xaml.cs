@@ -1,6 +1,7 @@
 using SymeBex.Helpers;
 using System.Windows;
 using System.Windows.Controls;
+using System.Threading.Tasks;
 
 namespace DravaFen.Features.MediaCaptureWizard
 {

@@ -1,7 +1,6 @@
 using System.Drawing;
 
 using SoldeNia.Core.Models;
-using SoldeNia.Standard.Config;
 using SoldeNia.Standard.Enum;
 using SoldeNia.Standard.Models;
 using DravaFen.Extensions;

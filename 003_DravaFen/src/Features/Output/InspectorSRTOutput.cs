@@ -2,6 +2,8 @@ using SoldeNia.Standard.Enum;
 using System.Text.Json.Serialization;
 using SymeBex.DVR.Models;
 using SymeBex.FenreRia.Interfaces;
+using System.Threading.Tasks;
+using System;
 
 namespace DravaFen.Features.Output
 {

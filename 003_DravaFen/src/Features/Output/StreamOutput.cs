@@ -1,6 +1,10 @@
 using SoldeNia.Standard.Enum;
 using System.Drawing;
 using System.Text.Json.Serialization;
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using System.Linq;
 
 namespace DravaFen.Features.Output
 {

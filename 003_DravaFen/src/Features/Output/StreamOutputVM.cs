@@ -1,6 +1,7 @@
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;
 using System.Windows;
+using System.Collections.Generic;
 
 namespace DravaFen.Features.Output
 {

@@ -17,6 +17,8 @@ using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 using SymeBex.Attributes;
 using DravaFen.Services;
+using System.Collections.Generic;
+using System.Threading.Tasks;
 
 namespace DravaFen.Features.RTSPOutput;
 
@@ -145,7 +147,7 @@ public class RTSPOutputVM: ObservableObject, ISetting, IId
 
         // Set only when a started input with a preview exists at construction.
         IsRestartOnOpen = true;
-        inputs.ForEach(i => i.IsStartedChanged += Input_IsStartedChanged);
+        inputs.ToList().ForEach(i => i.IsStartedChanged += Input_IsStartedChanged);
     }
 
     private void Input_IsStartedChanged(object sender, bool? e)

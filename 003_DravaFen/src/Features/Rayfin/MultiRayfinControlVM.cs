@@ -15,6 +15,7 @@ using System.ComponentModel;
 using System.Reflection;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 
 namespace DravaFen.Features.Rayfin

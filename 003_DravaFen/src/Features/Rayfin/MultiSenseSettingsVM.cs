@@ -43,7 +43,7 @@ public class MultiSenseSettingsVM : ObservableObject
     {
         // The request is sent before the local flag changes, so IsInverted only follows once the
         // call has returned.
-        _ = await restHelper.RestGetAsync($"/multisense/invert/{e.ToBoolean()}");
+        await restHelper.RestGetAsync($"/multisense/invert/{e.ToBoolean()}");
         IsInverted = e.ToBoolean();
     });
 
@@ -55,12 +55,12 @@ public class MultiSenseSettingsVM : ObservableObject
         // cached LaserIsOn; LaserIsOn is not refreshed on this path.
         if (IsInverted)
         {
-            _ = await restHelper.RestGetAsync($"/multisense/{(LaserIsOn ? "off" : "on")}");
+            await restHelper.RestGetAsync($"/multisense/{(LaserIsOn ? "off" : "on")}");
             await Task.Delay(1000);
             return;
         }else
         {
-            _ = await restHelper.RestGetAsync($"/multisense/{(e ? "on" : "off")}");
+            await restHelper.RestGetAsync($"/multisense/{(e ? "on" : "off")}");
             // Gives the device a second to switch before its state is read back.
             await Task.Delay(1000);
             var state = await restHelper.RestGetAsync<bool>("/multisense/ison");
@@ -74,7 +74,7 @@ public class MultiSenseSettingsVM : ObservableObject
     [JsonIgnore]
     public GalaSoft.MvvmLight.Command.RelayCommand ZeroCmd => zeroCmd ??= new GalaSoft.MvvmLight.Command.RelayCommand(async () =>
     {
-        _ = await restHelper.RestGetAsync($"/multisense/zero");
+        await restHelper.RestGetAsync($"/multisense/zero");
     });
 
     public async Task ApplyStateAsync(RayfinState state)

@@ -132,7 +132,7 @@ public class PanAndTiltVM : ObservableObject, ISetting, IId
     {
         // The timer is stopped after the stop request; a state read two seconds later captures the
         // settled position.
-        _ = await restHelper.RestGetAsync($"pantilt/stop");
+        await restHelper.RestGetAsync($"pantilt/stop");
         pollTimer.Stop();
         await Task.Delay(2000);
         GetState();
@@ -158,7 +158,7 @@ public class PanAndTiltVM : ObservableObject, ISetting, IId
     {
         // Skips the request without a connection, but DisableEndstopsCmd has already set the flag.
         if (!restHelper.IsConnected) return;
-        _ = await restHelper.RestGetAsync("pantilt/disableendstops");
+        await restHelper.RestGetAsync("pantilt/disableendstops");
     }
 
     public void MoveLeft()
@@ -192,7 +192,7 @@ public class PanAndTiltVM : ObservableObject, ISetting, IId
         // Radii under 5 count as a dead zone and send a stop.
         if (polar.Y < 5)
         {
-            _ = await restHelper.RestGetAsync($"pantilt/move/0/0");
+            await restHelper.RestGetAsync($"pantilt/move/0/0");
             return;
         }
         // Speed scales linearly: radius 0 gives 32, radius 100 gives 64; larger radii are not
@@ -247,19 +247,19 @@ public class PanAndTiltVM : ObservableObject, ISetting, IId
         // still starts polling.
         if (SelectedRotation == RotationDegrees[0])
         {
-            _ = await restHelper.RestGetAsync($"pantilt/move/{(int)Pan}/{(int)Tilt}");
+            await restHelper.RestGetAsync($"pantilt/move/{(int)Pan}/{(int)Tilt}");
         }
         if (SelectedRotation == RotationDegrees[1])
         {
-            _ = await restHelper.RestGetAsync($"pantilt/move/{(int)Tilt}/{(int)-Pan}");
+            await restHelper.RestGetAsync($"pantilt/move/{(int)Tilt}/{(int)-Pan}");
         }
         if (SelectedRotation == RotationDegrees[2])
         {
-            _ = await restHelper.RestGetAsync($"pantilt/move/{(int)-Pan}/{(int)-Tilt}");
+            await restHelper.RestGetAsync($"pantilt/move/{(int)-Pan}/{(int)-Tilt}");
         }
         if (SelectedRotation == RotationDegrees[3])
         {
-            _ = await restHelper.RestGetAsync($"pantilt/move/{(int)-Tilt}/{(int)Pan}");
+            await restHelper.RestGetAsync($"pantilt/move/{(int)-Tilt}/{(int)Pan}");
         }
         pollTimer.Start();
     }

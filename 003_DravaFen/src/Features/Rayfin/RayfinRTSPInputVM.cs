@@ -177,7 +177,7 @@ namespace DravaFen.Features.Rayfin
             payload.Add("Resolution", $"{SelectedResolution.Value.Width}x{SelectedResolution.Value.Height}");
             payload.Add("Bitrate", RTSPBitrate.ToString());
             payload.Add("VideoCodec", SelectedEncoder.ToLower());
-            var content = new StringContent(JsonSerializer.Serialize(payload));
+            var content = new StringContent(System.Text.Json.JsonSerializer.Serialize(payload));
             // The stream is restarted after posting so the new resolution, bitrate and codec take
             // effect.
             await restHelper.RestPostAsync("/rtsp/update", content, timeout: 10000);

@@ -13,6 +13,7 @@ using System.Timers;
 using System.Windows;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 
 namespace DravaFen.Features.Rayfin

@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
 using Microsoft.AspNetCore.SignalR.Client;
 using SoldeNia.Core.Features.Hub;
 using SymeBex.FenreRia.ViewModels;

@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.SignalR.Client;
 using SoldeNia.Core.Interfaces;
 using SymeBex.DVR.Features.Encoding;
 using DravaFen.API.Interfaces;
-using DravaFen.Services.WebApp;
 using SymeBex.Enums;
 using SymeBex.Interfaces;
 using SymeBex.Models;

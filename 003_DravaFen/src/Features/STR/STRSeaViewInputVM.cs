@@ -10,10 +10,10 @@ using MPLATFORMLib;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Media;
-using SoldeNia.Nexus.Models;
 using SymeBex.FenreRia.ViewModels;
 using SymeBex.Interfaces;
 using Newtonsoft.Json;
+using System.Threading.Tasks;
 
 namespace DravaFen.Features.STR;
 

@@ -1,5 +1,7 @@
 using DravaFen.API.Interfaces;
 using System.IO;
+using System.Threading.Tasks;
+using System;
 
 namespace DravaFen.Features.Stills;
 

@@ -1,6 +1,7 @@
 using MPLATFORMLib;
 using System.Globalization;
 using System.Windows.Data;
+using System;
 
 namespace DravaFen.Features.VideoOutput;
 

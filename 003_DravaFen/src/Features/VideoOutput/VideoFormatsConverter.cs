@@ -1,6 +1,9 @@
 using MPLATFORMLib;
 using System.Globalization;
 using System.Windows.Data;
+using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace DravaFen.Features.VideoOutput;
 

@@ -12,6 +12,9 @@ using SymeBex.Attributes;
 using Newtonsoft.Json;
 using System.Reflection;
 using System.Windows;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using System.Linq;
 
 namespace DravaFen.Features.VideoOutput;
 

@@ -1,6 +1,9 @@
 using SymeBex.FenreRia.Interfaces;
 using SymeBex.FenreRia.Models;
 using GalaSoft.MvvmLight.CommandWpf;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using System.Linq;
 
 namespace DravaFen.Features.VideoSync;
 

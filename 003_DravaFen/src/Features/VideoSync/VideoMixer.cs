@@ -1,4 +1,5 @@
 using SymeBex.FenreRia.Models;
+using System.Collections.Generic;
 
 namespace DravaFen.Features.VideoSync;
 

@@ -14,7 +14,8 @@ namespace SoldeNia.Core.Models
     public class SoldeNiaVersion : IComparable<SoldeNiaVersion>, IEquatable<SoldeNiaVersion>
     {
         private static readonly Regex Pattern = new Regex(
-            @"^\s*v?(\d+)\.(\d+)(?:\.(\d+))?(?:\.(\d+))?(?:[\s-]?([A-Za-z][A-Za-z_]*)(?:\.?(\d+))?)?\s*$");
+            @"^\s*v?(\d+)\.(\d+)(?:\.(\d+))?(?:\.(\d+))?(?:[\s-]?([A-Za-z0-9_\.]+))?\s*$");
+        private static readonly Regex Suffix = new Regex(@"^([A-Za-z_]*)\D*(\d+)?");
 
         public SoldeNiaVersion(int major, int minor, int revision, DeploymentEnvironments environment, int build = 0)
             : this(major, minor, revision, build, environment, 0)
@@ -44,9 +45,10 @@ namespace SoldeNia.Core.Models
         public int PreRelease { get; }
 
         /// <summary>
-        /// Reads a whole version text. Text with no channel word is a production build; a channel
-        /// word names the environment ("beta", "Develop", "uat" ...), and a word that names none
-        /// gives Unknown. Fails, with a null version, on text that is not a version alone.
+        /// Reads a whole version text. Text with no suffix is a production build; the word that
+        /// opens a suffix names the environment ("beta", "Develop", "uat" ...), a suffix without
+        /// one that does gives Unknown, and the first number in the suffix is the pre-release.
+        /// Fails, with a null version, on text that is not a version alone.
         /// </summary>
         public static bool TryParse(string text, out SoldeNiaVersion version)
         {
@@ -57,12 +59,18 @@ namespace SoldeNia.Core.Models
             if (!match.Success) return false;
 
             var environment = DeploymentEnvironments.Production;
-            if (match.Groups[5].Success && !Enum.TryParse(match.Groups[5].Value, true, out environment))
-                environment = DeploymentEnvironments.Unknown;
+            var preRelease = 0;
+            if (match.Groups[5].Success)
+            {
+                var suffix = Suffix.Match(match.Groups[5].Value);
+                if (suffix.Groups[1].Length == 0 || !Enum.TryParse(suffix.Groups[1].Value, true, out environment))
+                    environment = DeploymentEnvironments.Unknown;
+                preRelease = Number(suffix.Groups[2]);
+            }
 
             version = new SoldeNiaVersion(
                 Number(match.Groups[1]), Number(match.Groups[2]), Number(match.Groups[3]), Number(match.Groups[4]),
-                environment, Number(match.Groups[6]));
+                environment, preRelease);
             return true;
         }
 

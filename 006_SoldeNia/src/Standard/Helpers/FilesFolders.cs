@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text.RegularExpressions;
 
@@ -38,6 +39,14 @@ namespace SoldeNia.Standard.Helpers
         {
             var now = DateTime.Now;
             return Regex.Replace(template, @"\$\{([yMdHhmsf]+)\}", m => now.ToString(m.Groups[1].Value.Length == 1 ? "%" + m.Groups[1].Value : m.Groups[1].Value));
+        }
+
+        /// <summary>
+        /// The full paths of every folder below directory, at any depth.
+        /// </summary>
+        public static IEnumerable<string> GetAllDirectories(string directory)
+        {
+            return Directory.EnumerateDirectories(directory, "*", SearchOption.AllDirectories);
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Reflection.PortableExecutable;
+using System.Threading.Tasks;
 
 namespace SymeBex.Helpers
 {
@@ -55,6 +56,38 @@ namespace SymeBex.Helpers
             using var stream = File.OpenRead(assembly.Location);
             using var reader = new PEReader(stream);
             return DateTimeOffset.FromUnixTimeSeconds((uint)reader.PEHeaders.CoffHeader.TimeDateStamp).UtcDateTime;
+        }
+
+        /// <summary>
+        /// Runs the program with the arguments, without a window, and gives its exit code once it
+        /// has ended.
+        /// </summary>
+        public static async Task<int> RunProcessHidden(string fileName, string arguments)
+        {
+            using var process = Process.Start(new ProcessStartInfo(fileName, arguments)
+            {
+                UseShellExecute = false,
+                CreateNoWindow = true,
+                WindowStyle = ProcessWindowStyle.Hidden
+            });
+            await process.WaitForExitAsync();
+            return process.ExitCode;
+        }
+
+        /// <summary>
+        /// Runs the program with the arguments, without a window, and waits for it to end: gives its
+        /// exit code.
+        /// </summary>
+        public static int RunProcessHiddenAndWait(string fileName, string arguments)
+        {
+            using var process = Process.Start(new ProcessStartInfo(fileName, arguments)
+            {
+                UseShellExecute = false,
+                CreateNoWindow = true,
+                WindowStyle = ProcessWindowStyle.Hidden
+            });
+            process.WaitForExit();
+            return process.ExitCode;
         }
 
         /// <summary>

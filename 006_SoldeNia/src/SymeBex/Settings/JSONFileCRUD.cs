@@ -6,6 +6,7 @@ using System.Reflection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;
+using SoldeNia.Standard.Converters;
 using SoldeNia.Standard.Interfaces;
 using SymeBex.Attributes;
 
@@ -15,7 +16,7 @@ namespace SymeBex.Settings
     /// Keeps objects in one JSON file, grouped by the full name of their type. Objects of a type
     /// are told apart by their [PrimaryKey] property; a type without one keeps a single object.
     /// Values whose type differs from the declared one carry their type name, written and read
-    /// through the binder when one is given.
+    /// through the binder when one is given; folders are kept as their full path.
     /// </summary>
     public class JSONFileCRUD : ICRUD
     {
@@ -36,7 +37,8 @@ namespace SymeBex.Settings
             var settings = new JsonSerializerSettings
             {
                 TypeNameHandling = TypeNameHandling.Auto,
-                Formatting = Formatting.Indented
+                Formatting = Formatting.Indented,
+                Converters = { new DirectoryInfoJsonConverter() }
             };
             if (binder != null)
             {

@@ -10,7 +10,6 @@ using System.Text.RegularExpressions;
 using SymeBex.Communicators;
 using DravaFen.Features.Stills;
 using DravaFen.Features.Recording;
-using DravaFen.Messaging.Messages;
 
 namespace SymeBex.DVR.Models
 {

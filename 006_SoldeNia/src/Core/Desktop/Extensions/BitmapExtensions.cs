@@ -25,7 +25,7 @@ public static class BitmapExtensions
         return bitmapImage;
     }
 
-    public static System.Drawing.Bitmap CropCenter(this System.Drawing.Bitmap bitmap, double aspectRatio)
+    public static System.Drawing.Bitmap CropCenter(this System.Drawing.Bitmap bitmap, double aspectRatio = 1.0)
     {
         if (bitmap == null)
         {

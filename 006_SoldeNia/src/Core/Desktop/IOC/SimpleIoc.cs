@@ -146,17 +146,17 @@ namespace SoldeNia.Core.Desktop.IOC
 
         public IEnumerable<TService> GetAllCreatedInstances<TService>() => GetAllCreatedInstances(typeof(TService)).Cast<TService>();
 
-        /// <summary>
-        /// A leading string that no constructor takes is the key under which the container fills
-        /// the constructor's other parameters.
-        /// </summary>
-        public T CreateInstance<T>(params object[] parameters)
-        {
-            try { return (T)Create(DefaultKey, typeof(T), parameters, false); }
-            catch (ActivationException) when (parameters?.FirstOrDefault() is string key) { return (T)CreateInstance(key, typeof(T), parameters.Skip(1).ToArray()); }
-        }
+        public T CreateInstance<T>(params object[] parameters) => (T)Create(DefaultKey, typeof(T), parameters, false);
 
-        public T CreateInstance<T>(string key, object[] args) => (T)CreateInstance(key, typeof(T), args);
+        /// <summary>
+        /// The container fills the constructor's other parameters with what it holds under
+        /// <paramref name="key"/>; a leading string that a constructor takes stays an argument.
+        /// </summary>
+        public T CreateInstance<T>(string key, params object[] args)
+        {
+            try { return (T)Create(DefaultKey, typeof(T), args.Prepend(key).ToArray(), false); }
+            catch (ActivationException) { return (T)CreateInstance(key, typeof(T), args); }
+        }
 
         /// <summary>
         /// Builds a new <paramref name="type"/> through the first public constructor, longest

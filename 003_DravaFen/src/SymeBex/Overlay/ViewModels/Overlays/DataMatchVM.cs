@@ -12,6 +12,7 @@ using System.Reflection;
 using System.Windows.Controls;
 using System;
 using System.Threading.Tasks;
+using System.Linq;
 
 namespace SymeBex.Overlay.ViewModels.Overlays;
 

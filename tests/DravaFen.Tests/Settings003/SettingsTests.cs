@@ -1,0 +1,93 @@
+using System;
+using System.ComponentModel;
+using System.Drawing;
+using System.Globalization;
+using System.IO;
+using System.Threading.Tasks;
+using DravaFen.Features.Channels;
+using DravaFen.Services;
+using SymeBex.Converters;
+using SymeBex.Settings;
+
+namespace DravaFen.Tests.Settings003
+{
+    public class SettingsTests : IDisposable
+    {
+        private readonly DirectoryInfo dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "settings003-" + Guid.NewGuid()));
+
+        public void Dispose() => dir.Delete(true);
+
+        private FileInfo SettingsFile => new FileInfo(Path.Combine(dir.FullName, "settings.json"));
+
+        [Fact]
+        public async Task RegisteredSettingsAreSavedAndLoadedBackByTheTimedService()
+        {
+            var saving = new TimedSettingsService(TimeSpan.FromHours(1), new JSONFileCRUD(SettingsFile));
+            var first = new ChannelNameVM(1) { ChannelName = "Bow camera" };
+            var second = new ChannelNameVM(2) { ChannelName = "Stern camera" };
+            saving.Register(first);
+            saving.Register(second);
+            saving.Save();
+
+            var loading = new TimedSettingsService(TimeSpan.FromHours(1), new JSONFileCRUD(SettingsFile));
+            var firstAgain = new ChannelNameVM(1);
+            var secondAgain = new ChannelNameVM(2);
+            var other = new ChannelNameVM(3);
+            var defaultName = other.ChannelName;
+            loading.Register(firstAgain);
+            loading.Register(secondAgain);
+            loading.Register(other);
+            var loaded = false;
+            loading.SettingsLoaded += (_, _) => loaded = true;
+            await loading.LoadAsync();
+
+            Assert.True(loaded);
+            Assert.Equal("Bow camera", firstAgain.ChannelName);
+            Assert.Equal("Stern camera", secondAgain.ChannelName);
+            Assert.Equal(defaultName, other.ChannelName);
+        }
+
+        [Fact]
+        public void TheTimedServiceSavesOnItsInterval()
+        {
+            var service = new TimedSettingsService(TimeSpan.FromMilliseconds(50), new JSONFileCRUD(SettingsFile));
+            service.Register(new ChannelNameVM(1) { ChannelName = "Timed" });
+
+            var deadline = DateTime.Now.AddSeconds(10);
+            while (!(SettingsFile.Exists && File.ReadAllText(SettingsFile.FullName).Contains("Timed")) && DateTime.Now < deadline)
+            {
+                System.Threading.Thread.Sleep(50);
+                SettingsFile.Refresh();
+            }
+
+            Assert.Contains("Timed", File.ReadAllText(SettingsFile.FullName));
+        }
+
+        [Fact]
+        public void AnUnreadableSettingsFileStopsTheTimedService()
+        {
+            File.WriteAllText(SettingsFile.FullName, "not json");
+
+            Assert.ThrowsAny<Exception>(() => new TimedSettingsService(TimeSpan.FromHours(1), new JSONFileCRUD(SettingsFile)));
+        }
+
+        [Theory]
+        [InlineData(0d, "Auto")]
+        [InlineData(29.97, "29.97")]
+        public void StreamFrameRatesAreWrittenWithAutoForTheSourcesOwn(double frameRate, string text)
+        {
+            var converter = new AutoSettingConverter();
+
+            Assert.Equal(text, converter.ConvertTo(null, CultureInfo.InvariantCulture, frameRate, typeof(string)));
+        }
+
+        [Fact]
+        public void StreamResolutionsAreWrittenWithAutoForTheSourcesOwn()
+        {
+            TypeConverter converter = new AutoSettingConverter();
+
+            Assert.Equal("Auto", converter.ConvertToInvariantString(Size.Empty));
+            Assert.Equal("1920x1080", converter.ConvertToInvariantString(new Size(1920, 1080)));
+        }
+    }
+}
