@@ -94,7 +94,18 @@ namespace DravaFen
                 ioc.GetInstance<IDispatcher>().Invoke(() => {
                     item.PresentationSources.AddRange(sources);
                 });
+
+                // Takes back the presentation saved in the input's settings, now that the hub's
+                // presentations are known.
+                await item.SelectPresentationAsync();
             }
+
+            // Inputs that need an access code to start their restored presentation are listed in
+            // the access code dialog; StartInputsCmd then starts those whose code matches.
+            AccessCodeService = new AccessCodeService(ioc.GetInstance<PresentationInputVM[]>().Where(p => !p.IgnoreAccessCode),
+                ioc.GetInstance<IEnumerable<PriorityVideo>>(), StreamTransitionerService,
+                ioc.GetInstance<IEnumerable<InputMonitorService>>(), ioc.GetInstance<IDispatcher>());
+            AccessCodeService.CreateAccessCodeEntries();
 
             var repo = ioc.GetInstance<List<StreamClientInfo>>();
             var streams = ioc.GetAllCreatedInstances<SoldeNiaMultiStreamingVM>().OrderBy(v => v.Id).ToArray();

@@ -9,7 +9,6 @@ using System.Windows.Media;
 using Newtonsoft.Json;
 using SoldeNia.Core.Desktop.Messaging.Interfaces;
 using SoldeNia.Core.Features.Client;
-using SoldeNia.Core.Features.Device;
 using SoldeNia.Core.Features.Identity;
 using SoldeNia.Standard.Enum;
 using SoldeNia.Standard.Extensions;

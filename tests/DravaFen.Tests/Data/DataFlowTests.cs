@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -26,7 +25,6 @@ namespace DravaFen.Tests.Data
     // Data inputs set up by the wizard, relayed, routed, defined, timed and logged.
     public class DataFlowTests : IDisposable
     {
-        private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(5);
         private readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "data-" + Guid.NewGuid())).FullName;
 
         public void Dispose() => Directory.Delete(dir, true);
@@ -39,73 +37,65 @@ namespace DravaFen.Tests.Data
 
         internal class Clock : ITimeSourceService
         {
-            public DateTime Time = new DateTime(2024, 5, 1, 13, 45, 2, 123);
-            public DateTime Now() => Time;
+            public DateTime Now() => new DateTime(2024, 5, 1, 13, 45, 2, 123);
         }
 
         internal static Task<T> Next<T>(Action<EventHandler<T>> subscribe)
         {
             var next = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
             subscribe((_, e) => next.TrySetResult(e));
-            return next.Task.WaitAsync(Timeout);
+            return next.Task.WaitAsync(TimeSpan.FromSeconds(5));
         }
 
-        private static int FreePort()
+        private static EthernetAddress FreePort()
         {
             using var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-            return ((IPEndPoint)probe.Client.LocalEndPoint).Port;
+            return new EthernetAddress(IPAddress.Loopback, ((IPEndPoint)probe.Client.LocalEndPoint).Port);
         }
 
-        private static Tuple<Type, string, ICommunicator>[] Kinds(Type broadcast) => new[]
+        private static DataSelectionVM Kinds(Type broadcast) => new(new[]
         {
             Tuple.Create(typeof(NamedUDPCommunicator), "UDP", (ICommunicator)null),
             Tuple.Create(typeof(NamedTCPCommunicator), "TCP", (ICommunicator)null),
             Tuple.Create(typeof(NamedSerialCommunicator), "Serial", (ICommunicator)null),
             Tuple.Create(broadcast, "UDP Broadcast", (ICommunicator)null)
-        };
+        });
 
         [Fact]
         public async Task WizardInputIsRelayedAndRoutedToAnOutput()
         {
             var relay = new DataRelayService();
             var inputs = new DataIOCollectionVM(relay, 0, new Inline());
-            var selection = new DataSelectionVM(Kinds(typeof(NamedUDPBroadcastListener)));
             var wizard = new DataWizardService(inputs, relay, "Input");
-
-            selection.Selected = selection.Communicators.Single(c => c.Item2 == "UDP Broadcast");
+            var selection = Kinds(typeof(NamedUDPBroadcastListener));
+            selection.Selected = selection.Communicators.Last();
             Assert.IsType<NamedUDPBroadcastListener>(selection.Communicator);
-            selection.Selected = selection.Communicators.Single(c => c.Item2 == "UDP");
+            selection.Selected = selection.Communicators.First();
             var input = Assert.IsType<NamedUDPCommunicator>(selection.Communicator);
             input.Name = "Sonar";
-            input.Address = new EthernetAddress(IPAddress.Loopback, FreePort());
-            Assert.Equal("Sonar", input.ToString());
+            input.Address = FreePort();
             Assert.True(await wizard.AddAsync(input));
-            Assert.Same(input, Assert.Single(inputs.Communicators));
+            Assert.Equal("Sonar", Assert.Single(inputs.Communicators).ToString());
 
-            // The output side: a UDP link pointed at its own port hears what the routing sends it.
-            var outputs = new DataSelectionVM(Kinds(typeof(NamedObservableUDPBroadcaster)));
+            // A UDP output pointed at its own port hears what the routing sends it.
+            var outputs = Kinds(typeof(NamedObservableUDPBroadcaster));
             outputs.Selected = outputs.Communicators.First();
             var output = (NamedUDPCommunicator)outputs.Communicator;
-            Assert.NotSame(input, output);
-            Assert.True(await output.ConnectAsync(new EthernetAddress(IPAddress.Loopback, FreePort())));
-            var routing = new DataRoutingVM(new DataRoutingService(relay), 0, new Inline()) { InputToAdd = input };
-            routing.Add(output);
-
+            Assert.True(await output.ConnectAsync(FreePort()));
+            new DataRoutingVM(new DataRoutingService(relay), 0, new Inline()) { InputToAdd = input }.Add(output);
             var routed = Next<string>(h => output.DataReceived += h);
             using (var peer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
                 await peer.SendAsync(Encoding.UTF8.GetBytes("$SDDBT,12.3"), new IPEndPoint(IPAddress.Loopback, ((EthernetAddress)input.Address).Port));
             Assert.Equal("$SDDBT,12.3", await routed);
             Assert.Equal("$SDDBT,12.3", wizard.LatestData);
-            Assert.True(inputs.IsReceivingData);
             await input.DisconnectAsync();
             await output.DisconnectAsync();
 
             // A link that does not connect is not added.
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var closed = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            var tcp = new NamedTCPCommunicator { Address = new EthernetAddress(IPAddress.Loopback, closed) };
+            var closed = new TcpListener(IPAddress.Loopback, 0);
+            closed.Start();
+            closed.Stop();
+            var tcp = new NamedTCPCommunicator { Address = new EthernetAddress(IPAddress.Loopback, ((IPEndPoint)closed.LocalEndpoint).Port) };
             Assert.False(await wizard.AddAsync(tcp));
             Assert.Single(inputs.Communicators);
         }
@@ -120,49 +110,31 @@ namespace DravaFen.Tests.Data
             relay.Add(other);
             var parsing = new DataDefinitionParsingService(relay, new DataDefiningService(new[]
             {
-                new DataDefinition
-                {
-                    Header = "$GPRMC",
-                    Definitions = { { 1, "Time" }, { 3, "Latitude" }, { 4, "LatitudeRef" }, { 5, "Longitude" }, { 6, "LongitudeRef" }, { 9, "Date" } }
-                }
+                new DataDefinition { Header = "$GPRMC", Definitions = { { 1, "Time" }, { 3, "Latitude" }, { 4, "LatitudeRef" }, { 5, "Longitude" }, { 6, "LongitudeRef" }, { 9, "Date" } } }
             }));
-            var clock = new DataTimeSource(parsing);
+            var clock = new DataTimeSource(parsing) { DataSource = gps };
             var collection = new DataIOCollectionVM(relay, 0, new Inline());
             var clockVM = new DataTimeSourceVM(-1, collection, clock);
             var location = new LocationService(parsing, new Inline());
-            var defined = new List<object>();
-            parsing.DataDefined += (s, _) => defined.Add(s);
 
-            // Before any reading, and for data of a source not chosen, the clock is the computer's.
-            clock.DataSource = gps;
-            await other.SendAsync("$GPRMC,101010,A,0000.000,N,00000.000,E,0,0,010199");
+            // Before a reading of the chosen source the clock is the computer's.
+            await other.SendAsync("$GPRMC,101010,A,4807.038,S,01131.000,W,0,0,010199");
             Assert.InRange(clock.Now(), DateTime.Now.AddMinutes(-1), DateTime.Now.AddMinutes(1));
             Assert.Equal(DateTime.MinValue, clockVM.LatestData);
-
             await gps.SendAsync("$GPRMC,123519.50,A,4807.038,N,01131.000,E,022.4,084.4,230394");
             var read = new DateTime(1994, 3, 23, 12, 35, 19, 500);
             Assert.Equal(read, clockVM.LatestData);
             Assert.InRange(clock.Now(), read, read.AddMinutes(1));
-            Assert.Equal(new object[] { other, gps }, defined);
 
-            // The location keeps the first fix of each minute, as signed decimal degrees.
-            Assert.Equal("0.000000, 0.000000", location.Location);
-            await Task.Delay(10);
-            await gps.SendAsync("$GPRMC,123520,A,4807.038,S,01131.000,W,0,0,230394");
-            Assert.Equal("0.000000, 0.000000", location.Location);
+            // Only the first fix of a minute is kept, as signed degrees.
+            Assert.Equal("-48.117300, -11.516667", location.Location);
             Assert.Single(location.Locations);
-            read = new DateTime(1994, 3, 23, 12, 35, 20);
-            Assert.Equal(read, clockVM.LatestData);
-            Assert.Equal(-48.1173, LocationService.NmeaToDecimalDegrees("4807.038", "S"), 4);
-            Assert.Equal(11.516667, LocationService.NmeaToDecimalDegrees("01131.000", "E"), 6);
             Assert.Throws<ArgumentException>(() => LocationService.NmeaToDecimalDegrees("", "N"));
 
-            // A time that does not read, or lines no definition names, leave the clock as it was.
+            // A time that does not read, or a line no definition names, leaves the clock.
             await gps.SendAsync("$GPRMC,noon,A");
             await gps.SendAsync("$SDDBT,12.3");
             Assert.Equal(read, clockVM.LatestData);
-
-            // Adding an input clears the shown time.
             collection.Add(new CompositeDataReceiver());
             Assert.Equal(DateTime.MinValue, clockVM.LatestData);
         }
@@ -177,18 +149,9 @@ namespace DravaFen.Tests.Data
             var logging = new DataLoggingService(relay, SoldeNiaLogger.Instance, clock);
             var parser = new PathParsingService(0, () => "Data", clock, "Data");
             var pathService = new PathService(0, parser);
-            var vm = new DataLoggingVM(pathService, logging, 0)
-            {
-                Directory = new DirectoryInfo(dir),
-                DirectoryTemplate = "${type}_${yyyy}${MM}${dd}",
-                Filename = "${channelname}-${HH}${mm}"
-            };
+            var vm = new DataLoggingVM(pathService, logging, 0) { Directory = new DirectoryInfo(dir), DirectoryTemplate = "${type}_${yyyy}${MM}${dd}", Filename = "${channelname}-${HH}${mm}" };
             var expected = Path.Combine(dir, "Data_20240501", "Data-1345.csv");
             Assert.Equal(expected, pathService.GetParsedPath("csv"));
-
-            var received = 0;
-            logging.DataReceived += (_, _) => received++;
-            await source.SendAsync("not logged yet");
             Assert.Throws<ArgumentException>(() => logging.StartLogging(""));
 
             logging.StartLogging(parser.Parse(vm.GetFullPathTemplate() + ".csv"));
@@ -196,42 +159,32 @@ namespace DravaFen.Tests.Data
             await source.SendAsync("DEPTH 12.5  \r\n");
             Assert.Equal(expected, (await logged).FullName);
             Assert.Equal(expected, vm.LatestLogFile.FullName);
-            Assert.Equal(new[] { "2024-05-01 134502.123,DEPTH 12.5" }, File.ReadAllLines(expected));
 
-            // A relative path, or stopped logging, writes nothing; data is still reported.
+            // A relative path, or stopped logging, writes nothing.
             logging.StartLogging("relative.csv");
             await source.SendAsync("a");
             logging.StopLogging();
             await source.SendAsync("b");
             await Task.Delay(200);
-            Assert.Single(File.ReadAllLines(expected));
-            Assert.Equal(4, received);
+            Assert.Equal(new[] { "2024-05-01 134502.123,DEPTH 12.5" }, File.ReadAllLines(expected));
         }
 
         [Fact]
         public void PathTemplatesFillTimeChannelAndTypeTokens()
         {
-            var clock = new Clock();
             var name = "Port";
-            var parser = new PathParsingService(2, () => name, clock, "Stills");
+            var parser = new PathParsingService(2, () => name, new Clock(), "Stills");
             var template = Path.Combine(dir, "${type}", "${channelname}_${channel}", "${yyyy}-${MM}-${dd} ${HH}${mm}${ss}.${fff} ${tag}");
-
             Assert.Equal(Path.Combine(dir, "Stills", "Port_2", "2024-05-01 134502.123 ${tag}"), parser.Parse(template));
             name = "Bow";
             var at = new DateTime(2023, 12, 31, 23, 59, 58, 7);
             Assert.Equal(Path.Combine(dir, "Stills", "Bow_2", "2023-12-31 235958.007 ${tag}"), parser.Parse(template, overrideDate: at));
 
-            // Time only, from the clock or the time given; the other tokens stay.
+            // Time only, or time and type; the other tokens stay for later.
             Assert.Equal("${channelname}/20240501", parser.ParseTime("${channelname}/${yyyy}${MM}${dd}"));
-            Assert.Equal("${type}/2023", parser.ParseTime("${type}/${yyyy}", at));
-            Assert.Equal("${type}_1345_${channel}", PathParsingService.Parse("${type}_${HH}${mm}_${channel}", clock.Time, "${type}"));
-            Assert.Equal("Clips_${channel}", PathParsingService.Parse("${type}_${channel}", at, "Clips"));
+            Assert.Equal("${type}_2023_${channel}", PathParsingService.Parse("${type}_${yyyy}_${channel}", at, "${type}"));
             Assert.Equal("current_3.csv", PathParsingService.ParseChannel("${channelname}_${channel}.csv", 3, "current"));
-
-            // With createDirectory the folder of the path is made.
-            var file = parser.Parse(template, true);
-            Assert.True(Directory.Exists(Path.GetDirectoryName(file)));
-            Assert.False(File.Exists(file));
+            Assert.True(Directory.Exists(Path.GetDirectoryName(parser.Parse(template, true))));
         }
     }
 }

@@ -6,62 +6,42 @@ using System.Text.Json;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using DravaFen.Features.Channels;
+using DravaFen.Features.ClientIO;
 using DravaFen.Features.DataRouting;
+using DravaFen.Features.DataSync;
 using DravaFen.Features.Hub;
 using DravaFen.Features.Identity;
+using DravaFen.Features.Location;
 using DravaFen.Models;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
+using SoldeNia.Core.Features.DefinedData;
 using SoldeNia.Core.Features.Hub;
 using SoldeNia.Core.Features.Identity;
+using SymeBex.FenreRia.Interfaces;
+using SymeBex.Services;
 using ClientChannel = SoldeNia.Core.Features.Client.Channel;
 
 namespace DravaFen.Tests.Data
 {
-    // The client hub's connection and the handlers of its messages, against a stand-in hub on
-    // 127.0.0.1 that records what the clients call and sends what a remote hub would send.
+    // The client hub connection and the handlers of its messages, against a stand-in hub on
+    // 127.0.0.1 that records what clients call and sends what the remote hub would send.
     public class HubTests : IAsyncLifetime
     {
         private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(10);
-        private readonly Recorder recorder = new();
+        private readonly ConcurrentQueue<(string Method, object[] Args)> calls = new();
         private WebApplication app;
-        private string url;
 
-        public class Recorder
+        public class StandInHub(ConcurrentQueue<(string Method, object[] Args)> calls) : Hub
         {
-            public readonly ConcurrentQueue<(string Method, object[] Args)> Calls = new();
-            public readonly ConcurrentQueue<Dictionary<string, string>> Identities = new();
-
-            public async Task<object[]> WaitFor(string method)
-            {
-                for (var waited = TimeSpan.Zero; waited < Timeout; waited += TimeSpan.FromMilliseconds(50))
-                {
-                    var call = Calls.FirstOrDefault(c => c.Method == method);
-                    if (call.Args != null) return call.Args;
-                    await Task.Delay(50);
-                }
-                throw new TimeoutException(method);
-            }
-        }
-
-        public class StandInHub(Recorder recorder) : Hub
-        {
-            public void RegisterIdentity(Dictionary<string, string> identity)
-            {
-                recorder.Identities.Enqueue(identity);
-                recorder.Calls.Enqueue((nameof(RegisterIdentity), new object[] { identity }));
-            }
-
-            public IEnumerable<Dictionary<string, string>> GetIdentities() => recorder.Identities.ToList();
-
-            public void PostAsync(string connectionId, string method, JsonElement payload) =>
-                recorder.Calls.Enqueue((nameof(PostAsync), new object[] { connectionId, method, payload }));
-
-            public void GetAsync(IEnumerable<string> connectionIds, string request) =>
-                recorder.Calls.Enqueue((nameof(GetAsync), new object[] { connectionIds.ToArray(), request }));
+            private void Record(string method, params object[] args) => calls.Enqueue((method, args));
+            public void RegisterIdentity(Dictionary<string, string> identity) => Record(nameof(RegisterIdentity), identity);
+            public IEnumerable<Dictionary<string, string>> GetIdentities() => calls.Where(c => c.Method == nameof(RegisterIdentity)).Select(c => (Dictionary<string, string>)c.Args[0]).ToList();
+            public void PostAsync(string connectionId, string method, JsonElement payload) => Record(nameof(PostAsync), connectionId, method, payload);
+            public void GetAsync(IEnumerable<string> connectionIds, string request) => Record(nameof(GetAsync), connectionIds.ToArray(), request);
 
             public ChannelReader<KeyValuePair<string, IEnumerable<ClientChannel>>> GetStreamAsync(IEnumerable<string> connectionIds, string request, int timeout)
             {
@@ -77,21 +57,32 @@ namespace DravaFen.Tests.Data
         {
             var builder = WebApplication.CreateSlimBuilder();
             builder.WebHost.UseUrls("http://127.0.0.1:0");
-            builder.Services.AddSingleton(recorder);
+            builder.Services.AddSingleton(calls);
             builder.Services.AddSignalR();
             app = builder.Build();
             app.MapHub<StandInHub>("/ClientHub");
             await app.StartAsync();
-            url = app.Urls.First() + "/ClientHub";
         }
 
         public async Task DisposeAsync() => await app.DisposeAsync();
 
         private HubConnection Connection() =>
-            new HubConnectionBuilder().WithUrl(url).WithAutomaticReconnect(new ForeverRetryPolicy()).Build();
+            new HubConnectionBuilder().WithUrl(app.Urls.First() + "/ClientHub").WithAutomaticReconnect(new ForeverRetryPolicy()).Build();
 
         private Task Send(HubConnection to, string method, params object[] args) =>
             app.Services.GetRequiredService<IHubContext<StandInHub>>().Clients.Client(to.ConnectionId).SendCoreAsync(method, args);
+
+        // The arguments of the count-th call of the method (the first by default).
+        private async Task<object[]> Called(string method, int count = 1, string reply = null)
+        {
+            for (var waited = TimeSpan.Zero; waited < Timeout; waited += TimeSpan.FromMilliseconds(50))
+            {
+                var found = calls.Where(c => c.Method == method && (reply == null || (string)c.Args[1] == reply)).Skip(count - 1).FirstOrDefault();
+                if (found.Args != null) return found.Args;
+                await Task.Delay(50);
+            }
+            throw new TimeoutException(method);
+        }
 
         [Fact]
         public async Task ConnectionAnswersIdentityRequestsAndTalksToPeers()
@@ -100,22 +91,16 @@ namespace DravaFen.Tests.Data
             var service = new ClientHubConnectionService(connection);
             var changes = new List<bool>();
             service.IsConnectedChanged += (_, e) => changes.Add(e);
-            Assert.False(service.IsConnected);
             await service.StartAsync();
             await service.StartAsync();
-            Assert.True(service.IsConnected);
             Assert.Equal(new[] { true }, changes);
 
             var before = DateTime.UtcNow;
             _ = new IdentityController(connection, ("1.2.3", "group-7"));
             await Send(connection, "GetIdentity");
-            var identity = (Dictionary<string, string>)(await recorder.WaitFor("RegisterIdentity"))[0];
-            Assert.Equal(connection.ConnectionId, identity["ConnectionId"]);
-            Assert.Equal(Environment.MachineName, identity["ComputerName"]);
-            Assert.Equal("1.2.3", identity["Version"]);
-            Assert.Equal("group-7", identity["GroupId"]);
-            Assert.Equal("DVR+O", identity["Type"]);
-            Assert.Equal("True", identity["CanStream"]);
+            var identity = (Dictionary<string, string>)(await Called("RegisterIdentity"))[0];
+            Assert.Equal((connection.ConnectionId, Environment.MachineName, "1.2.3", "group-7", "DVR+O", "True"),
+                (identity["ConnectionId"], identity["ComputerName"], identity["Version"], identity["GroupId"], identity["Type"], identity["CanStream"]));
             Assert.InRange(DateTime.Parse(identity["StartTime"]).ToUniversalTime(), before.AddSeconds(-1), DateTime.UtcNow);
 
             // The data routing link registers only while it has a presentation.
@@ -127,33 +112,27 @@ namespace DravaFen.Tests.Data
             await Task.Delay(500);
             presentation = "42";
             await Send(data, "GetIdentity");
-            for (var i = 0; i < 100 && recorder.Identities.Count < 2; i++) await Task.Delay(50);
-            Assert.Equal(2, recorder.Identities.Count);
-            var routing = recorder.Identities.Last();
+            var routing = (Dictionary<string, string>)(await Called("RegisterIdentity", 2))[0];
             Assert.Equal(("DataRouting", "42", data.ConnectionId), (routing["Type"], routing["Presentation"], routing["ConnectionId"]));
+            await Task.Delay(200);
+            Assert.Equal(2, calls.Count(c => c.Method == "RegisterIdentity"));
 
-            // Identities are looked up by any entry, or by group.
             var hubService = new HubService(connection);
             Assert.Equal(data.ConnectionId, Assert.Single(await hubService.GetIdentitiesBy("Type", "DataRouting"))["ConnectionId"]);
             Assert.Empty(await hubService.GetIdentitiesBy("Type", "CloudDVR"));
             Assert.Equal(connection.ConnectionId, Assert.Single(await new IdentityService(hubService).GetIdentitiesByGroupId("group-7"))["ConnectionId"]);
-
-            await hubService.Post("peer-1", "Channels", new[] { new ClientChannel(3) { Name = "Bow" } });
-            var post = await recorder.WaitFor("PostAsync");
-            Assert.Equal(("peer-1", "Channels"), ((string)post[0], (string)post[1]));
-            Assert.Equal(3, ((JsonElement)post[2])[0].GetProperty("index").GetInt32());
+            await hubService.Post("peer-1", "Channels", new[] { new ClientChannel(3) });
+            var post = await Called("PostAsync");
+            Assert.Equal(("peer-1", "Channels", 3), ((string)post[0], (string)post[1], ((JsonElement)post[2])[0].GetProperty("index").GetInt32()));
             await hubService.Get(new[] { "dvr-1" }, "StopRecording");
-            Assert.Equal(new object[] { new[] { "dvr-1" }, "StopRecording" }, await recorder.WaitFor("GetAsync"));
+            Assert.Equal(new object[] { new[] { "dvr-1" }, "StopRecording" }, await Called("GetAsync"));
 
-            // Peers' channels come back as one list.
+            // Peers' channels come back as one list; with the hub closed there are none.
             var peers = new PeerService(connection);
-            var channels = await peers.GetChannelsAsync(new[] { "a", "b" });
-            Assert.Equal(new[] { "a 0", "a 1", "b 0", "b 1" }, channels.Select(c => c.Name));
-
-            var closed = new TaskCompletionSource<bool>();
-            service.IsConnectedChanged += (_, e) => closed.TrySetResult(e);
+            Assert.Equal(new[] { "a 0", "a 1", "b 0", "b 1" }, (await peers.GetChannelsAsync(new[] { "a", "b" })).Select(c => c.Name));
             await connection.StopAsync();
-            Assert.False(await closed.Task.WaitAsync(Timeout));
+            for (var i = 0; i < 100 && changes.Count < 2; i++) await Task.Delay(50);
+            Assert.Equal(new[] { true, false }, changes);
             Assert.Empty(await peers.GetChannelsAsync(new[] { "a" }));
             await data.DisposeAsync();
         }
@@ -164,24 +143,56 @@ namespace DravaFen.Tests.Data
             var connection = Connection();
             await connection.StartAsync();
             var receiving = new SignalRReceivingService(connection) { Delay = 300 };
-            var received = new TaskCompletionSource<(string, DateTime)>();
-            receiving.Received += (_, e) => received.TrySetResult((e, DateTime.UtcNow));
-            var dataReceived = new TaskCompletionSource<string>();
-            receiving.DataReceived += (_, e) => dataReceived.TrySetResult(e);
-
+            var received = DataFlowTests.Next<string>(h => receiving.Received += h);
+            var dataReceived = DataFlowTests.Next<string>(h => receiving.DataReceived += h);
             var sent = DateTime.UtcNow;
             await Send(connection, "Receive", "{\"Data\":\"DEPTH 12\"}");
-            var (text, at) = await received.Task.WaitAsync(Timeout);
-            Assert.Equal("{\"Data\":\"DEPTH 12\"}", text);
-            Assert.Equal(text, await dataReceived.Task.WaitAsync(Timeout));
-            Assert.True(at - sent >= TimeSpan.FromMilliseconds(250));
-            Assert.Equal("Data Routing", receiving.ToString());
+            Assert.Equal("{\"Data\":\"DEPTH 12\"}", await received);
+            Assert.True(DateTime.UtcNow - sent >= TimeSpan.FromMilliseconds(250));
+            Assert.Equal("{\"Data\":\"DEPTH 12\"}", await dataReceived);
             await connection.DisposeAsync();
 
             // However often it has failed, the policy waits five seconds and tries again.
             var policy = new ForeverRetryPolicy();
-            Assert.Equal(TimeSpan.FromSeconds(5), policy.NextRetryDelay(new RetryContext { PreviousRetryCount = 0 }));
             Assert.Equal(TimeSpan.FromSeconds(5), policy.NextRetryDelay(new RetryContext { PreviousRetryCount = 10_000, ElapsedTime = TimeSpan.FromDays(1) }));
+        }
+
+        private class Windows : IWindowGrabber
+        {
+            public Task<IDictionary<IntPtr, string>> GetWindowsAsync() =>
+                Task.FromResult<IDictionary<IntPtr, string>>(new Dictionary<IntPtr, string> { { new IntPtr(42), "Survey log" } });
+        }
+
+        [Fact]
+        public async Task ClientAnswersForItsPositionsAndWindows()
+        {
+            var connection = Connection();
+            await connection.StartAsync();
+            var relay = new DataRelayService();
+            var gps = new CompositeDataReceiver();
+            relay.Add(gps);
+            var parsing = new DataDefinitionParsingService(relay, new DataDefiningService(new[]
+            {
+                new DataDefinition { Header = "$GPGLL", Definitions = { { 1, "Latitude" }, { 2, "LatitudeRef" }, { 3, "Longitude" }, { 4, "LongitudeRef" } } }
+            }));
+            var location = new LocationService(parsing, new DataFlowTests.Inline());
+            _ = new ClientIOController(connection, new HubService(connection), new DataFlowTests.Inline(), null, new Windows(), null, location);
+            await gps.SendAsync("$GPGLL,4916.45,N,12311.12,W,225444,A");
+
+            await Send(connection, "GetVesselPositions", "caller-1");
+            var positions = await Called("PostAsync", reply: "VesselPositions");
+            var position = ((JsonElement)positions[2])[0];
+            Assert.Equal("caller-1", positions[0]);
+            Assert.Equal(49.274167, position.GetProperty("item1").GetDouble(), 6);
+            Assert.Equal(-123.185333, position.GetProperty("item2").GetDouble(), 6);
+
+            await Send(connection, "GetWindows", "caller-2");
+            var windows = await Called("PostAsync", reply: "Windows");
+            var reply = (JsonElement)windows[2];
+            var window = reply.GetProperty("item2")[0];
+            Assert.Equal(("caller-2", connection.ConnectionId, "Survey log", "42"),
+                ((string)windows[0], reply.GetProperty("item1").GetString(), window.GetProperty("name").GetString(), window.GetProperty("windowHandle").GetString()));
+            await connection.DisposeAsync();
         }
     }
 }

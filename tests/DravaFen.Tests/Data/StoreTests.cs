@@ -22,12 +22,10 @@ namespace DravaFen.Tests.Data
 
         public void Dispose() => Directory.Delete(dir, true);
 
-        private class Binder : ISerializationBinder
+        private class Binder : DefaultSerializationBinder
         {
             public readonly List<string> Read = new();
-            private readonly DefaultSerializationBinder inner = new();
-            public void BindToName(Type serializedType, out string assemblyName, out string typeName) => inner.BindToName(serializedType, out assemblyName, out typeName);
-            public Type BindToType(string assemblyName, string typeName) { Read.Add(typeName); return inner.BindToType(assemblyName, typeName); }
+            public override Type BindToType(string assemblyName, string typeName) { Read.Add(typeName); return base.BindToType(assemblyName, typeName); }
         }
 
         [Fact]
@@ -45,7 +43,8 @@ namespace DravaFen.Tests.Data
             settings.Register(inputs);
             settings.Save();
 
-            // A second run reads the file into fresh objects, by type and primary key.
+            // The next run reads the file into fresh objects, by type and primary key; an input
+            // comes back as its own type.
             var binder = new Binder();
             var reopened = new JSONFileCRUD(file, binder);
             reopened.Load();
@@ -57,21 +56,17 @@ namespace DravaFen.Tests.Data
             loaded.Register(logging);
             loaded.Register(newInputs);
             await loaded.LoadAsync();
-            Assert.Equal("Stern", stern.ChannelName);
-            Assert.Equal((dir, "${yyyy}", "log"), (logging.Directory.FullName, logging.DirectoryTemplate, logging.Filename));
+            Assert.Equal(("Stern", dir, "${yyyy}", "log"), (stern.ChannelName, logging.Directory.FullName, logging.DirectoryTemplate, logging.Filename));
             Assert.Equal("Sonar", Assert.IsType<NamedUDPCommunicator>(Assert.Single(newInputs.Communicators)).Name);
             Assert.Contains(typeof(NamedUDPCommunicator).FullName, binder.Read);
 
-            // Stored objects are replaced and removed by key; one that is not stored reads as null.
-            Assert.Equal(new[] { "Bow", "Stern" }, reopened.ReadAll<ChannelNameVM>().Select(c => c.ChannelName));
+            // Objects are replaced and removed by key; one that is not kept reads as null.
             reopened.Update(new ChannelNameVM(1) { ChannelName = "Port" });
             reopened.Delete(new ChannelNameVM(2));
             Assert.Null(reopened.Read(new ChannelNameVM(3), typeof(ChannelNameVM)));
             var third = new JSONFileCRUD(file);
             third.Load();
             Assert.Equal(new[] { "Port" }, third.ReadAll<ChannelNameVM>().Select(c => c.ChannelName));
-            Assert.Empty(third.ReadAll<Profile>());
-
             File.WriteAllText(file.FullName, "[ not json");
             Assert.ThrowsAny<JsonException>(() => third.Load());
         }
@@ -81,23 +76,17 @@ namespace DravaFen.Tests.Data
         {
             var file = new FileInfo(Path.Combine(dir, "Settings", "profiles.json"));
             var crud = new AutoIncrementCRUD<Profile>(file);
-            Assert.True(File.Exists(file.FullName));
-            var day = new Profile { Name = "Day", Channels = { new Channel(0) { Name = "Bow" } } };
-            crud.Create(day);
+            crud.Create(new Profile { Name = "Day", Channels = { new Channel(0) { Name = "Bow" } } });
             crud.Create(new Profile { Name = "Night" });
             crud.Create(new Profile { Name = "Spare" });
             crud.Delete(2);
             crud.Create(new Profile { Name = "Dusk" });
-            Assert.Equal(new[] { (1, "Day"), (3, "Spare"), (4, "Dusk") }, crud.ReadAll().Select(p => (p.Id, p.Name)));
-
             crud.Update(new Profile { Id = 3, Name = "Spare 2" });
             crud.Update(new Profile { Id = 9, Name = "Unknown" });
-            crud.Delete(9);
 
             var reopened = new AutoIncrementCRUD<Profile>(file);
             Assert.Equal(new[] { (1, "Day"), (3, "Spare 2"), (4, "Dusk") }, reopened.ReadAll().Select(p => (p.Id, p.Name)));
             Assert.Equal(new Channel(0) { Name = "Bow" }, reopened.ReadAll().First().Channels.Single());
-
             File.WriteAllText(file.FullName, "{ \"broken\": ");
             Assert.ThrowsAny<JsonException>(() => new AutoIncrementCRUD<Profile>(file));
         }

@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Diagnostics;
+using System.Linq;
 using GalaSoft.MvvmLight;
 using Microsoft.AspNetCore.SignalR.Client;
 using DravaFen.Services;
@@ -7,6 +8,7 @@ using DravaFen.ViewModels;
 using SymeBex.Communicators.DataTypes;
 using SymeBex.Interfaces;
 using SymeBex.Services;
+using System;
 
 namespace DravaFen.Features.Data;
 

@@ -24,7 +24,6 @@ using SymeBex.Interfaces;
 using SymeBex.FenreRia.Interfaces;
 using SymeBex.FenreRia.Models;
 using SymeBex.FenreRia.Services;
-using SymeBex.SubCUI.Behaviors;
 using Size = System.Drawing.Size;
 
 namespace DravaFen.Features.EthernetInput

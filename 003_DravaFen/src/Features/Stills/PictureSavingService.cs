@@ -101,9 +101,10 @@ namespace DravaFen.Features.Stills
             {
                 try
                 {
-                    // Decoding advances the stream, and it is not rewound before the EXIF write
-                    // that follows.
+                    // Decoding advances the stream, so it is rewound for the EXIF write that
+                    // follows.
                     var imageFile = await ImageFile.FromStreamAsync(imageStream);
+                    imageStream.Position = 0;
                     var path = pathService.GetParsedPath(imageFile.Format.ToString().ToLower());
                     return await SavePictureAddExifAsync(imageStream, path);
                 }

@@ -16,6 +16,15 @@ namespace SymeBex.Helpers
         }
 
         /// <summary>
+        /// Whether the text holds a control character (a line break, tab, NUL, escape ...), which a
+        /// one-line command may not.
+        /// </summary>
+        public static bool ContainsBadChars(string text)
+        {
+            return text.Any(char.IsControl);
+        }
+
+        /// <summary>
         /// Two hex digits for each byte, separated by spaces: "0A 1B FF".
         /// </summary>
         public static string ByteArrayToHexString(byte[] bytes)
