@@ -2,6 +2,7 @@ using GalaSoft.MvvmLight;
 using MPLATFORMLib;
 using SoldeNia.Core.Desktop.Messaging.Interfaces;
 using SoldeNia.Core.Desktop.Services;
+using SoldeNia.Core.Interfaces;
 using SoldeNia.Core.Features.DefinedData;
 using DravaFen.API.Interfaces;
 using DravaFen.Factories;

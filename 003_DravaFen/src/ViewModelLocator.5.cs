@@ -1,3 +1,4 @@
+using GaldeLio;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Messaging;
 using GalaSoft.MvvmLight.Ioc;
@@ -26,6 +27,7 @@ using DravaFen.Features.Reconnection;
 using DravaFen.Features.Rayfin;
 using DravaFen.Features.Stills;
 using DravaFen.MediaCaptureWizard;
+using DravaFen.Models;
 using DravaFen.Services;
 using DravaFen.ViewModels;
 using SymeBex.Communicators.DataTypes;

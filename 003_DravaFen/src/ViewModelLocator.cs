@@ -19,6 +19,7 @@ using SoldeNia.Inspector.WPF.UI.ViewModels;
 using SoldeNia.Inspector.WPF.ViewModels;
 using SoldeNia.Standard.Inspections.Services;
 using DravaFen.API;
+using DravaFen.Features;
 using DravaFen.Features.AudioInput;
 using DravaFen.Features.Data;
 using DravaFen.Features.DataSync;
@@ -89,7 +90,7 @@ namespace DravaFen
         /// Each tuple keeps the three picture view models for one channel together, so they are
         /// added and removed as a unit.
         /// </summary>
-        ConcurrentBag<(PicturePathVM, PictureTakingVM, PreviewVM)> pictureVMs = new ConcurrentBag<(PicturePathVM, PictureTakingVM, PreviewVM)>();
+        ConcurrentBag<(PicturePathVM PicturePathVM, PictureTakingVM PictureTaking, PreviewVM Preview)> pictureVMs = new ConcurrentBag<(PicturePathVM, PictureTakingVM, PreviewVM)>();
         ConcurrentBag<SoldeNiaRecorderVM> recordingVMs = new ConcurrentBag<SoldeNiaRecorderVM>();
         ConcurrentBag<SoldeNiaRecorder> recorders = new ConcurrentBag<SoldeNiaRecorder>();
         ConcurrentBag<RDIService> rdiServices = new ConcurrentBag<RDIService>();
@@ -502,7 +503,7 @@ namespace DravaFen
 
             // WithAutomaticReconnect takes a retry policy; the one passed here is
             // ForeverRetryPolicy. Build does not start the connection.
-            HubConnection hubConnection = new HubConnectionBuilder().WithUrl(url).WithAutomaticReconnect(new SoldeNia.Core.Models.ForeverRetryPolicy()).Build();
+            HubConnection hubConnection = new HubConnectionBuilder().WithUrl(url).WithAutomaticReconnect(new DravaFen.Models.ForeverRetryPolicy()).Build();
             // The client drops the connection if nothing arrives from the server for 60 seconds.
             hubConnection.ServerTimeout = TimeSpan.FromSeconds(60);
             // The client pings every 2 seconds, which gives 30 pings within one 60-second server

@@ -34,7 +34,7 @@ using SymeBex.Helpers;
 namespace DravaFen.ViewModels;
 
 [System.Reflection.Obfuscation(Exclude = true)]
-public class PresentationInputVM : ObservableObject, IPreviewInputVM
+public class PresentationInputVM : ObservableObject, ISetting, IId, IPreviewInputVM
 {
     private readonly IDialogService dialog;
     private readonly IDispatcher dispatcher;

@@ -29,6 +29,13 @@ namespace DravaFen.Services
             }
         }
 
+        /// <summary>
+        /// A logger without a file of its own: each message goes to the file passed with it.
+        /// </summary>
+        public FileLoggingService()
+        {
+        }
+
         public Task LogAsync(string data)
         {
             return LogAsync(data, file);
