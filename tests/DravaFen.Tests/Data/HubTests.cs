@@ -12,6 +12,7 @@ using DravaFen.Features.DataSync;
 using DravaFen.Features.Hub;
 using DravaFen.Features.Identity;
 using DravaFen.Features.Location;
+using DravaFen.Features.Profiles;
 using DravaFen.Models;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -24,6 +25,7 @@ using SoldeNia.Core.Features.Identity;
 using SymeBex.FenreRia.Interfaces;
 using SymeBex.Services;
 using ClientChannel = SoldeNia.Core.Features.Client.Channel;
+using Profile = SoldeNia.Core.Features.Client.Profile;
 
 namespace DravaFen.Tests.Data
 {
@@ -193,6 +195,30 @@ namespace DravaFen.Tests.Data
             Assert.Equal(("caller-2", connection.ConnectionId, "Survey log", "42"),
                 ((string)windows[0], reply.GetProperty("item1").GetString(), window.GetProperty("name").GetString(), window.GetProperty("windowHandle").GetString()));
             await connection.DisposeAsync();
+        }
+
+        [Fact]
+        public async Task ProfilesAndChannelsAnswerTheHub()
+        {
+            var connection = Connection();
+            await connection.StartAsync();
+            var hubService = new HubService(connection);
+            var file = new System.IO.FileInfo(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "profiles-" + Guid.NewGuid() + ".json"));
+            var profiles = new ProfileService(new SymeBex.Settings.AutoIncrementCRUD<Profile>(file), null, 1);
+            _ = new ProfileController(profiles, connection, hubService, null);
+            var names = new[] { new ChannelNameVM(1) };
+            _ = new ChannelController(null, connection, hubService, new DataFlowTests.Inline(), names);
+
+            await Send(connection, "PostCreateProfile", Tuple.Create("caller-1", new Profile { Name = "Day" }));
+            var state = (JsonElement)(await Called("PostAsync", reply: "ProfileState"))[2];
+            Assert.Equal("Day", state.GetProperty("profiles")[0].GetProperty("name").GetString());
+            Assert.Equal(JsonValueKind.Null, state.GetProperty("lastExecutedProfile").ValueKind);
+
+            await Send(connection, "PostUpdateInputName", Tuple.Create("caller-3", Tuple.Create(0, "Bow camera")));
+            for (var i = 0; i < 100 && names[0].ChannelName != "Bow camera"; i++) await Task.Delay(50);
+            Assert.Equal("Bow camera", names[0].ChannelName);
+            await connection.DisposeAsync();
+            file.Delete();
         }
     }
 }

@@ -53,14 +53,17 @@ namespace DravaFen.Tests.Settings003
             var service = new TimedSettingsService(TimeSpan.FromMilliseconds(50), new JSONFileCRUD(SettingsFile));
             service.Register(new ChannelNameVM(1) { ChannelName = "Timed" });
 
+            // The file is read once a round: the timer may be rewriting it at any moment.
+            var text = string.Empty;
             var deadline = DateTime.Now.AddSeconds(10);
-            while (!(SettingsFile.Exists && File.ReadAllText(SettingsFile.FullName).Contains("Timed")) && DateTime.Now < deadline)
+            while (!text.Contains("Timed") && DateTime.Now < deadline)
             {
                 System.Threading.Thread.Sleep(50);
                 SettingsFile.Refresh();
+                text = SettingsFile.Exists ? File.ReadAllText(SettingsFile.FullName) : string.Empty;
             }
 
-            Assert.Contains("Timed", File.ReadAllText(SettingsFile.FullName));
+            Assert.Contains("Timed", text);
         }
 
         [Fact]

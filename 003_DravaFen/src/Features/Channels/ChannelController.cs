@@ -4,6 +4,10 @@ using SoldeNia.Core.Features.Hub;
 using DravaFen.Features.Clients;
 using DravaFen.Services;
 using SymeBex.Interfaces;
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using System.Linq;
 
 namespace DravaFen.Features.Channels;
 

@@ -14,6 +14,8 @@ using SymeBex.FenreRia.Services;
 using SymeBex.FenreRia.ViewModels;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using System;
+using System.Linq;
 
 namespace DravaFen.Features.Clients;
 

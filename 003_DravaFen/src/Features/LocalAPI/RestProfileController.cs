@@ -8,6 +8,7 @@ using SymeBex.Settings;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using System.Linq;
 using global::DravaFen.Features.Clients;
 
 namespace DravaFen.Features.LocalAPI
