@@ -1,35 +1,15 @@
 // Stand-in for the video engine's COM interop library (MPLATFORMLib): the file and network stream
 // player. It keeps the file name, formats, properties, plugins, name and play state that it is given;
 // it opens and decodes nothing.
-using System;
-
 namespace MPLATFORMLib
 {
-    public class MFileClass : IMObject, IMProps, IMFormat, IMPlugins, IMAudio
+    public class MFileClass : MSourceCore, IMObject, IMProps, IMFormat, IMPlugins, IMAudio
     {
-        private readonly MObjectCore core = new MObjectCore();
-        private string fileName;
-
         public event MEventHandler OnEventSafe;
-
-        public void FileNameSet(string bsPath, string bsProps)
-        {
-            fileName = bsPath;
-        }
 
         public void FileNameGet(out string pbsPath)
         {
-            pbsPath = fileName;
-        }
-
-        public void FilePlayStart()
-        {
-            core.State = eMState.eMS_Running;
-        }
-
-        public void FilePlayStop(double dblDelay)
-        {
-            core.State = eMState.eMS_Stopped;
+            pbsPath = FileName;
         }
 
         /// <summary>
@@ -37,75 +17,18 @@ namespace MPLATFORMLib
         /// </summary>
         public void FileStateGet(out eMState peState, out double pdblPos)
         {
-            peState = core.State;
+            peState = State;
             pdblPos = 0;
         }
 
         public void FileFrameGet(double dblPos, int nFlags, ref MFrame ppFrame)
         {
-            ppFrame = core.FrameGet();
-        }
-
-        public void FormatVideoGet(eMFormatType eType, out M_VID_PROPS pVidProps, out int pnIndex, out string pbsName)
-        {
-            pVidProps = core.VideoGet(eType);
-            pnIndex = -1;
-            pbsName = null;
-        }
-
-        public void FormatVideoSet(eMFormatType eType, ref M_VID_PROPS pVidProps)
-        {
-            core.VideoSet(eType, pVidProps);
-        }
-
-        /// <summary>
-        /// Nothing is opened, so no formats are listed.
-        /// </summary>
-        public void FormatVideoGetCount(eMFormatType eType, out int pnCount)
-        {
-            pnCount = 0;
-        }
-
-        public void FormatVideoGetByIndex(eMFormatType eType, int nIndex, out M_VID_PROPS pVidProps, out string pbsName)
-        {
-            throw new ArgumentOutOfRangeException(nameof(nIndex), "No formats are listed.");
-        }
-
-        public void FormatAudioGet(eMFormatType eType, ref M_AUD_PROPS pAudProps, ref int pnIndex, ref string pbsName)
-        {
-            pAudProps = core.AudioGet(eType);
-            pnIndex = -1;
-            pbsName = null;
-        }
-
-        public void FormatAudioSet(eMFormatType eType, ref M_AUD_PROPS pAudProps)
-        {
-            core.AudioSet(eType, pAudProps);
-        }
-
-        public void ObjectStart(object pSource)
-        {
-            core.Start(pSource);
-        }
-
-        public void ObjectClose()
-        {
-            core.Close();
-        }
-
-        public void ObjectNameGet(out string pbsName)
-        {
-            pbsName = core.Name;
-        }
-
-        public void ObjectNameSet(string bsName)
-        {
-            core.Name = bsName;
+            ObjectFrameGet(out ppFrame, null);
         }
 
         public void ObjectStateGet(ref eMState peState)
         {
-            peState = core.State;
+            peState = State;
         }
 
         /// <summary>
@@ -113,22 +36,7 @@ namespace MPLATFORMLib
         /// </summary>
         void IMObject.ObjectStateGet(out eMState peState)
         {
-            peState = core.State;
-        }
-
-        public void ObjectFrameGet(out MFrame ppFrame, string bsProps)
-        {
-            ppFrame = core.FrameGet();
-        }
-
-        public void PropsGet(string bsName, out string pbsValue)
-        {
-            pbsValue = core.PropsGet(bsName);
-        }
-
-        public void PropsSet(string bsName, string bsValue)
-        {
-            core.PropsSet(bsName, bsValue);
+            peState = State;
         }
 
         /// <summary>
@@ -136,41 +44,15 @@ namespace MPLATFORMLib
         /// </summary>
         public void PropsGetCount(string bsNode, out int pnCount)
         {
-            pnCount = core.PropsGetCount(bsNode);
+            pnCount = PropsChildren(bsNode).Count;
         }
 
         public void PropsGetByIndex(string bsNode, int nIndex, ref string pbsName, ref string pbsValue, ref int pbNode)
         {
-            core.PropsGetByIndex(bsNode, nIndex, out pbsName, out pbsValue);
+            var child = PropsChildren(bsNode)[nIndex];
+            pbsName = child.Key;
+            pbsValue = child.Value;
             pbNode = 0;
-        }
-
-        public void PluginsAdd(object pPlugin, int nPosition)
-        {
-            core.PluginsAdd(pPlugin, nPosition);
-        }
-
-        public void PluginsRemove(object pPlugin)
-        {
-            core.PluginsRemove(pPlugin);
-        }
-
-        public void PluginsReorder(object pPlugin, int nPosition)
-        {
-            core.PluginsReorder(pPlugin, nPosition);
-        }
-
-        /// <summary>
-        /// Nothing is decoded, so there are no audio tracks.
-        /// </summary>
-        public void AudioTracksGetCount(out int pnCount)
-        {
-            pnCount = 0;
-        }
-
-        public void AudioTrackGetByIndex(int nIndex, out string pbsName, out IMAudioTrack ppTrack)
-        {
-            throw new ArgumentOutOfRangeException(nameof(nIndex), "There are no audio tracks.");
         }
     }
 }

@@ -5,9 +5,8 @@ using System.Collections.Generic;
 
 namespace MPLATFORMLib
 {
-    public class MMixerClass : IMObject, IMFormat, IMPlugins
+    public class MMixerClass : MSourceCore, IMObject, IMFormat, IMPlugins
     {
-        private readonly MObjectCore core = new MObjectCore();
         private readonly MElement root = new MElement(string.Empty, "scene", string.Empty);
         private readonly List<(string Name, object Source, MItem Item)> streams = new List<(string Name, object Source, MItem Item)>();
         private bool isPreviewing;
@@ -55,21 +54,9 @@ namespace MPLATFORMLib
             isPreviewing = nVideo != 0;
         }
 
-        public void FilePlayStart()
-        {
-            core.State = eMState.eMS_Running;
-        }
-
-        public void FilePlayStop(double dblDelay = 0)
-        {
-            core.State = eMState.eMS_Stopped;
-        }
-
         public void FormatVideoGet(eMFormatType eType, ref M_VID_PROPS pVidProps, ref int pnIndex, ref string pbsName)
         {
-            pVidProps = core.VideoGet(eType);
-            pnIndex = -1;
-            pbsName = null;
+            base.FormatVideoGet(eType, out pVidProps, out pnIndex, out pbsName);
         }
 
         /// <summary>
@@ -77,59 +64,7 @@ namespace MPLATFORMLib
         /// </summary>
         void IMFormat.FormatVideoGet(eMFormatType eType, out M_VID_PROPS pVidProps, out int pnIndex, out string pbsName)
         {
-            pVidProps = core.VideoGet(eType);
-            pnIndex = -1;
-            pbsName = null;
-        }
-
-        public void FormatVideoSet(eMFormatType eType, ref M_VID_PROPS pVidProps)
-        {
-            core.VideoSet(eType, pVidProps);
-        }
-
-        public void FormatAudioSet(eMFormatType eType, ref M_AUD_PROPS pAudProps)
-        {
-            core.AudioSet(eType, pAudProps);
-        }
-
-        public void ObjectStart(object pSource = null)
-        {
-            core.Start(pSource);
-        }
-
-        public void ObjectClose()
-        {
-            core.Close();
-        }
-
-        public void ObjectNameGet(out string pbsName)
-        {
-            pbsName = core.Name;
-        }
-
-        public void ObjectStateGet(out eMState peState)
-        {
-            peState = core.State;
-        }
-
-        public void ObjectFrameGet(out MFrame ppFrame, string bsProps)
-        {
-            ppFrame = core.FrameGet();
-        }
-
-        public void PluginsAdd(object pPlugin, int nPosition)
-        {
-            core.PluginsAdd(pPlugin, nPosition);
-        }
-
-        public void PluginsRemove(object pPlugin)
-        {
-            core.PluginsRemove(pPlugin);
-        }
-
-        public void PluginsReorder(object pPlugin, int nPosition)
-        {
-            core.PluginsReorder(pPlugin, nPosition);
+            base.FormatVideoGet(eType, out pVidProps, out pnIndex, out pbsName);
         }
     }
 }

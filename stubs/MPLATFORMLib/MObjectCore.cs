@@ -7,168 +7,128 @@ using System.Linq;
 
 namespace MPLATFORMLib
 {
-    internal sealed class MObjectCore
+    /// <summary>
+    /// The base of the engine objects: their properties, devices, plugins, source and state, and the
+    /// members that read and set them. Each object names its own interfaces.
+    /// </summary>
+    public abstract class MObjectCore
     {
         private readonly object sync = new object();
         private readonly Dictionary<string, string> props = new Dictionary<string, string>();
-        private readonly Dictionary<eMFormatType, M_VID_PROPS> videoFormats = new Dictionary<eMFormatType, M_VID_PROPS>();
-        private readonly Dictionary<eMFormatType, M_AUD_PROPS> audioFormats = new Dictionary<eMFormatType, M_AUD_PROPS>();
         private readonly Dictionary<string, (string Name, string Param)> devices = new Dictionary<string, (string Name, string Param)>();
         private readonly List<object> plugins = new List<object>();
 
-        public string Name { get; set; }
-
-        public eMState State { get; set; }
-
-        public object Source { get; private set; }
-
-        public void Start(object source)
+        private protected MObjectCore()
         {
-            Source = source;
+        }
+
+        private protected string Name { get; set; }
+
+        private protected eMState State { get; set; }
+
+        private protected object Source { get; private set; }
+
+        /// <summary>
+        /// A key that was never set reads as the default value: a property as null, a format as all zeros.
+        /// </summary>
+        private protected TValue Read<TKey, TValue>(Dictionary<TKey, TValue> map, TKey key)
+        {
+            lock (sync)
+            {
+                return map.TryGetValue(key, out var value) ? value : default;
+            }
+        }
+
+        private protected void Write<TKey, TValue>(Dictionary<TKey, TValue> map, TKey key, TValue value)
+        {
+            lock (sync)
+            {
+                map[key] = value;
+            }
+        }
+
+        public void ObjectStart(object pSource = null)
+        {
+            Source = pSource;
             State = eMState.eMS_Running;
         }
 
-        public void Close()
+        public void ObjectClose()
         {
             Source = null;
             State = eMState.eMS_Closed;
         }
 
-        /// <summary>
-        /// A property that was never set reads as null.
-        /// </summary>
-        public string PropsGet(string name)
+        public void ObjectStateGet(out eMState peState)
         {
-            lock (sync)
-            {
-                return props.TryGetValue(name, out var value) ? value : null;
-            }
+            peState = State;
         }
 
-        public void PropsSet(string name, string value)
+        public void PropsGet(string bsName, out string pbsValue)
         {
-            lock (sync)
-            {
-                props[name] = value;
-            }
+            pbsValue = Read(props, bsName);
+        }
+
+        public void PropsSet(string bsName, string bsValue)
+        {
+            Write(props, bsName, bsValue);
         }
 
         /// <summary>
         /// The direct children of a node: for "file::info" the names set as "file::info::x".
         /// </summary>
-        private List<KeyValuePair<string, string>> Children(string node)
+        private protected List<KeyValuePair<string, string>> PropsChildren(string node)
         {
             var prefix = node + "::";
-            return props
-                .Where(p => p.Key.StartsWith(prefix, StringComparison.Ordinal) && p.Key.IndexOf("::", prefix.Length, StringComparison.Ordinal) < 0)
-                .Select(p => new KeyValuePair<string, string>(p.Key.Substring(prefix.Length), p.Value))
-                .ToList();
-        }
-
-        public int PropsGetCount(string node)
-        {
             lock (sync)
             {
-                return Children(node).Count;
+                return props
+                    .Where(p => p.Key.StartsWith(prefix, StringComparison.Ordinal) && p.Key.IndexOf("::", prefix.Length, StringComparison.Ordinal) < 0)
+                    .Select(p => new KeyValuePair<string, string>(p.Key.Substring(prefix.Length), p.Value))
+                    .ToList();
             }
         }
 
-        public void PropsGetByIndex(string node, int index, out string name, out string value)
+        private protected (string Name, string Param) DeviceGet(string type)
+        {
+            return Read(devices, type);
+        }
+
+        public void DeviceSet(string bsDeviceType, string bsName, string bsParam)
+        {
+            Write(devices, bsDeviceType, (bsName, bsParam));
+        }
+
+        public void PluginsAdd(object pPlugin, int nPosition)
         {
             lock (sync)
             {
-                var child = Children(node)[index];
-                name = child.Key;
-                value = child.Value;
+                plugins.Insert(Math.Clamp(nPosition, 0, plugins.Count), pPlugin);
+            }
+        }
+
+        public void PluginsRemove(object pPlugin)
+        {
+            lock (sync)
+            {
+                plugins.Remove(pPlugin);
             }
         }
 
         /// <summary>
-        /// A format that was never set reads as all zeros.
+        /// A negative position moves the plugin to the end of the chain.
         /// </summary>
-        public M_VID_PROPS VideoGet(eMFormatType type)
+        public void PluginsReorder(object pPlugin, int nPosition)
         {
             lock (sync)
             {
-                return videoFormats.TryGetValue(type, out var value) ? value : default;
-            }
-        }
-
-        public void VideoSet(eMFormatType type, M_VID_PROPS value)
-        {
-            lock (sync)
-            {
-                videoFormats[type] = value;
-            }
-        }
-
-        public M_AUD_PROPS AudioGet(eMFormatType type)
-        {
-            lock (sync)
-            {
-                return audioFormats.TryGetValue(type, out var value) ? value : default;
-            }
-        }
-
-        public void AudioSet(eMFormatType type, M_AUD_PROPS value)
-        {
-            lock (sync)
-            {
-                audioFormats[type] = value;
-            }
-        }
-
-        public (string Name, string Param) DeviceGet(string type)
-        {
-            lock (sync)
-            {
-                return devices.TryGetValue(type, out var value) ? value : default;
-            }
-        }
-
-        public void DeviceSet(string type, string name, string param)
-        {
-            lock (sync)
-            {
-                devices[type] = (name, param);
-            }
-        }
-
-        public void PluginsAdd(object plugin, int position)
-        {
-            lock (sync)
-            {
-                plugins.Insert(Math.Clamp(position, 0, plugins.Count), plugin);
-            }
-        }
-
-        public void PluginsRemove(object plugin)
-        {
-            lock (sync)
-            {
-                plugins.Remove(plugin);
-            }
-        }
-
-        public void PluginsReorder(object plugin, int position)
-        {
-            lock (sync)
-            {
-                if (!plugins.Remove(plugin))
+                if (!plugins.Remove(pPlugin))
                 {
-                    throw new ArgumentException("The plugin is not in the chain.", nameof(plugin));
+                    throw new ArgumentException("The plugin is not in the chain.", nameof(pPlugin));
                 }
 
-                plugins.Insert(position < 0 ? plugins.Count : Math.Min(position, plugins.Count), plugin);
+                plugins.Insert(nPosition < 0 ? plugins.Count : Math.Min(nPosition, plugins.Count), pPlugin);
             }
-        }
-
-        /// <summary>
-        /// A frame carries the object's output format and no picture.
-        /// </summary>
-        public MFrame FrameGet()
-        {
-            return new MFrame(new M_AV_PROPS { vidProps = VideoGet(eMFormatType.eMFT_Output) });
         }
     }
 }

@@ -2,28 +2,7 @@
 // device. It keeps its device, properties, source and state; it outputs nothing.
 namespace MPLATFORMLib
 {
-    public class MRendererClass
+    public class MRendererClass : MObjectCore
     {
-        private readonly MObjectCore core = new MObjectCore();
-
-        public void DeviceSet(string bsDeviceType, string bsName, string bsParam)
-        {
-            core.DeviceSet(bsDeviceType, bsName, bsParam);
-        }
-
-        public void PropsSet(string bsName, string bsValue)
-        {
-            core.PropsSet(bsName, bsValue);
-        }
-
-        public void ObjectStart(object pSource)
-        {
-            core.Start(pSource);
-        }
-
-        public void ObjectClose()
-        {
-            core.Close();
-        }
     }
 }

@@ -3,22 +3,11 @@
 // events.
 namespace MPLATFORMLib
 {
-    public class MWebRTC_PluginClass
+    public class MWebRTC_PluginClass : MObjectCore
     {
-        private readonly MObjectCore core = new MObjectCore();
         private string loginAddress;
 
         public event MEventHandler OnEventSafe;
-
-        public void PropsGet(string bsName, out string pbsValue)
-        {
-            pbsValue = core.PropsGet(bsName);
-        }
-
-        public void PropsSet(string bsName, string bsValue)
-        {
-            core.PropsSet(bsName, bsValue);
-        }
 
         /// <summary>
         /// Keeps the address; as nothing is sent, there is no error.

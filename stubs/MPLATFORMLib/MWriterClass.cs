@@ -6,9 +6,8 @@ using System.Collections.Generic;
 
 namespace MPLATFORMLib
 {
-    public class MWriterClass
+    public class MWriterClass : MObjectCore
     {
-        private readonly MObjectCore core = new MObjectCore();
         private readonly Dictionary<string, string> config = new Dictionary<string, string>();
         private string writerName;
         private string writerProps;
@@ -50,31 +49,6 @@ namespace MPLATFORMLib
         public void ConfigGetByIndex(string bsName, int nIndex, ref string pbsValue)
         {
             throw new ArgumentOutOfRangeException(nameof(nIndex), "No options are offered.");
-        }
-
-        public void PropsGet(string bsName, out string pbsValue)
-        {
-            pbsValue = core.PropsGet(bsName);
-        }
-
-        public void PropsSet(string bsName, string bsValue)
-        {
-            core.PropsSet(bsName, bsValue);
-        }
-
-        public void ObjectStart(object pSource)
-        {
-            core.Start(pSource);
-        }
-
-        public void ObjectClose()
-        {
-            core.Close();
-        }
-
-        public void ObjectStateGet(out eMState peState)
-        {
-            peState = core.State;
         }
     }
 }
