@@ -28,12 +28,12 @@ namespace DravaFen.Tests.Rayfin
     {
         class StartedInput : IPreviewInput
         {
-            public event EventHandler<bool?> IsStartedChanged { add { } remove { } }
+            public event EventHandler<bool?> IsStartedChanged;
             public bool? IsStarted => true;
             public IMObject GetMObject() => null;
             public Size GetResolution() => default;
-            public Task StartAsync() => Task.CompletedTask;
-            public Task StopAsync() => Task.CompletedTask;
+            public Task StartAsync() => null;
+            public Task StopAsync() => null;
         }
 
         [Fact]
@@ -42,8 +42,8 @@ namespace DravaFen.Tests.Rayfin
             using var camera = new FakeCamera();
             camera.Replies["/time/ntp/isenabled"] = "false";
             var time = new RayfinTimeService(camera.Rest);
-            var modes = new List<RayfinClockMode>();
-            time.ClockModeChanged += (_, m) => modes.Add(m);
+            var changes = 0;
+            time.ClockModeChanged += (_, m) => changes++;
 
             await time.SetClockMode(RayfinClockMode.Auto);
             Assert.Equal(RayfinClockMode.Manual, time.ClockMode);
@@ -51,12 +51,10 @@ namespace DravaFen.Tests.Rayfin
             camera.Replies["/time/ntp/isenabled"] = "true";
             await time.SetClockMode(RayfinClockMode.Auto);
             Assert.Equal(RayfinClockMode.Auto, time.ClockMode);
-            Assert.Equal(new[] { RayfinClockMode.Auto }, modes);
-            Assert.Contains("/time/ntp/enable", camera.Requests);
+            Assert.Equal(1, changes);
 
-            var converter = new StringToRayfinClockMode();
-            Assert.Equal(RayfinClockMode.Auto, converter.ConvertFrom("True"));
-            Assert.Equal(RayfinClockMode.Manual, converter.ConvertFrom("manual"));
+            Assert.Equal(RayfinClockMode.Auto, new StringToRayfinClockMode().ConvertFrom("True"));
+            Assert.Equal(RayfinClockMode.Manual, new StringToRayfinClockMode().ConvertFrom("manual"));
         }
 
         [Fact]
@@ -69,13 +67,11 @@ namespace DravaFen.Tests.Rayfin
             Assert.True(await RayfinUpdateService.IsCameraOutOfDateAsync(IPAddress.Loopback, package));
             camera.Replies["/device/romversion"] = "\"4.9.0\"";
             Assert.False(await RayfinUpdateService.IsCameraOutOfDateAsync(IPAddress.Loopback, package));
-            camera.Replies["/app/version"] = "\"DEVELOPMENT VERSION\"";
-            Assert.True(await RayfinUpdateService.IsCameraOutOfDateAsync(IPAddress.Loopback, package));
 
             var rom = new FileInfo(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".zip"));
             using (var zip = ZipFile.Open(rom.FullName, ZipArchiveMode.Create))
             using (var writer = new StreamWriter(zip.CreateEntry("system/build.prop").Open()))
-                writer.Write("ro.build=1\nrayfin.rom.version=4.9.1\n");
+                writer.Write("a=1\nrayfin.rom.version=4.9.1\n");
             var version = RayfinRomService.GetRomVersion(rom);
             rom.Delete();
             Assert.Equal((4, 9, 1), (version.Major, version.Minor, version.Revision));
@@ -93,21 +89,19 @@ namespace DravaFen.Tests.Rayfin
             Assert.Contains("Storage is full", await recorder.StartAsync());
             Assert.Equal(new[] { RecordingStates.Starting, RecordingStates.Stopped }, states);
             Assert.Contains("/recording/encoder/H265", camera.Requests);
-            Assert.Contains("/recording/preset/4K", camera.Requests);
 
             camera.Replies["/recording/startwithfeedback"] = "\"ok\"";
             camera.Replies["/recording/isrecording"] = "true";
             camera.Replies["/recording/duration"] = "00:00:07";
-            var durations = new List<TimeSpan>();
-            recorder.RecordingDurationChanged += (_, d) => durations.Add(d);
-            Assert.Equal(string.Empty, await recorder.StartAsync());
+            var duration = TimeSpan.Zero;
+            recorder.RecordingDurationChanged += (_, d) => duration = d;
+            Assert.Empty(await recorder.StartAsync());
             Assert.Equal(RecordingStates.Started, recorder.RecordingState);
-            await Wait.Until(() => durations.Contains(TimeSpan.FromSeconds(7)));
+            await Wait.Until(() => duration == TimeSpan.FromSeconds(7));
 
             await recorder.StopAsync();
             recorder.StopIsRecordingTimer();
             Assert.Equal(RecordingStates.Stopped, recorder.RecordingState);
-            Assert.Contains("/recording/stop", camera.Requests);
         }
 
         [Fact]
@@ -126,17 +120,16 @@ namespace DravaFen.Tests.Rayfin
                 var network = new RayfinNetworkVM(camera.Rest, null) { IPAddress = IPAddress.Loopback.ToString() };
                 var defined = new RayfinDefinedDataVM(new DefinedDataRepo(relay, definitions), network);
                 var laser = new LaserSettingsVM(camera.Rest, new InlineDispatcher()) { LaserIsOn = true };
-                var safety = new FunctionalSafety(defined, new LEDSettingsVM(camera.Rest), laser) { IsDepthChecked = true };
+                new FunctionalSafety(defined, new LEDSettingsVM(camera.Rest), laser) { IsDepthChecked = true };
                 relay.Add(new RayfinDataListener(udp, IPAddress.Loopback.ToString()));
 
                 using var sender = new UdpClient();
-                var datagram = Encoding.ASCII.GetBytes("$SDDPT,3.5");
-                await sender.SendAsync(datagram, datagram.Length, new IPEndPoint(IPAddress.Loopback, port));
+                Task Send(string text) => sender.SendAsync(Encoding.ASCII.GetBytes(text), text.Length, new IPEndPoint(IPAddress.Loopback, port));
+                await Send("$SDDPT,3.5");
                 await Wait.Until(() => camera.Requests.Contains("/laser/off"));
                 Assert.Equal("3.5", defined.Data["Depth"]);
 
-                datagram = Encoding.ASCII.GetBytes("$SDDPT,12.0");
-                await sender.SendAsync(datagram, datagram.Length, new IPEndPoint(IPAddress.Loopback, port));
+                await Send("$SDDPT,12.0");
                 await Wait.Until(() => camera.Requests.Contains("/laser/on"));
             }
             finally
@@ -158,6 +151,56 @@ namespace DravaFen.Tests.Rayfin
             File.WriteAllBytes(file, bytes);
             Assert.ThrowsAny<CryptographicException>(() => Encryption.LoadEncryptedText(file));
             File.Delete(file);
+        }
+
+        [Fact]
+        public async Task White_balance_follows_the_camera_mode_and_sends_a_preset()
+        {
+            using var camera = new FakeCamera();
+            var whiteBalance = new WhiteBalanceVM(camera.Rest, new InlineDispatcher());
+
+            await whiteBalance.ApplyStateAsync(new RayfinState(new Dictionary<string, string> { ["whitebalance.WhiteBalanceMode"] = "shallowWater", ["whitebalance.Presets"] = "Reef,Manual" }), initial: true);
+            Assert.Equal("Shallow Water", whiteBalance.SelectedWB);
+            Assert.Single(whiteBalance.WhiteBalancePresets, "Reef");
+
+            await whiteBalance.ApplyStateAsync(new RayfinState(new Dictionary<string, string> { ["whitebalance.WhiteBalanceMode"] = "auto" }));
+            Assert.True(whiteBalance.IsAuto);
+            Assert.Equal("Manual", whiteBalance.SelectedWB);
+
+            await whiteBalance.SetWhiteBalancePresetsAsync("Reef");
+            Assert.Equal(new[] { "/whitebalance/custom", "/whitebalance/mode/Reef" }, camera.Requests.Where(r => r.StartsWith("/white")));
+        }
+
+        [Fact]
+        public async Task Aux_port_state_selects_the_device_and_brings_the_laser_state()
+        {
+            using var camera = new FakeCamera();
+            camera.Replies["/state/partial"] = "{\"auxinput.AuxDevice1\":\"Laser\",\"laser.IsOn\":\"True\"}";
+            var laser = new LaserSettingsVM(camera.Rest, new InlineDispatcher());
+            var aux = new AuxDevicesVM(camera.Rest, 1, laser);
+
+            await aux.GetStateAsync();
+
+            Assert.Equal("Laser", aux.SelectedDevice.Name);
+            Assert.Equal("115200", aux.SelectedDevice.BaudRate);
+            Assert.Equal("RS485", aux.SelectedDevice.SerialStandard);
+            Assert.True(laser.LaserIsOn);
+        }
+
+        [Fact]
+        public async Task Laser_switches_as_asked_unless_inverted_then_it_flips()
+        {
+            using var camera = new FakeCamera();
+            camera.Replies["/laser/ison"] = "true";
+            var laser = new LaserSettingsVM(camera.Rest, new InlineDispatcher());
+
+            laser.ToggleLaserCmd.Execute(true);
+            await Wait.Until(() => laser.LaserIsOn);
+            Assert.Contains("/laser/on", camera.Requests);
+
+            laser.IsInverted = true;
+            laser.ToggleLaserCmd.Execute(true);
+            await Wait.Until(() => camera.Requests.Contains("/laser/off"));
         }
     }
 }

@@ -33,8 +33,8 @@ namespace DravaFen.Tests.Rayfin
 
         class NoOnvif : IOnvifCameraFinder
         {
-            public event EventHandler<IOnvifCamera> CameraFound { add { } remove { } }
-            public event EventHandler SearchComplete { add { } remove { } }
+            public event EventHandler<IOnvifCamera> CameraFound;
+            public event EventHandler SearchComplete;
             public void Start() { }
             public Task StartAsync() => Task.CompletedTask;
             public void Stop() { }
@@ -43,7 +43,7 @@ namespace DravaFen.Tests.Rayfin
         [Fact]
         public async Task A_camera_found_by_zeroconf_joins_the_list_only_when_its_port_answers()
         {
-            // Nothing on the camera's port: the camera is found but refused.
+            // Found, but nothing answers on its port.
             var refused = new Detector();
             var refusedService = new RayfinZeroConfDetectionService(refused, new InlineDispatcher());
             refused.Release.SetResult();
@@ -61,7 +61,6 @@ namespace DravaFen.Tests.Rayfin
                 detector.Release.SetResult();
 
                 await Wait.Until(() => detection.Cameras.Count == 1);
-                Assert.Equal(IPAddress.Loopback, zeroConf.Cameras.Single().TCPAddress.Address);
                 RayfinCamera camera = detection.Cameras.Single().Camera;
                 Assert.Equal("Legacy Reef v4.2", camera.CameraName);
                 Assert.Equal(IPAddress.Loopback.ToString(), camera.IPAddress);

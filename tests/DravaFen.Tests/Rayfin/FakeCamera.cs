@@ -8,14 +8,13 @@ using DravaFen.Features.Rayfin;
 namespace DravaFen.Tests.Rayfin
 {
     /// <summary>
-    /// Stands for a camera's REST answers on 127.0.0.1, at the port RestHelper always uses:
-    /// each route (below /api) gives its JSON reply, or 404 when none is set.
+    /// A camera's REST answers on 127.0.0.1 at RestHelper's port: a reply per route, else 404.
     /// </summary>
     sealed class FakeCamera : IDisposable
     {
-        readonly HttpListener listener = new HttpListener();
-        public readonly ConcurrentQueue<string> Requests = new ConcurrentQueue<string>();
-        public readonly ConcurrentDictionary<string, string> Replies = new ConcurrentDictionary<string, string>();
+        readonly HttpListener listener = new();
+        public readonly ConcurrentQueue<string> Requests = new();
+        public readonly ConcurrentDictionary<string, string> Replies = new();
 
         public FakeCamera()
         {

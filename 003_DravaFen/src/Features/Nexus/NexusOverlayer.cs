@@ -12,12 +12,12 @@ namespace DravaFen.Features.Nexus
     /// Draws the overlay layouts that a Nexus client sends onto a channel's character generator.
     /// Layouts are kept by their GUID; selecting one draws its regions as text items, each with
     /// its prefix, text and suffix, and the values the client sends later replace the text of the
-    /// region whose field key they name. Only one layout is drawn at a time.
+    /// region whose field key they name. Only one layout is drawn at a time, on the character
+    /// generator of the channel's preview.
     /// </summary>
     public class NexusOverlayer : INexusOverlay
     {
         private const string ItemPrefix = "Nexus";
-        private readonly PreviewVM preview;
         private readonly CoMLCharGenClass charGen;
         private readonly Dictionary<Guid, Layout> layouts = new();
         private readonly Dictionary<string, (Region Region, string ItemId)> drawn = new();
@@ -27,7 +27,6 @@ namespace DravaFen.Features.Nexus
 
         public NexusOverlayer(PreviewVM preview, CoMLCharGenClass charGen)
         {
-            this.preview = preview;
             this.charGen = charGen;
         }
 
