@@ -9,7 +9,12 @@ namespace DravaFen.Services
     {
         private static readonly Lazy<VideoCardService> videoCard = new Lazy<VideoCardService>(() => new VideoCardService());
 
-        public static string Sku { get; } = "dvro";
+        /// <summary>
+        /// Local media capture: recording of each channel and the grid, clips, RTSP output, Rayfin
+        /// and inspection. The inspection web servers take the grid and clip recordings, which the
+        /// start registers only with local media capture.
+        /// </summary>
+        public static string Sku { get; } = "localmediacapture";
 
         public static string ApplicationTitle { get; } = "SoldeNia DVR+O";
 

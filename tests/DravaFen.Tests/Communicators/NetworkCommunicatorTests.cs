@@ -29,10 +29,22 @@ namespace DravaFen.Tests.Communicators
             return next.Task.WaitAsync(Timeout);
         }
 
+        // Below the ephemeral ports: a client that retries a closed port could otherwise be given
+        // that same port as its own and connect to itself.
         private static int FreePort()
         {
-            using var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-            return ((IPEndPoint)probe.Client.LocalEndPoint).Port;
+            for (var port = Random.Shared.Next(20000, 32000); ; port++)
+            {
+                try
+                {
+                    var tcp = new TcpListener(IPAddress.Loopback, port);
+                    tcp.Start();
+                    tcp.Stop();
+                    using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, port));
+                    return port;
+                }
+                catch (SocketException) { }
+            }
         }
 
         private static EthernetAddress Loopback(int port) => new(IPAddress.Loopback, port);
@@ -110,6 +122,9 @@ namespace DravaFen.Tests.Communicators
             using var peer = new TcpClient();
             await peer.ConnectAsync(IPAddress.Loopback, port);
             Assert.StartsWith($"TCP Connected to {IPAddress.Loopback}:", (await notified).Message);
+            // The listener tells of the peer just before it marks itself connected.
+            for (var i = 0; i < 100 && !listener.IsConnected; i++)
+                await Task.Delay(10);
             Assert.True(listener.IsConnected);
         }
 

@@ -14,6 +14,7 @@ using DravaFen.Features.Identity;
 using DravaFen.Features.Location;
 using DravaFen.Features.Profiles;
 using DravaFen.Models;
+using DravaFen.Services;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.SignalR;
@@ -101,7 +102,7 @@ namespace DravaFen.Tests.Data
             _ = new IdentityController(connection, ("1.2.3", "group-7"));
             await Send(connection, "GetIdentity");
             var identity = (Dictionary<string, string>)(await Called("RegisterIdentity"))[0];
-            Assert.Equal((connection.ConnectionId, Environment.MachineName, "1.2.3", "group-7", "DVR+O", "True"),
+            Assert.Equal((connection.ConnectionId, Environment.MachineName, "1.2.3", "group-7", "DVR+O", SKUService.ShowStreaming.ToString()),
                 (identity["ConnectionId"], identity["ComputerName"], identity["Version"], identity["GroupId"], identity["Type"], identity["CanStream"]));
             Assert.InRange(DateTime.Parse(identity["StartTime"]).ToUniversalTime(), before.AddSeconds(-1), DateTime.UtcNow);
 

@@ -42,6 +42,9 @@ namespace DravaFen.Tests.Rayfin
             using var camera = new FakeCamera();
             camera.Replies["/time/ntp/isenabled"] = "false";
             var time = new RayfinTimeService(camera.Rest);
+            // The service reads the camera's state once on its own; its last read is the threshold.
+            for (var waited = 0; waited < 5000 && !camera.Requests.Contains("/time/ntp/driftthreshold"); waited += 10)
+                await Task.Delay(10);
             var changes = 0;
             time.ClockModeChanged += (_, m) => changes++;
 

@@ -15,7 +15,13 @@ namespace DravaFen.Tests.Settings003
     {
         private readonly DirectoryInfo dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "settings003-" + Guid.NewGuid()));
 
-        public void Dispose() => dir.Delete(true);
+        // The timed service of one test goes on saving into the folder, so a delete may race it.
+        public void Dispose()
+        {
+            for (var tries = 0; ; tries++)
+                try { dir.Delete(true); return; }
+                catch (IOException) when (tries < 20) { System.Threading.Thread.Sleep(50); }
+        }
 
         private FileInfo SettingsFile => new FileInfo(Path.Combine(dir.FullName, "settings.json"));
 

@@ -41,6 +41,15 @@ namespace DravaFen.Tests.Start
         }
 
         [Fact]
+        public void AnArgumentThatNoConstructorTakesIsLeftOver()
+        {
+            // The start builds the Rayfin detection service with a leading 0 that it does not take.
+            var file = new SimpleIoc().CreateInstance<FileInfo>(0, "settings.json");
+
+            Assert.Equal("settings.json", file.Name);
+        }
+
+        [Fact]
         public void TheLibraryLicencesAreRegisteredAgainAndAgainWithoutStoppingTheStart()
         {
             Assert.Null(Record.Exception(() =>

@@ -146,7 +146,7 @@ namespace SoldeNia.Core.Desktop.IOC
 
         public IEnumerable<TService> GetAllCreatedInstances<TService>() => GetAllCreatedInstances(typeof(TService)).Cast<TService>();
 
-        public T CreateInstance<T>(params object[] parameters) => (T)Create(DefaultKey, typeof(T), parameters, false);
+        public T CreateInstance<T>(params object[] parameters) => (T)Create(DefaultKey, typeof(T), parameters, true);
 
         /// <summary>
         /// The container fills the constructor's other parameters with what it holds under
