@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Linq;
 
 namespace SoldeNia.Standard.Extensions
@@ -18,7 +19,8 @@ namespace SoldeNia.Standard.Extensions
 
         /// <summary>
         /// Changes list in place until it holds the items of source, in their order: items already
-        /// there are kept or moved, the others inserted, and what is left over removed.
+        /// there are kept or moved (an observable collection raises a move), the others inserted,
+        /// and what is left over removed.
         /// </summary>
         public static void MakeEqualTo<T>(this IList<T> list, IEnumerable<T> source)
         {
@@ -27,23 +29,26 @@ namespace SoldeNia.Standard.Extensions
 
             for (int i = 0; i < items.Count; i++)
             {
-                if (i < list.Count && comparer.Equals(list[i], items[i]))
-                {
-                    continue;
-                }
-
-                int j = i + 1;
+                int j = i;
                 while (j < list.Count && !comparer.Equals(list[j], items[i]))
                 {
                     j++;
                 }
 
-                if (j < list.Count)
+                if (j == list.Count)
                 {
-                    list.RemoveAt(j);
+                    list.Insert(i, items[i]);
                 }
-
-                list.Insert(i, items[i]);
+                else if (j != i && list is ObservableCollection<T> observable)
+                {
+                    observable.Move(j, i);
+                }
+                else if (j != i)
+                {
+                    var kept = list[j];
+                    list.RemoveAt(j);
+                    list.Insert(i, kept);
+                }
             }
 
             while (list.Count > items.Count)
