@@ -200,7 +200,7 @@ namespace DravaFen.Tests.Communicators
             var relay = new DataRelayService();
             relay.Add(source);
             new DataRoutingService(relay).Add(destination, source);
-            var last = new LastReceivedService(relay, new DirectDispatcher());
+            var last = new LastReceivedService(relay, new InlineDispatcher());
             // The relay's notification comes after its DataReceived handlers have run.
             var noticed = Next<NotifyEventArgs>(h => relay.Notify += h);
             var routed = Next<string>(h => destination.DataReceived += h);
@@ -211,13 +211,6 @@ namespace DravaFen.Tests.Communicators
             Assert.Equal("depth=12", last.LastReceived[source]);
             await source.DisconnectAsync();
             await destination.DisconnectAsync();
-        }
-
-        private class DirectDispatcher : IDispatcher
-        {
-            public T Invoke<T>(Func<T> func) => func();
-
-            public void Invoke(Action action) => action();
         }
     }
 }

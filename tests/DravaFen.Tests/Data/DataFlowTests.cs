@@ -29,12 +29,6 @@ namespace DravaFen.Tests.Data
 
         public void Dispose() => Directory.Delete(dir, true);
 
-        internal class Inline : IDispatcher
-        {
-            public T Invoke<T>(Func<T> func) => func();
-            public void Invoke(Action action) => action();
-        }
-
         internal class Clock : ITimeSourceService
         {
             public DateTime Now() => new DateTime(2024, 5, 1, 13, 45, 2, 123);
@@ -65,7 +59,7 @@ namespace DravaFen.Tests.Data
         public async Task WizardInputIsRelayedAndRoutedToAnOutput()
         {
             var relay = new DataRelayService();
-            var inputs = new DataIOCollectionVM(relay, 0, new Inline());
+            var inputs = new DataIOCollectionVM(relay, 0, new InlineDispatcher());
             var wizard = new DataWizardService(inputs, relay, "Input");
             var selection = Kinds(typeof(NamedUDPBroadcastListener));
             selection.Selected = selection.Communicators.Last();
@@ -82,7 +76,7 @@ namespace DravaFen.Tests.Data
             outputs.Selected = outputs.Communicators.First();
             var output = (NamedUDPCommunicator)outputs.Communicator;
             Assert.True(await output.ConnectAsync(FreePort()));
-            new DataRoutingVM(new DataRoutingService(relay), 0, new Inline()) { InputToAdd = input }.Add(output);
+            new DataRoutingVM(new DataRoutingService(relay), 0, new InlineDispatcher()) { InputToAdd = input }.Add(output);
             var routed = Next<string>(h => output.DataReceived += h);
             using (var peer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
                 await peer.SendAsync(Encoding.UTF8.GetBytes("$SDDBT,12.3"), new IPEndPoint(IPAddress.Loopback, ((EthernetAddress)input.Address).Port));
@@ -113,9 +107,9 @@ namespace DravaFen.Tests.Data
                 new DataDefinition { Header = "$GPRMC", Definitions = { { 1, "Time" }, { 3, "Latitude" }, { 4, "LatitudeRef" }, { 5, "Longitude" }, { 6, "LongitudeRef" }, { 9, "Date" } } }
             }));
             var clock = new DataTimeSource(parsing) { DataSource = gps };
-            var collection = new DataIOCollectionVM(relay, 0, new Inline());
+            var collection = new DataIOCollectionVM(relay, 0, new InlineDispatcher());
             var clockVM = new DataTimeSourceVM(-1, collection, clock);
-            var location = new LocationService(parsing, new Inline());
+            var location = new LocationService(parsing, new InlineDispatcher());
 
             // Before a reading of the chosen source the clock is the computer's.
             await other.SendAsync("$GPRMC,101010,A,4807.038,S,01131.000,W,0,0,010199");

@@ -178,8 +178,8 @@ namespace DravaFen.Tests.Data
             {
                 new DataDefinition { Header = "$GPGLL", Definitions = { { 1, "Latitude" }, { 2, "LatitudeRef" }, { 3, "Longitude" }, { 4, "LongitudeRef" } } }
             }));
-            var location = new LocationService(parsing, new DataFlowTests.Inline());
-            _ = new ClientIOController(connection, new HubService(connection), new DataFlowTests.Inline(), null, new Windows(), null, location);
+            var location = new LocationService(parsing, new InlineDispatcher());
+            _ = new ClientIOController(connection, new HubService(connection), new InlineDispatcher(), null, new Windows(), null, location);
             await gps.SendAsync("$GPGLL,4916.45,N,12311.12,W,225444,A");
 
             await Send(connection, "GetVesselPositions", "caller-1");
@@ -208,7 +208,7 @@ namespace DravaFen.Tests.Data
             var profiles = new ProfileService(new SymeBex.Settings.AutoIncrementCRUD<Profile>(file), null, 1);
             _ = new ProfileController(profiles, connection, hubService, null);
             var names = new[] { new ChannelNameVM(1) };
-            _ = new ChannelController(null, connection, hubService, new DataFlowTests.Inline(), names);
+            _ = new ChannelController(null, connection, hubService, new InlineDispatcher(), names);
 
             await Send(connection, "PostCreateProfile", Tuple.Create("caller-1", new Profile { Name = "Day" }));
             var state = (JsonElement)(await Called("PostAsync", reply: "ProfileState"))[2];

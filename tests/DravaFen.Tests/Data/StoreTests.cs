@@ -35,7 +35,7 @@ namespace DravaFen.Tests.Data
             var crud = new JSONFileCRUD(file, new Binder());
             crud.Load();
             var settings = new SettingsService(crud);
-            var inputs = new DataIOCollectionVM(new DataRelayService(), 0, new DataFlowTests.Inline());
+            var inputs = new DataIOCollectionVM(new DataRelayService(), 0, new InlineDispatcher());
             inputs.Add(new NamedUDPCommunicator { Name = "Sonar" });
             settings.Register(new ChannelNameVM(1) { ChannelName = "Bow" });
             settings.Register(new ChannelNameVM(2) { ChannelName = "Stern" });
@@ -51,7 +51,7 @@ namespace DravaFen.Tests.Data
             var loaded = new SettingsService(reopened);
             var stern = new ChannelNameVM(2);
             var logging = new DataLoggingVM(0);
-            var newInputs = new DataIOCollectionVM(new DataRelayService(), 0, new DataFlowTests.Inline());
+            var newInputs = new DataIOCollectionVM(new DataRelayService(), 0, new InlineDispatcher());
             loaded.Register(stern);
             loaded.Register(logging);
             loaded.Register(newInputs);

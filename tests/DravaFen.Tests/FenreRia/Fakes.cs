@@ -24,16 +24,6 @@ namespace DravaFen.Tests.FenreRia
         public Task LogAsync(string data, FileInfo file) => LogAsync(data);
     }
 
-    /// <summary>
-    /// Runs work at once on the calling thread, as a UI thread that is free would.
-    /// </summary>
-    class InlineDispatcher : IDispatcher
-    {
-        public T Invoke<T>(Func<T> func) => func();
-
-        public void Invoke(Action action) => action();
-    }
-
     static class Wait
     {
         /// <summary>

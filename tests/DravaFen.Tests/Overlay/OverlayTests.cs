@@ -29,7 +29,7 @@ namespace DravaFen.Tests.Overlay
     public class OverlayTests : IDisposable
     {
         private readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "overlay-" + Guid.NewGuid())).FullName;
-        private readonly IDispatcher dispatcher = new Inline();
+        private readonly IDispatcher dispatcher = new InlineDispatcher();
 
         public void Dispose() => Directory.Delete(dir, true);
 
@@ -319,13 +319,6 @@ namespace DravaFen.Tests.Overlay
             chargen.AddNewItem("<item/>", 0, 0, 1, 1, ref id);
             chargen.SetItemProperties(id, "cg-props::pos-x", x.ToString());
             chargen.SetItemProperties(id, "cg-props::pos-y", y.ToString());
-        }
-
-        private class Inline : IDispatcher
-        {
-            public T Invoke<T>(Func<T> func) => func();
-
-            public void Invoke(Action action) => action();
         }
 
         private class Clock : ITimeSourceService

@@ -67,7 +67,7 @@ namespace DravaFen.Tests.Recording
 
             // The view model shows recorder errors in a message box, which needs WPF: tests that
             // make a recorder fail leave it out.
-            public SoldeNiaRecorderVM NewVM() => new SoldeNiaRecorderVM(0, Recorder, new FenreRia.InlineDispatcher(), null, Stats);
+            public SoldeNiaRecorderVM NewVM() => new SoldeNiaRecorderVM(0, Recorder, new InlineDispatcher(), null, Stats);
 
             public string EngineFile()
             {

@@ -11,13 +11,6 @@ using System.Threading.Tasks;
 
 namespace DravaFen.Tests.Settings
 {
-    public class InlineDispatcher : IDispatcher
-    {
-        public T Invoke<T>(Func<T> func) => func();
-
-        public void Invoke(Action action) => action();
-    }
-
     public class SettingsTests : IDisposable
     {
         private readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "settings-" + Guid.NewGuid())).FullName;

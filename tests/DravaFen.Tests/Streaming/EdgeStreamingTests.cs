@@ -80,7 +80,7 @@ namespace DravaFen.Tests.Streaming
         {
             var channel = Channel(0);
             await channel.Input.StartAsync();
-            var sources = new EdgeSourcesService(Array.Empty<EdgeSource>(), new (EdgeOutputService, Func<string>)[] { (channel.Output, () => channel.Output.Address) }, new FenreRia.InlineDispatcher());
+            var sources = new EdgeSourcesService(Array.Empty<EdgeSource>(), new (EdgeOutputService, Func<string>)[] { (channel.Output, () => channel.Output.Address) }, new InlineDispatcher());
             int port = API.RestControllerTests.FreePort();
             using var web = new WebServer(o => o.WithUrlPrefix($"http://127.0.0.1:{port}/"))
                 .WithWebApi("/api/edge", m => m.WithController(() => new RestEdgeController(new[] { channel.Output }, sources)));
