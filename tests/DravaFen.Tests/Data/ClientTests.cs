@@ -29,15 +29,6 @@ namespace DravaFen.Tests.Data
 
         public void Dispose() => Directory.Delete(dir, true);
 
-        private static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
-
         // The local API's controllers are internal to the program: m.WithController(() => new T(args)).
         private static void WithController(WebApiModule m, string name, params object[] args)
         {
@@ -54,7 +45,7 @@ namespace DravaFen.Tests.Data
             // Channels need the video inputs, whose view models need WPF: the profiles here have
             // none, and nothing reaches the channel service.
             var profiles = new ProfileService(crud, null, 1);
-            var port = FreePort();
+            var port = API.RestControllerTests.FreePort();
             using var server = new WebServer(HttpListenerMode.EmbedIO, $"http://127.0.0.1:{port}");
             _ = server
                 .WithLocalSessionManager()

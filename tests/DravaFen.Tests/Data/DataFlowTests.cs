@@ -19,6 +19,7 @@ using SymeBex.Communicators.Interfaces;
 using SymeBex.Interfaces;
 using SymeBex.Services;
 using SymeBex.ViewModels;
+using static DravaFen.Tests.Communicators.NetworkCommunicatorTests;
 
 namespace DravaFen.Tests.Data
 {
@@ -32,13 +33,6 @@ namespace DravaFen.Tests.Data
         internal class Clock : ITimeSourceService
         {
             public DateTime Now() => new DateTime(2024, 5, 1, 13, 45, 2, 123);
-        }
-
-        internal static Task<T> Next<T>(Action<EventHandler<T>> subscribe)
-        {
-            var next = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
-            subscribe((_, e) => next.TrySetResult(e));
-            return next.Task.WaitAsync(TimeSpan.FromSeconds(5));
         }
 
         private static EthernetAddress FreePort()

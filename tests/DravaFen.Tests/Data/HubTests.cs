@@ -146,8 +146,8 @@ namespace DravaFen.Tests.Data
             var connection = Connection();
             await connection.StartAsync();
             var receiving = new SignalRReceivingService(connection) { Delay = 300 };
-            var received = DataFlowTests.Next<string>(h => receiving.Received += h);
-            var dataReceived = DataFlowTests.Next<string>(h => receiving.DataReceived += h);
+            var received = Communicators.NetworkCommunicatorTests.Next<string>(h => receiving.Received += h);
+            var dataReceived = Communicators.NetworkCommunicatorTests.Next<string>(h => receiving.DataReceived += h);
             var sent = DateTime.UtcNow;
             await Send(connection, "Receive", "{\"Data\":\"DEPTH 12\"}");
             Assert.Equal("{\"Data\":\"DEPTH 12\"}", await received);
