@@ -20,6 +20,16 @@ namespace DravaFen.Tests.Settings
         public void Dispose() => Directory.Delete(dir, true);
 
         [Fact]
+        public void FirstStartInAnEmptyFolderOpensTheSettingsFolderThatTheAppConsolidates()
+        {
+            // App.InitIOC: new SubCXDoc("Settings\\DravaFen.xml"), then ConsolidateSettings lists the folder.
+            var settings = new SubCXDoc(dir + "\\Settings\\DravaFen.xml");
+
+            Assert.Empty(Directory.GetFiles(File("Settings"), "*.xml"));
+            Assert.Empty(settings.LoadAll());
+        }
+
+        [Fact]
         public void XmlDocumentKeepsValuesNestingOrderAndAttributesAcrossReopening()
         {
             var doc = new SubCXDoc(File("a.xml"), false);

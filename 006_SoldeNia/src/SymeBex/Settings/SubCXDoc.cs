@@ -35,23 +35,24 @@ namespace SymeBex.Settings
         }
 
         /// <summary>
-        /// A file that does not exist yet gives an empty document; the file is made on the first
-        /// change.
+        /// A file that does not exist yet gives an empty document and its folder; the file is made
+        /// on the first change. A "\" in the name is this system's folder separator.
         /// </summary>
         public void Open(string fileName, bool isEncrypted)
         {
             lock (sync)
             {
-                FileName = fileName;
+                FileName = fileName.Replace('\\', Path.DirectorySeparatorChar);
                 this.isEncrypted = isEncrypted;
 
-                if (!File.Exists(fileName))
+                if (!File.Exists(FileName))
                 {
+                    Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(FileName)));
                     document = new XDocument(new XElement(RootName));
                     return;
                 }
 
-                var bytes = File.ReadAllBytes(fileName);
+                var bytes = File.ReadAllBytes(FileName);
                 if (isEncrypted)
                 {
                     bytes = Unprotect(bytes);
