@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using System.Reflection;
 
 namespace DravaFen.Services
 {
@@ -10,11 +12,13 @@ namespace DravaFen.Services
         private static readonly Lazy<VideoCardService> videoCard = new Lazy<VideoCardService>(() => new VideoCardService());
 
         /// <summary>
-        /// Local media capture: recording of each channel and the grid, clips, RTSP output, Rayfin
-        /// and inspection. The inspection web servers take the grid and clip recordings, which the
+        /// The SKU that the program is built as (the build's Sku property, localmediacapture by
+        /// default): recording of each channel and the grid, clips, RTSP output, Rayfin and
+        /// inspection. The inspection web servers take the grid and clip recordings, which the
         /// start registers only with local media capture.
         /// </summary>
-        public static string Sku { get; } = "localmediacapture";
+        public static string Sku { get; } = typeof(SKUService).Assembly
+            .GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "Sku").Value;
 
         public static string ApplicationTitle { get; } = "SoldeNia DVR+O";
 
@@ -58,7 +62,11 @@ namespace DravaFen.Services
 
         public static bool ShowDataOutput { get; } = true;
 
-        public static bool UseProfiles { get; } = false;
+        /// <summary>
+        /// The profile API's controller takes the ClientIOService, which the start registers only
+        /// with streaming.
+        /// </summary>
+        public static bool UseProfiles => ShowStreaming;
 
         /// <summary>
         /// The GPU H.264 encoder is offered on machines with a Quadro video card.
