@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -10,6 +11,7 @@ using DravaFen.Features.DataSync;
 using DravaFen.Features.Location;
 using DravaFen.Features.Stills;
 using DravaFen.Services;
+using Newtonsoft.Json;
 using SoldeNia.Core;
 using SoldeNia.Core.Features.DefinedData;
 using SoldeNia.Core.Interfaces;
@@ -86,6 +88,26 @@ namespace DravaFen.Tests.Data
             var tcp = new NamedTCPCommunicator { Address = new EthernetAddress(IPAddress.Loopback, ((IPEndPoint)closed.LocalEndpoint).Port) };
             Assert.False(await wizard.AddAsync(tcp));
             Assert.Single(inputs.Communicators);
+        }
+
+        [Fact]
+        public void ShippedDefinitionsNameTheFieldsTheConsumersRead()
+        {
+            // Read as ViewModelLocator reads it from beside the program.
+            var definitions = JsonConvert.DeserializeObject<List<DataDefinition>>(File.ReadAllText(
+                Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "datadefinitions.json")));
+            var defined = new DataDefiningService(definitions).Define(
+                "$GPRMC,123519.50,A,4807.038,N,01131.000,E,022.4,084.4,230394,003.1,W*6A\n" +
+                "$GPGGA,123519,4807.038,N,01131.000,E,1,08,0.9,545.4,M,46.9,M,,*47\n" +
+                "$SDDPT,12.5,0.3*6C\n$SDDBT,7.8,f,2.4,M,1.3,F*0B\n$HEHDT,274.07,T*03");
+
+            Assert.Equal("123519.50", defined["Time"]);
+            Assert.Equal("230394", defined["Date"]);
+            Assert.Equal(("4807.038", "N", "01131.000", "E"), (defined["Latitude"], defined["LatitudeRef"], defined["Longitude"], defined["LongitudeRef"]));
+            Assert.Equal("545.4", defined["OrthometricHeight"]);
+            Assert.Equal("12.5", defined["Depth"]);
+            Assert.Equal("2.4", defined["AltitudeMeter"]);
+            Assert.Equal("274.07", defined["Heading"]);
         }
 
         [Fact]
