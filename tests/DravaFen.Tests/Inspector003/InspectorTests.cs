@@ -9,6 +9,7 @@ using DravaFen.Features.Recording;
 using DravaFen.Features.Stills;
 using DravaFen.Services;
 using MPLATFORMLib;
+using SoldeNia.Core.Desktop.IOC;
 using SoldeNia.Core.Features.DefinedData;
 using SoldeNia.Core.Interfaces;
 using SymeBex.DVR.Features.Encoding;
@@ -156,6 +157,29 @@ namespace DravaFen.Tests.Inspector003
             saved.RecentInspections.Add("d");
             recent.ApplySettingsAsync(saved);
             Assert.Equal(new[] { "a", "d" }, recent.RecentInspections);
+        }
+
+        [Fact]
+        public void TheInspectorsAudioAnswersFromItsStreamAndWriter()
+        {
+            // The routes' InspectorService holds PreviewVMs, whose fields are WPF types, so the
+            // audio routes are driven here on the service as the locator's container makes it.
+            var ioc = new SimpleIoc();
+            ioc.Register<ITimeSourceService>(() => new Clock());
+            var audio = ioc.CreateInstance<InspectorAudioService>();
+
+            Assert.False(audio.IsConnected());
+            audio.OpenAudioStream("srt://127.0.0.1:9000");
+            Assert.True(audio.IsConnected());
+            audio.AudioInput.FileNameGet(out var address);
+            Assert.Equal("srt://127.0.0.1:9000", address);
+
+            Assert.False(audio.IsRecording());
+            audio.SaveAsSeparateFile = true;
+            audio.StartRecording(Path.Combine(dir, "dive.mp3"));
+            Assert.True(audio.IsRecording());
+            audio.SetDirectory(dir);
+            Assert.Equal(dir + @"\140709.mp3", audio.Path);
         }
     }
 }

@@ -108,6 +108,22 @@ namespace DravaFen.Tests.Rayfin
         }
 
         [Fact]
+        public async Task File_templates_reach_the_camera_with_plain_placeholders()
+        {
+            using var camera = new FakeCamera();
+            var files = new RayfinFileService(camera.Rest);
+            await files.SetRecordingDirectoryTemplate("Dive 7/${date}");
+            await files.SetRecordingFilenameTemplate("${time}");
+            await files.SetStillDirectoryTemplate("Stills/${date}");
+            await files.SetStillFilenameTemplate("${time}_still");
+            Assert.Equal(new[]
+            {
+                "/recording/directorytemplate/Dive 7/{date}", "/recording/filenametemplate/{time}",
+                "/still/directorytemplate/Stills/{date}", "/still/filenametemplate/{time}_still"
+            }, camera.Requests.Where(r => r.Contains("template")).Select(Uri.UnescapeDataString));
+        }
+
+        [Fact]
         public async Task Shallow_depth_from_the_camera_data_switches_the_laser_off_and_back()
         {
             using var camera = new FakeCamera();

@@ -14,6 +14,15 @@ namespace DravaFen.Features.Inspector
         private readonly ITimeSourceService timeSource;
         private RelayCommand<bool> toggleSaveCmd;
 
+        public InspectorAudioService(ITimeSourceService timeSource)
+        {
+            this.timeSource = timeSource;
+            AudioInput = new MFileClass();
+            audioWriter = new MWriterClass();
+            AudioInput.OnEventSafe += AudioInput_OnEventSafe;
+            audioWriter.OnEventSafe += AudioWriter_OnEventSafe;
+        }
+
         public MFileClass AudioInput { get; }
         public string Path { get; private set; }
         public bool SaveAsSeparateFile { get; set; }

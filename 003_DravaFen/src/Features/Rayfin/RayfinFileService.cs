@@ -144,11 +144,9 @@ namespace DravaFen.Features.Rayfin
             // camera rejects it.
             RecordingDirectory = value;
             IsRefreshRequired = false;
-            var temp = Uri.EscapeDataString(RecordingDirectory);
-            // The camera takes placeholders as "{name}", so the "$" is dropped after escaping; for
-            // example "${date}" becomes "%24%7Bdate%7D" and escaping leaves no literal "${", so
-            // the Replace matches only when escaping leaves braces unchanged.
-            var response = await restHelper.RestGetResponseAsync("/recording/directorytemplate/" + temp.Replace("${", "{"));
+            // The camera takes placeholders as "{name}", so the "$" is dropped before escaping.
+            var temp = Uri.EscapeDataString(RecordingDirectory.Replace("${", "{"));
+            var response = await restHelper.RestGetResponseAsync("/recording/directorytemplate/" + temp);
 
             if (!response.IsSuccessStatusCode)
             {
@@ -167,8 +165,8 @@ namespace DravaFen.Features.Rayfin
 
             RecordingFilename = value;
             IsRefreshRequired = false;
-            var temp = Uri.EscapeDataString(RecordingFilename);
-            var response = await restHelper.RestGetResponseAsync("/recording/filenametemplate/" + temp.Replace("${", "{"));
+            var temp = Uri.EscapeDataString(RecordingFilename.Replace("${", "{"));
+            var response = await restHelper.RestGetResponseAsync("/recording/filenametemplate/" + temp);
 
             if (!response.IsSuccessStatusCode)
             {
@@ -185,8 +183,8 @@ namespace DravaFen.Features.Rayfin
         {
             StillDirectory = value;
             IsRefreshRequired = false;
-            var temp = Uri.EscapeDataString(StillDirectory);
-            var response = await restHelper.RestGetResponseAsync("/still/directorytemplate/" + temp.Replace("${", "{"));
+            var temp = Uri.EscapeDataString(StillDirectory.Replace("${", "{"));
+            var response = await restHelper.RestGetResponseAsync("/still/directorytemplate/" + temp);
 
             if (!response.IsSuccessStatusCode)
             {
@@ -200,8 +198,8 @@ namespace DravaFen.Features.Rayfin
         {
             StillFilename = value;
             IsRefreshRequired = false;
-            var temp = Uri.EscapeDataString(StillFilename);
-            var response = await restHelper.RestGetResponseAsync("/still/filenametemplate/" + temp.Replace("${", "{"));
+            var temp = Uri.EscapeDataString(StillFilename.Replace("${", "{"));
+            var response = await restHelper.RestGetResponseAsync("/still/filenametemplate/" + temp);
 
             if (!response.IsSuccessStatusCode)
             {

@@ -218,7 +218,7 @@ namespace DravaFen.Features.Recording
             }
         }
         [JsonIgnore]
-        public RelayCommand StartCmd => startCmd ?? (startCmd = new RelayCommand(async () => await recorder.StartAsync().ConfigureAwait(false), () => RecordingState == RecordingStates.Idle));
+        public RelayCommand StartCmd => startCmd ?? (startCmd = new RelayCommand(async () => await recorder.StartAsync().ConfigureAwait(false), () => RecordingState == RecordingStates.Idle || RecordingState == RecordingStates.Stopped));
         [JsonIgnore]
         public RelayCommand StopCmd => stopCmd ?? (stopCmd = new RelayCommand(async () => await recorder.StopAsync().ConfigureAwait(false), () => RecordingState == RecordingStates.Starting || RecordingState == RecordingStates.Recording));
 
