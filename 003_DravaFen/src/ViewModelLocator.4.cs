@@ -309,6 +309,7 @@ namespace DravaFen
 
             var preview = new SoldeNiaPreview(channelIndex);
             ioc.Register(() => preview, key);
+            ioc.Register(() => new[] { preview }, key);
             ioc.Register(() => listPlugins.AsEnumerable(), key);
 
             var previewInputs = listPreviewInputs.ToArray();

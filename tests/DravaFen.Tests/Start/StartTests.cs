@@ -5,6 +5,12 @@ using System.IO;
 using System.Linq;
 using SoldeNia.Core.Desktop.IOC;
 using DravaFen.Features.Data;
+using DravaFen.Features.VideoOutput;
+using MPLATFORMLib;
+using SoldeNia.Core.Desktop.Messaging.Interfaces;
+using SymeBex.DVR.Helpers;
+using SymeBex.FenreRia.Models;
+using SymeBex.FenreRia.Services;
 using SymeBex.Communicators.Interfaces;
 using SymeBex.Helpers;
 
@@ -28,6 +34,25 @@ namespace DravaFen.Tests.Start
             Assert.Same(outputs, outputSelection.Communicators);
             // A key under which nothing fits is refused rather than filled from elsewhere.
             Assert.ThrowsAny<Exception>(() => ioc.CreateInstance<DataSelectionVM>("communicationNone"));
+        }
+
+        [Fact]
+        public void AChannelsVideoOutputIsBuiltOnTheChannelsPreview()
+        {
+            // Registered as CreateVideoAsync registers them for channel 1.
+            var ioc = new SimpleIoc();
+            var preview = new SoldeNiaPreview(1);
+            ioc.Register(() => new SoldeNiaFileClass(), "1");
+            ioc.Register<IDialogService>(() => null);
+            ioc.Register(() => new VideoScalingService());
+            ioc.Register(() => preview, "1");
+            ioc.Register(() => new[] { preview }, "1");
+
+            var output = ioc.CreateInstance<VideoOutputVM>("1", OutputHelper.GetValidOutputs(), 1, new MRendererClass());
+
+            // The settings-only constructor leaves both lists unset.
+            Assert.NotNull(output.Outputs);
+            Assert.NotNull(output.VideoFormats);
         }
 
         [Fact]
