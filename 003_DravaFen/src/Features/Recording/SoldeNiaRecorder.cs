@@ -714,7 +714,7 @@ namespace DravaFen.Features.Recording
             }
 
             MPLATFORMLib.MFrame frame;
-            (input as MixedInput).GetMObject().ObjectFrameGet(out frame, string.Empty);
+            input.GetMObject().ObjectFrameGet(out frame, string.Empty);
             frame.FrameVideoGetHbitmap(out var hBitmap);
             using var bitmap = System.Drawing.Image.FromHbitmap(new IntPtr(hBitmap));
             using var ms = new MemoryStream();
