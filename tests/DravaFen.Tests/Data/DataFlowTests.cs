@@ -14,7 +14,6 @@ using DravaFen.Services;
 using Newtonsoft.Json;
 using SoldeNia.Core;
 using SoldeNia.Core.Features.DefinedData;
-using SoldeNia.Core.Interfaces;
 using SymeBex;
 using SymeBex.Communicators.DataTypes;
 using SymeBex.Communicators.Interfaces;
@@ -32,10 +31,7 @@ namespace DravaFen.Tests.Data
 
         public void Dispose() => Directory.Delete(dir, true);
 
-        internal class Clock : ITimeSourceService
-        {
-            public DateTime Now() => new DateTime(2024, 5, 1, 13, 45, 2, 123);
-        }
+        internal static readonly DateTime Time = new DateTime(2024, 5, 1, 13, 45, 2, 123);
 
         private static EthernetAddress FreePort()
         {
@@ -152,7 +148,7 @@ namespace DravaFen.Tests.Data
         [Fact]
         public async Task DataIsLoggedToTheParsedPathWithTheTimeSource()
         {
-            var clock = new Clock();
+            var clock = new FixedClock(Time);
             var relay = new DataRelayService();
             var source = new CompositeDataReceiver();
             relay.Add(source);
@@ -183,7 +179,7 @@ namespace DravaFen.Tests.Data
         public void PathTemplatesFillTimeChannelAndTypeTokens()
         {
             var name = "Port";
-            var parser = new PathParsingService(2, () => name, new Clock(), "Stills");
+            var parser = new PathParsingService(2, () => name, new FixedClock(Time), "Stills");
             var template = Path.Combine(dir, "${type}", "${channelname}_${channel}", "${yyyy}-${MM}-${dd} ${HH}${mm}${ss}.${fff} ${tag}");
             Assert.Equal(Path.Combine(dir, "Stills", "Port_2", "2024-05-01 134502.123 ${tag}"), parser.Parse(template));
             name = "Bow";

@@ -69,7 +69,7 @@ namespace DravaFen.Tests.Data
             // Without embedded data the timecode input shows the whole picture; a hard reset stops
             // the camera and starts it again on the address it had.
             camera = new Camera();
-            var timecode = new EmbeddedTimecodeInput(camera, new DataFlowTests.Clock());
+            var timecode = new EmbeddedTimecodeInput(camera, new FixedClock(DataFlowTests.Time));
             var states = new List<bool?>();
             timecode.IsStartedChanged += (_, e) => states.Add(e);
             await timecode.StartAsync("rtsp://camera/ch0");
@@ -84,7 +84,7 @@ namespace DravaFen.Tests.Data
         [Fact]
         public async Task MixersWidenThePictureAndWriteTheTimeAsThirtyTwoBars()
         {
-            var clock = new DataFlowTests.Clock();
+            var clock = new FixedClock(DataFlowTests.Time);
             var mixer = new TimecodeMixer(Source(1920, 1080), clock);
             var chargen = (CoMLCharGenClass)typeof(TimecodeMixer).GetField("chargen", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(mixer);
             chargen.GetItemsCount(out var bars);

@@ -38,19 +38,14 @@ namespace DravaFen.Tests.Inspector003
 
         public void Dispose() => Directory.Delete(dir, true);
 
-        private class Clock : ITimeSourceService
-        {
-            public DateTime Now() => Time;
-        }
-
         private string[] Lines(params string[] path) => File.ReadAllLines(Path.Combine(new[] { dir }.Concat(path).ToArray()));
 
         [Fact]
         public async Task EventsAreKeptWithTheFolderAndLoggedWithTheirData()
         {
             var repo = new DefinedDataRepo(relay, new DataDefiningService(new[] { new DataDefinition { Header = "$SDDPT", Definitions = { { 1, "Depth" } } } }));
-            var parsing = new PathParsingService(0, () => "Cam", new Clock(), "Events");
-            var events = new EventsService(new EventLogger(fileLogger, parsing, new Clock()), repo, new Clock());
+            var parsing = new PathParsingService(0, () => "Cam", new FixedClock(Time), "Events");
+            var events = new EventsService(new EventLogger(fileLogger, parsing, new FixedClock(Time)), repo, new FixedClock(Time));
             events.SetInspectionDirectory(dir);
             await sensors.SendAsync("$SDDPT,12.5");
 
@@ -83,11 +78,11 @@ namespace DravaFen.Tests.Inspector003
         [Fact]
         public async Task InspectionDataIsLoggedWhileStartedAndSplitIntoNumberedFiles()
         {
-            var operations = new OperationLogger(fileLogger, new Clock());
+            var operations = new OperationLogger(fileLogger, new FixedClock(Time));
             await operations.LogAsync("not written: no inspection yet");
             operations.InspectionDirectory = new DirectoryInfo(dir);
-            var parsing = new PathParsingService(1, () => "Cam", new Clock(), "Data");
-            var data = new InspectionDataLoggingService(relay, fileLogger, operations, parsing, new Clock());
+            var parsing = new PathParsingService(1, () => "Cam", new FixedClock(Time), "Data");
+            var data = new InspectionDataLoggingService(relay, fileLogger, operations, parsing, new FixedClock(Time));
 
             await sensors.SendAsync("$before");
             await data.StartAsync(new DirectoryInfo(dir), "/${type}/${channelname}/");
@@ -119,14 +114,14 @@ namespace DravaFen.Tests.Inspector003
         {
             var engine = new MWriterClass();
             var writer = new SoldeNiaWriter("mp4", string.Empty, "test", new VideoScalingService(), engine, new RecordingStatsService(engine));
-            var parsing = new PathParsingService(3, () => "Cam", new Clock(), "Videos");
+            var parsing = new PathParsingService(3, () => "Cam", new FixedClock(Time), "Videos");
             var input = new FenreRiaSource();
             await input.StartAsync();
             var recorder = new SoldeNiaRecorder(new IPreviewInput[] { input }, new[] { "mpeg4" }, writer, parsing, parsing) { FilenameTemplate = "" };
             var grid = new MultiChannelRecorder(new[] { recorder }, new GridMode());
             var gridPaths = new GridPathSourceService(new PathService(0, parsing));
             gridPaths.SetBaseDirectory(new DirectoryInfo(dir));
-            _ = new VideoLogger(grid, fileLogger, gridPaths, new Clock(), r => 4);
+            _ = new VideoLogger(grid, fileLogger, gridPaths, new FixedClock(Time), r => 4);
 
             grid.SetFilename(Path.Combine(dir, "${channel}.mp4"));
             await grid.StartAsync();
@@ -165,7 +160,7 @@ namespace DravaFen.Tests.Inspector003
             // The routes' InspectorService holds PreviewVMs, whose fields are WPF types, so the
             // audio routes are driven here on the service as the locator's container makes it.
             var ioc = new SimpleIoc();
-            ioc.Register<ITimeSourceService>(() => new Clock());
+            ioc.Register<ITimeSourceService>(() => new FixedClock(Time));
             var audio = ioc.CreateInstance<InspectorAudioService>();
 
             Assert.False(audio.IsConnected());

@@ -7,7 +7,6 @@ using MLCHARGENLib;
 using MPLATFORMLib;
 using SoldeNia.Core.Desktop.IOC;
 using SoldeNia.Core.Features.DefinedData;
-using SoldeNia.Core.Interfaces;
 using SymeBex;
 using SymeBex.Communicators.DataTypes;
 using SymeBex.Communicators.Interfaces;
@@ -173,7 +172,7 @@ namespace DravaFen.Tests.Overlay
         {
             var settings = Doc("kinds.xml");
             var now = new DateTime(2024, 1, 2, 3, 4, 5);
-            var clock = new DateTimeVM("Overlay000", settings, dispatcher, new Clock(now));
+            var clock = new DateTimeVM("Overlay000", settings, dispatcher, new FixedClock(now));
             await Until(() => clock.TextOverlay == now.ToString("yyyy/MM/dd") + " 03:04:05");
             clock.ShowDate = false;
             await Until(() => clock.TextOverlay == " 03:04:05");
@@ -319,15 +318,6 @@ namespace DravaFen.Tests.Overlay
             chargen.AddNewItem("<item/>", 0, 0, 1, 1, ref id);
             chargen.SetItemProperties(id, "cg-props::pos-x", x.ToString());
             chargen.SetItemProperties(id, "cg-props::pos-y", y.ToString());
-        }
-
-        private class Clock : ITimeSourceService
-        {
-            private readonly DateTime now;
-
-            public Clock(DateTime now) => this.now = now;
-
-            public DateTime Now() => now;
         }
 
         private class RecordingTimer : IRecordingTimer

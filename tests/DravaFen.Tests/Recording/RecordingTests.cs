@@ -15,7 +15,6 @@ using DravaFen.Services;
 using EmbedIO;
 using EmbedIO.WebApi;
 using MPLATFORMLib;
-using SoldeNia.Core.Interfaces;
 using SymeBex.DVR.Features.Encoding;
 using SymeBex.DVR.Services;
 using SymeBex.Enums;
@@ -37,11 +36,6 @@ namespace DravaFen.Tests.Recording
 
         public void Dispose() => Directory.Delete(dir, true);
 
-        private class Clock : ITimeSourceService
-        {
-            public DateTime Now() => Time;
-        }
-
         private class GridMode : IGridModeTracker
         {
             public bool IsActive { get; set; } = true;
@@ -61,7 +55,7 @@ namespace DravaFen.Tests.Recording
                 Engine.PropsSet("writer.buffers", "200");
                 Stats = new RecordingStatsService(Engine);
                 var writer = new SoldeNiaWriter("mp4", string.Empty, "test", new VideoScalingService(), Engine, Stats);
-                var parsing = new PathParsingService(index, () => "Cam" + index, new Clock(), "Videos");
+                var parsing = new PathParsingService(index, () => "Cam" + index, new FixedClock(Time), "Videos");
                 Recorder = new SoldeNiaRecorder(new IPreviewInput[] { Input }, new[] { "mpeg4", "n264" }, writer, parsing, parsing);
             }
 

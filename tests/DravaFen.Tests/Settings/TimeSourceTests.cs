@@ -1,6 +1,5 @@
 using SoldeNia.Core;
 using SoldeNia.Core.Desktop.ViewModels;
-using SoldeNia.Core.Interfaces;
 using System;
 using System.Threading.Tasks;
 
@@ -8,20 +7,18 @@ namespace DravaFen.Tests.Settings
 {
     public class TimeSourceTests
     {
-        private class FixedClock : ITimeSourceService
+        private static readonly DateTime Day = new DateTime(2020, 1, 2);
+
+        private class OtherClock : FixedClock
         {
-            public DateTime Time = new DateTime(2020, 1, 2);
-
-            public DateTime Now() => Time;
+            public OtherClock() : base(Day) { }
         }
-
-        private class OtherClock : FixedClock { }
 
         [Fact]
         public void CompositeAnswersFromTheSelectedClock()
         {
             var pc = new InternalClockTimeSource();
-            var data = new FixedClock();
+            var data = new FixedClock(Day);
             var composite = new CompositeTimeSource(pc, data);
 
             Assert.Same(pc, composite.SelectedTimeSource);
@@ -34,11 +31,11 @@ namespace DravaFen.Tests.Settings
         [Fact]
         public async Task TimeSourceVMSelectsTheClockOfTheStoredTypeOrTheFirst()
         {
-            var first = new FixedClock();
+            var first = new FixedClock(Day);
             var other = new OtherClock { Time = new DateTime(1999, 9, 9) };
             var vm = new TimeSourceVM(new CompositeTimeSource(first, other));
 
-            var stored = new TimeSourceVM(new CompositeTimeSource(new FixedClock(), new OtherClock()));
+            var stored = new TimeSourceVM(new CompositeTimeSource(new FixedClock(Day), new OtherClock()));
             stored.Source.SelectedTimeSource = stored.Source.TimeSourceServices[1];
             await vm.ApplySettingsAsync(stored);
             Assert.Same(other, vm.Source.SelectedTimeSource);

@@ -20,7 +20,6 @@ using SixLabors.ImageSharp.Metadata.Profiles.Exif;
 using SixLabors.ImageSharp.PixelFormats;
 using SoldeNia.Core.Features.DefinedData;
 using SoldeNia.Core;
-using SoldeNia.Core.Interfaces;
 using SymeBex.DVR.Features.Encoding;
 using SymeBex.DVR.Services;
 using SymeBex.FenreRia.Interfaces;
@@ -38,7 +37,7 @@ namespace DravaFen.Tests.Stills
         private readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "stills-" + Guid.NewGuid())).FullName;
         private readonly DataRelayService relay = new DataRelayService();
         private readonly CompositeDataReceiver sensors = new CompositeDataReceiver();
-        private readonly PathParsingService parsing = new PathParsingService(2, () => "Bow Cam", new Clock(), "Stills");
+        private readonly PathParsingService parsing = new PathParsingService(2, () => "Bow Cam", new FixedClock(Time), "Stills");
         private readonly PathService pathService;
         private readonly PicturePathVM pathVM;
         private readonly PictureSavingService saver;
@@ -53,15 +52,10 @@ namespace DravaFen.Tests.Stills
             }));
             pathService = new PathService(2, parsing);
             pathVM = new PicturePathVM(2, pathService);
-            saver = new PictureSavingService(pathService, new ExifService(defined, () => false), new Clock());
+            saver = new PictureSavingService(pathService, new ExifService(defined, () => false), new FixedClock(Time));
         }
 
         public void Dispose() => Directory.Delete(dir, true);
-
-        private class Clock : ITimeSourceService
-        {
-            public DateTime Now() => Time;
-        }
 
         private static MemoryStream Jpeg()
         {
@@ -145,7 +139,7 @@ namespace DravaFen.Tests.Stills
         {
             var engine = new MWriterClass();
             var writer = new SoldeNiaWriter("mp4", string.Empty, "test", new VideoScalingService(), engine, new RecordingStatsService(engine));
-            var videoParsing = new PathParsingService(2, () => "Bow Cam", new Clock(), "Videos");
+            var videoParsing = new PathParsingService(2, () => "Bow Cam", new FixedClock(Time), "Videos");
             var input = new FenreRiaSource();
             await input.StartAsync();
             var recorder = new SoldeNiaRecorder(new IPreviewInput[] { input }, new[] { "mpeg4" }, writer, videoParsing, videoParsing);
