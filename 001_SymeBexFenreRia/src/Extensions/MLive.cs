@@ -206,9 +206,12 @@ namespace SymeBex.FenreRia.Extensions
                 // 1920 gives 7680.
                 int widthBytes = 4 * ((width * depth + 3) / 4);
 
-                // This bitmap wraps the frame's buffer without copying, and that buffer is
-                // released in the finally block just below.
-                b = new Bitmap(width, height, widthBytes, PixelFormat.Format32bppArgb, new IntPtr(ptr));
+                // The wrapping bitmap reads the frame's buffer without copying, so its pixels are
+                // copied into a new bitmap before that buffer is released in the finally block.
+                using (var wrapped = new Bitmap(width, height, widthBytes, PixelFormat.Format32bppArgb, new IntPtr(ptr)))
+                {
+                    b = new Bitmap(wrapped);
+                }
             }
             catch (Exception) { }
             finally
