@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Globalization;
 using MPLATFORMLib;
 
 namespace SymeBex.FenreRia.Extensions
@@ -40,9 +41,8 @@ namespace SymeBex.FenreRia.Extensions
 
             src.PropsGet("stat::elapsed", out string valuestring);
 
-            // The parse uses the current culture, so how the decimal separator is read depends on
-            // the machine.
-            if (!double.TryParse(valuestring, out double seconds))
+            // The parse uses the invariant culture, so the decimal separator is always a dot.
+            if (!double.TryParse(valuestring, NumberStyles.Float, CultureInfo.InvariantCulture, out double seconds))
             {
                 return false;
             }
