@@ -62,6 +62,13 @@ namespace SymeBex.FenreRia.Helpers
                     return Helpers.MFrame2Bitmap(ref frame, out _vidProps, 160, 90);
                 }
                 catch { return default(Bitmap); }
+                finally
+                {
+                    if (frame != null)
+                    {
+                        System.Runtime.InteropServices.Marshal.ReleaseComObject(frame);
+                    }
+                }
 
             }
             catch { throw; }
