@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using MPLATFORMLib;
 using SoldeNia.Standard.Interfaces;
@@ -56,7 +57,8 @@ namespace SymeBex.FenreRia.Helpers
                     try
                     {
                         playlist.PlaylistGetByIndex(0, out _, out _, out var item);
-                        item.FileFrameGet(0, 0, out currentFrame);
+                        try { item.FileFrameGet(0, 0, out currentFrame); }
+                        finally { Marshal.ReleaseComObject(item); }
                     }
                     catch
                     {
@@ -90,7 +92,12 @@ namespace SymeBex.FenreRia.Helpers
                     catch { return default(Bitmap);  }
                 }
 
-                return Helpers.MFrame2Bitmap(ref currentFrame, out m_vidProp, 160, 90);
+                var bitmap = Helpers.MFrame2Bitmap(ref currentFrame, out m_vidProp, 160, 90);
+                if (currentFrame != null)
+                {
+                    Marshal.ReleaseComObject(currentFrame);
+                }
+                return bitmap;
             });
         }
     }
