@@ -73,11 +73,18 @@ namespace SymeBex.FenreRia.Models
                 throw new ArgumentOutOfRangeException($"{format} doesn't exit");
             }
 
-            DeviceGet("video", out string currentDevice, out _, out int _);
-
-            // For devices whose name contains "decklink" one is added to reach the device's own
-            // format index; for example the first listed format, index 0, becomes device index 1.
-            index += (currentDevice.IndexOf("decklink", StringComparison.OrdinalIgnoreCase) < 0) ? 0 : 1;
+            // The name is looked up among the device's own formats, skipping those with "Auto"
+            // in their name, to reach the device's own format index.
+            FormatVideoGetCount(eMFormatType.M_FMT_OUTPUT, out var count);
+            for (int i = 0; i < count; i++)
+            {
+                FormatVideoGetByIndex(eMFormatType.M_FMT_OUTPUT, i, out _, out var name);
+                if (name == format && !name.Contains("Auto"))
+                {
+                    index = i;
+                    break;
+                }
+            }
 
             FormatVideoGetByIndex(eMFormatType.M_FMT_OUTPUT, index, out M_VID_PROPS props, out _);
             FormatVideoSet(eMFormatType.M_FMT_OUTPUT, ref props);
