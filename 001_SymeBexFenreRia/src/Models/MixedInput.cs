@@ -112,6 +112,7 @@ public class MixedInput : IPreviewInput
 
         mixer.ObjectStart();
         mixer.FilePlayStart();
+        isMixed = true;
 
         var videoProps = new M_VID_PROPS();
 
@@ -193,7 +194,7 @@ public class MixedInput : IPreviewInput
     /// </summary>
     private void VideoInput_IsStartedChanged(object? sender, bool? e)
     {
-        if (e == true)
+        if (e == true && IsStarted is false)
             StartAsync();
         else if (e == false)
             StopAsync();
