@@ -67,6 +67,7 @@ public class SRTStreamer : ObservableObject, ISoldeNiaStream
         encoder = Encoders.Last();
 
         writer.PropsSet("events.use_window", "false");
+        writer.OnEventSafe += Writer_OnEventSafe;
 
         reconnectionTimer.Elapsed += ReconnectionTimer_Elapsed;
         reconnectedTimer.Elapsed += (_, __) =>
@@ -214,7 +215,11 @@ public class SRTStreamer : ObservableObject, ISoldeNiaStream
 
     public Task StopAsync()
     {
-        return Task.Run(() => writer.ObjectClose());
+        return Task.Run(() =>
+        {
+            reconnectionTimer.Stop();
+            writer.ObjectClose();
+        });
     }
 
     /// <summary>
