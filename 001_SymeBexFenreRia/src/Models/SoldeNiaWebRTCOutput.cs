@@ -233,6 +233,7 @@ namespace SymeBex.FenreRia.Models
                 {
                     _ = logger.LogAsync("fail: " + ex.Message);
                     IsStarted = false;
+                    plugin.PluginsRemove(webRtc);
                     throw;
                 }
             });
@@ -240,6 +241,7 @@ namespace SymeBex.FenreRia.Models
 
         public async Task StopAsync()
         {
+            reconnectionTimer.Stop();
             await Task.Run(async () =>
             {
                 // Cleared before logout so disconnect events raised during logout are ignored by
