@@ -36,6 +36,9 @@ namespace SymeBex.FenreRia.Services
         [DllImport("user32.dll", EntryPoint = "GetWindowLongPtr", SetLastError = true)]
         private static extern IntPtr GetWindowLongPtr(IntPtr hWnd, int nIndex);
 
+        [DllImport("user32.dll", EntryPoint = "GetWindowLong", SetLastError = true)]
+        private static extern IntPtr GetWindowLong32(IntPtr hWnd, int nIndex);
+
         [DllImport("USER32.DLL")]
         private static extern int GetWindowText(IntPtr hWnd, StringBuilder lpString, int nMaxCount);
 
@@ -147,7 +150,7 @@ namespace SymeBex.FenreRia.Services
 
         private static bool IsAppWindow(IntPtr hWnd)
         {
-            var style = GetWindowLongPtr(hWnd, GwlStyle);
+            var style = IntPtr.Size == 8 ? GetWindowLongPtr(hWnd, GwlStyle) : GetWindowLong32(hWnd, GwlStyle);
             // Needs both visible and caption bits; the second check is already implied by the
             // first.
             return (style.ToInt64() & (WsVisible | WsCaption)) == (WsVisible | WsCaption) && (style.ToInt64() & WsVisible) == WsVisible;
