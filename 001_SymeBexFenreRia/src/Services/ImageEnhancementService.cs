@@ -72,11 +72,13 @@ namespace SymeBex.FenreRia.Services
                         var source = dispatcher.Invoke(() => previewSource.CopyBackBuffer());
                         if (source != null)
                         {
-                            var startImage = dispatcher.Invoke(() => ImageWpfToGDI(source));
+                            using (var startImage = dispatcher.Invoke(() => ImageWpfToGDI(source)))
                             try
                             {
-                                var image = imageFilters.EnhanceImage(startImage);
-                                dispatcher.Invoke(() => EnhancedImage = ImageToSource(image));
+                                using (var image = imageFilters.EnhanceImage(startImage))
+                                {
+                                    dispatcher.Invoke(() => EnhancedImage = ImageToSource(image));
+                                }
                                 tcs.TrySetResult(true);
                             }
                             catch (OutOfMemoryException)
@@ -87,7 +89,7 @@ namespace SymeBex.FenreRia.Services
                         }
                     }
                 }
-            }, token);
+            }, token).ContinueWith(t => tcs.TrySetResult(false));
             IsEnhancing = await tcs.Task.ConfigureAwait(false);
         }
 
@@ -107,7 +109,11 @@ namespace SymeBex.FenreRia.Services
                 encoder.Frames.Add(BitmapFrame.Create(image));
                 encoder.Save(ms);
                 ms.Flush();
-                return Image.FromStream(ms);
+                ms.Seek(0, SeekOrigin.Begin);
+                using (var decoded = Image.FromStream(ms))
+                {
+                    return new Bitmap(decoded);
+                }
             }
         }
 
