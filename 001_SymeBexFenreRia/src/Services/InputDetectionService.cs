@@ -73,7 +73,7 @@ namespace SymeBex.FenreRia.Services
                 }
                 if (hasVideo)
                 {
-                    await UpdateCameraAsync(item.Value, item.Key).ConfigureAwait(continueOnCapturedContext: false);
+                    await dispatcher.Invoke(() => UpdateCameraAsync(item.Value, item.Key));
                 }
                 else
                 {
@@ -97,15 +97,15 @@ namespace SymeBex.FenreRia.Services
             string format = device.GetFormat().ToFriendlyFormat();
             string input = device.GetInput();
 
-            // Unlike removal, this add is not marshalled through the dispatcher, so it runs on
-            // whatever thread the previous await resumed on.
+            // Like removal, this add is marshalled through the dispatcher by the caller, so it
+            // runs on the UI thread.
             if (!Cameras.Any(c => c.VideoDevice == deviceName))
             {
                 SoldeNiaPreview sc = new SoldeNiaPreview();
                 sc.PropsSet("wpf_preview", "true");
                 DetectedVideoVM newCamera = new DetectedVideoVM(deviceName, input, format, device, dispatcher, sc);
                 Cameras.Add(newCamera);
-                await newCamera.StartPreviewAsync().ConfigureAwait(continueOnCapturedContext: false);
+                await newCamera.StartPreviewAsync();
 
             }
 
