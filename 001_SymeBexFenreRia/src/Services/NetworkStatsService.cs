@@ -105,6 +105,7 @@ namespace SymeBex.FenreRia.Services
 
             tokenSource = new CancellationTokenSource();
             token = tokenSource.Token;
+            CancellationToken loopToken = token;
 
             // Strips a port, so "host:5000" pings "host".
             string ip = Server.Split(':').First();
@@ -112,7 +113,7 @@ namespace SymeBex.FenreRia.Services
             DateTime lastPingStartTime = DateTime.Now;
             await Task.Run(async () =>
             {
-                while (!token.IsCancellationRequested)
+                while (!loopToken.IsCancellationRequested)
                 {
                     // Waits only when the previous ping started less than two seconds ago, so a
                     // slow or timed-out ping (up to eight seconds) is followed straight away by
