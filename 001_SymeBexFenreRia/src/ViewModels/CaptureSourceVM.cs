@@ -184,9 +184,9 @@ namespace SymeBex.FenreRia.ViewModels
             Monitor = item.Monitor;
             if (!string.IsNullOrEmpty(VideoDevice) && VideoDevice == "Window Capture")
             {
-                // Refreshing the list is dispatched and not awaited, so Windows may still hold the
-                // old list when the window lookup below runs.
-                dispatcher.Invoke(async () => RefreshWindows());
+                // The window list is fetched and applied before the window lookup below runs.
+                IEnumerable<WindowDescription> newWindows = (await windowGrabber.GetWindowsAsync()).Select(w => new WindowDescription(w.Value, w.Key.ToString()));
+                dispatcher.Invoke(() => Windows.MakeEqualTo(newWindows));
             }
 
             LoadByWindowName = item.LoadByWindowName;
