@@ -524,7 +524,7 @@ namespace SymeBex.FenreRia.ViewModels
             {
                 // Clearing the back buffer on stop keeps the image from showing the last frame of
                 // a surface that is no longer fed.
-                dispatcher.Invoke(new Action(() => previewImage.SetBackBuffer(D3DResourceType.IDirect3DSurface9, 0)));
+                dispatcher.Invoke(new Action(() => { previewImage.Lock(); previewImage.SetBackBuffer(D3DResourceType.IDirect3DSurface9, 0); previewImage.Unlock(); }));
             }
         }
 
