@@ -44,6 +44,7 @@ namespace SymeBex.FenreRia.ViewModels
         {
             // Resolves the host name when constructed; only IPv4 addresses are kept.
             IPAddresses = new(Dns.GetHostEntry(Dns.GetHostName()).AddressList.Where(ip => ip.AddressFamily == AddressFamily.InterNetwork));
+            SelectedAddress = IPAddresses.FirstOrDefault();
             viewAddress = vAddress;
         }
 
@@ -55,6 +56,8 @@ namespace SymeBex.FenreRia.ViewModels
             ?? (copyCmd = new(
                 execute: () =>
                 {
+                    if (SelectedAddress == null)
+                        return;
                     var address = viewAddress.Replace("127.0.0.1", SelectedAddress.ToString()).Replace("localhost", SelectedAddress.ToString());
                     try
                     {
