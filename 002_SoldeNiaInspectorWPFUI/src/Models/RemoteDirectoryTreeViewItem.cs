@@ -73,13 +73,13 @@ namespace SoldeNia.Inspector.WPF.UI.Models
 
         public void SetSubdirectories(IEnumerable<string> dirs)
         {
-            // v is lazy; enumerating it again on the line below builds new directory objects, so
-            // items and model children can be separate instances.
+            // v is built once, so the items and the model's children share the same directory
+            // objects.
             var v = dirs.OrderBy(d => d).Select(d => new RemoteDirectoryTreeViewItem(new RemoteDirectoryInfo
             {
                 Name = d,
                 Parent = Directory
-            }));
+            })).ToList();
             SubDirectories.MakeEqualTo(v);
             RaisePropertyChanged(nameof(SubDirectories));
             Directory.SetSubdirectories(v.Select(d => d.Directory));
