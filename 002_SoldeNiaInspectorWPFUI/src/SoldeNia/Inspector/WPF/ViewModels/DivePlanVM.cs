@@ -91,7 +91,7 @@ namespace SoldeNia.Inspector.WPF.ViewModels
                             // Joined with '/', while GetFullPath joins with '\\', so the path sent
                             // here uses mixed separators.
                             var path = Selected.Directory.FullName + '/' + d;
-                            directoryService.CreateDirectoryAsync(path);
+                            await directoryService.CreateDirectoryAsync(path);
                             // Reloading the listing after the create keeps the tree in step with
                             // what the remote machine reports.
                             var subdirs = await directoryService.GetDirectoriesAsync(Selected.Directory.FullName);
