@@ -105,6 +105,7 @@ public partial class App : Application
             // Contains matches the whole path, so a folder name holding "Overlay" would skip every
             // file.
             if (file.Contains("Overlay") || file.Contains("DVROverlay")) continue;
+            if (string.Equals(Path.GetFileName(file), "DravaFen.xml", StringComparison.OrdinalIgnoreCase)) continue;
 
             var previousSettings = new SubCXDoc(file);
             foreach (var s in previousSettings.LoadAll())
