@@ -31,6 +31,8 @@ public partial class ProjectSettings : UserControl
     /// </summary>
     private void InsertButton_Click(object sender, RoutedEventArgs e)
     {
+        if (lastFocus == null)
+            return;
         int newPos = Numbers.Clamp(lastCaretIndex, 0, lastFocus.Text.Length);
     }
 
