@@ -114,14 +114,15 @@ public class AudioInputVM : ObservableObject, ISetting, IId
     }));
 
     [Newtonsoft.Json.JsonIgnore]
-    public RelayCommand StartCmd => startCmd ?? (startCmd = new RelayCommand(() =>
+    public RelayCommand StartCmd => startCmd ?? (startCmd = new RelayCommand(async () =>
     {
         if (isStarted == true)
         {
-            Stop();
+            await audioInput.StopAsync();
+            IsStarted = false;
         }
 
-        if (Input.ToLower().Contains("no external audio"))
+        if (Input?.ToLower().Contains("no external audio") == true)
         {
             return;
         }
