@@ -343,7 +343,7 @@ public class ChannelService
 			}
 			streamingVM.Presentation = presentation;
 			// If no server has a matching Id, SelectedServer becomes null.
-			var server = streamingVM.Servers.FirstOrDefault(s => s.Id == channel.Output.Server.Id);
+			var server = streamingVM.Servers.FirstOrDefault(s => s.Id == channel.Output.Server?.Id);
 			streamingVM.SelectedServer = server;
 			if (startStream)
 			{
@@ -597,7 +597,7 @@ public class ChannelService
 		// Group 1 holds an optional three-letter transport, and group 2 holds the rest. For
 		// example, "rtsp_transport=tcp -stimeout 5" gives "tcp" and " -stimeout 5", and the latter
 		// is trimmed later.
-		var rtspMatch = Regex.Match(ethernetSources[index].Parameters, @"(?:rtsp_transport=(\w\w\w))?(.+)");
+		var rtspMatch = Regex.Match(ethernetSources[index].Parameters, @"(?:rtsp_transport=(\w\w\w))?(.*)");
 		if (!rtspMatch.Success)
 		{
 			return rtspAddr;
@@ -613,7 +613,7 @@ public class ChannelService
 	{
 		if (!SKUService.ShowScreenCapture || SKUService.ShowRayfinOnly)
 			return null;
-		var captureSource = captureSources.First(c => c.Id == index + 1);
+		var captureSource = captureSources.FirstOrDefault(c => c.Id == index + 1);
 		if (captureSource == null)
 		{
 			return null;
@@ -631,7 +631,7 @@ public class ChannelService
 	{
 		if (!SKUService.ShowScreenCapture || SKUService.ShowRayfinOnly)
 			return null;
-		var captureSource = captureSources.First(c => c.Id == index + 1);
+		var captureSource = captureSources.FirstOrDefault(c => c.Id == index + 1);
 		if (captureSource == null)
 		{
 			return null;
