@@ -24,6 +24,7 @@ namespace DravaFen.Features.CloudDVR {
         /// async void: exceptions from the hub calls are not observed by the event raiser.
         /// </summary>
         private async void StreamingVM_IsStreamingChanged(object? sender, bool? e) {
+            try {
             if (!streamingVM.Presentation.IsBlackBox) return;
             // A null state is neither on nor off, so no command is sent.
             if (e == null) return;
@@ -51,6 +52,9 @@ namespace DravaFen.Features.CloudDVR {
             packet.Add("TransmissionType", streamingVM.SelectedStreamer.TransmissionType.ToString());
             await hubService.Post(dvrIdentity["ConnectionId"], "StartRecording", packet);
             Console.WriteLine();
+            } catch (Exception ex) {
+                Console.WriteLine(ex);
+            }
         }
     }
 }
