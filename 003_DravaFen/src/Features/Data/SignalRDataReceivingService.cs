@@ -57,8 +57,8 @@ public class SignalRDataReceivingService : ObservableObject
     }
 
     /// <summary>
-    /// Unlike the start branch, the unregister call has no try, so a hub failure surfaces from this
-    /// async void handler.
+    /// As in the start branch, a hub failure on the unregister call is logged rather than surfacing
+    /// from this async void handler.
     /// </summary>
     private async void Input_IsStartedChanged(object? sender, bool? e) {
         if (e == true && input.SelectedPresentation?.Presentation?.IsDataEnabled == true)
@@ -68,6 +68,11 @@ public class SignalRDataReceivingService : ObservableObject
             } catch (Exception e1) {
                 EventLog.WriteEntry(nameof(SignalRDataReceivingService), e1.ToString());
             }
-        else await clientHub.SendAsync("UnregisterDataListener", streamKey);
+        else
+            try {
+                await clientHub.SendAsync("UnregisterDataListener", streamKey);
+            } catch (Exception e1) {
+                EventLog.WriteEntry(nameof(SignalRDataReceivingService), e1.ToString());
+            }
     }
 }
