@@ -1,3 +1,4 @@
+using System;
 using Microsoft.AspNetCore.SignalR.Client;
 using DravaFen.ViewModels;
 
@@ -30,7 +31,14 @@ public class HubConnectionService
         // still uses it.
         if (e == true && hub.State == HubConnectionState.Disconnected)
         {
-            await hub.StartAsync();
+            try
+            {
+                await hub.StartAsync();
+            }
+            catch (Exception)
+            {
+                // The hub stays disconnected; a later start tries again.
+            }
         }
         else if (e == false)
         {
@@ -49,7 +57,14 @@ public class HubConnectionService
 
         if (e == true && hub.State == HubConnectionState.Disconnected)
         {
-            await hub.StartAsync();
+            try
+            {
+                await hub.StartAsync();
+            }
+            catch (Exception)
+            {
+                // The hub stays disconnected; a later start tries again.
+            }
         }
         else if (e == false)
         {
