@@ -33,9 +33,9 @@ namespace DravaFen.Features.DataRouting {
             TimeSpan minTime = TimeSpan.MaxValue;
             CommunicationData? minData = null;
             foreach (var d in data.OrderByDescending(d => d.Created)) {
-                // Signed difference: packets created before the timecode give negative spans, so
-                // the earliest stored packet has the smallest value.
-                var diff = d.Created - e;
+                // Absolute difference: the packet created nearest the timecode, before or after,
+                // has the smallest value.
+                var diff = (d.Created - e).Duration();
                 // Strict less-than keeps the first of equal differences; with descending order
                 // that is the later-created packet.
                 if (diff < minTime) {
