@@ -7,6 +7,7 @@ using System.Drawing;
 using MLCHARGENLib;
 using System;
 using System.Timers;
+using System.Runtime.InteropServices;
 namespace DravaFen.Features.DataSync;
 /// <summary>
 /// Widens each input frame by a fixed 480-pixel band and draws a QR code of the latest relayed data
@@ -25,6 +26,10 @@ public class DataMixer : IMixer
     private System.Timers.Timer? encodeTimer;
     private bool encodeFlag = true, overlayAdded;
     private string qrId = string.Empty;
+
+    [DllImport("gdi32.dll")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool DeleteObject(IntPtr hObject);
 
     public DataMixer(IMFormat input, DataRelayService dataOutput, int encodeFrequency)
     {
@@ -139,10 +144,10 @@ public class DataMixer : IMixer
 
         var qrData = qrGenerator.CreateQrCode(data, QRCodeGenerator.ECCLevel.Q);
         var qrCode = new QRCode(qrData);
-        var qrCodeImg = qrCode.GetGraphic(6);
+        using var qrCodeRaw = qrCode.GetGraphic(6);
         // The generated graphic's size depends on the data length, so it is rescaled to fill the
         // fixed band.
-        qrCodeImg = new(qrCodeImg, new Size(QrCodeSize, QrCodeSize));
+        using Bitmap qrCodeImg = new(qrCodeRaw, new Size(QrCodeSize, QrCodeSize));
 
         // NOTE: This method SOMETIMES throws an ArgumentException that we can't handle :(
         try
@@ -154,7 +159,15 @@ public class DataMixer : IMixer
             }
                
             
-            qrCodeOverlay.AddImageByHandle(qrCodeImg.GetHbitmap().ToInt32(), 0, 0, 0, 0, ref qrId);
+            var hBitmap = qrCodeImg.GetHbitmap();
+            try
+            {
+                qrCodeOverlay.AddImageByHandle(hBitmap.ToInt32(), 0, 0, 0, 0, ref qrId);
+            }
+            finally
+            {
+                DeleteObject(hBitmap);
+            }
             qrCodeOverlay.SetItemSize(qrId, QrCodeSize, QrCodeSize, 0, 0);
             qrCodeOverlay.SetItemAnchorPos(qrId, eCG_Align.eCGA_Center, eCG_Align.eCGA_Center);
             qrCodeOverlay.ShowItem(qrId, 1, 0);
