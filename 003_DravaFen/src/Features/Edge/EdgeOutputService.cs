@@ -244,6 +244,7 @@ public class EdgeOutputService
         }
         catch (Exception)
         {
+            IsStreaming = false;
             // The original exception is replaced; only the server port and address are reported.
             throw new EdgeStreamingException($"There was an error starting the stream. Please check that the Edge Server is running on port {model.Port} on {model.Address}");
         }
