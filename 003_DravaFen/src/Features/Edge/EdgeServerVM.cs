@@ -133,7 +133,7 @@ namespace DravaFen.Features.Edge
                 EventLog.WriteEntry("EdgeServerVM", "Address was null");
                 return;
             }
-            if (!IPAddress.TryParse(Address, out var ip))
+            if (!IPAddress.TryParse(Address, out var ip) && Address.Contains(':'))
                 IPAddress.TryParse(Address[..Address.IndexOf(':')], out ip);
 
             if (model == null)
