@@ -133,11 +133,12 @@ namespace DravaFen.Features.Edge
                     List<EdgeChannel> channelList = new();
                     foreach (var channel in channels)
                     {
-                        // Channel addresses are rewritten to the edge server's IP, so clients
-                        // reach streams through the server.
+                        // Channel addresses are rewritten to the edge server's IP or host name, so
+                        // clients reach streams through the server.
+                        var host = edgeServerAddress.Contains(':') ? edgeServerAddress[..edgeServerAddress.IndexOf(':')] : edgeServerAddress;
                         if (!IPAddress.TryParse(edgeServerAddress, out var ip))
-                            IPAddress.TryParse(edgeServerAddress[..edgeServerAddress.IndexOf(':')], out ip);
-                        var channelWithUpdatedIp = channel with { Address = ip.ToString() };
+                            IPAddress.TryParse(host, out ip);
+                        var channelWithUpdatedIp = channel with { Address = ip?.ToString() ?? host };
                         channelList.Add(channelWithUpdatedIp);
                     }
                     sources.Add(new EdgeSource { Identity = identity, Channels = channelList });
