@@ -235,7 +235,17 @@ namespace DravaFen.Features.Edge
         }));
 
         [JsonIgnore]
-        public RelayCommand StopCmd => stopCmd ?? (stopCmd = new RelayCommand(async () => await edgeOutput.StopAsync()));
+        public RelayCommand StopCmd => stopCmd ?? (stopCmd = new RelayCommand(async () =>
+        {
+            try
+            {
+                await edgeOutput.StopAsync();
+            }
+            catch (Exception ex)
+            {
+                dialogService.Show(ex.Message, "Error", MessageBoxButton.OK);
+            }
+        }));
 
         /// <summary>
         /// The argument must be an EdgeWebRTCOutputVM; any other type leaves settings null and the
