@@ -703,7 +703,7 @@ namespace DravaFen.Features.EthernetInput
                 else if (quicksyncDecoderMatch.Success && quicksyncDecoderMatch.Groups[1].Value
                              .StartsWith("t", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    SelectedDecoder = Decoders.First(d => d.Contains("Quicksync"));
+                    SelectedDecoder = Decoders.First(d => d.ToLower().Contains("quicksync"));
                 }
 
                 if (rtspTransportMatch.Success)
@@ -730,8 +730,8 @@ namespace DravaFen.Features.EthernetInput
 
 
             string lowDelayRegex = $"network.low_delay={IsLowLatencyMode.ToString().ToLower()}";
-            string decoderRegex = $"decoder.nvidia={SelectedDecoder.ToLower().Contains("nvidia").ToString().ToLower()}" +
-                                  $" decoder.quicksync={SelectedDecoder.ToLower().Contains("quicksync").ToString().ToLower()}";
+            string decoderRegex = $"decoder.nvidia={(SelectedDecoder?.ToLower().Contains("nvidia") ?? false).ToString().ToLower()}" +
+                                  $" decoder.quicksync={(SelectedDecoder?.ToLower().Contains("quicksync") ?? false).ToString().ToLower()}";
             // With the Default transport the flag is removed, not written with an empty value.
             string rtspTransportRegex = $"rtsp_transport={(Transport == "Default" ? string.Empty : Transport.ToLower())}";
 
