@@ -77,7 +77,7 @@ namespace DravaFen.Features.Grid
 
                     // Coordinates are centred on zero. With 2 columns, width 0.5: index 0 gets
                     // x=-0.25, index 1 gets x=0.25.
-                    var pos = $"stream_id={streamName} w={width} h={width} x={(width * (.5 + currentRow)) - .5} y={.5 + (height * (-.5 - currentColumn))} show=1";
+                    var pos = FormattableString.Invariant($"stream_id={streamName} w={width} h={width} x={(width * (.5 + currentRow)) - .5} y={.5 + (height * (-.5 - currentColumn))} show=1");
                     ((IMElements)root).ElementsAdd(
                         string.Empty,
                         "video",
