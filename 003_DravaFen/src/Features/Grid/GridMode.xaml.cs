@@ -40,8 +40,11 @@ namespace DravaFen.Features.Grid
             vml.GridService.PictureSavingService.PictureSaved -= PictureSavingService_PictureSaved;
             vml.GridService.PictureSavingService.PictureSaved += PictureSavingService_PictureSaved;
 
-            vml.MultiRayfinStillVM.StillTaken -= MultiRayfinStillVM_StillTaken;
-            vml.MultiRayfinStillVM.StillTaken += MultiRayfinStillVM_StillTaken;
+            if (vml.MultiRayfinStillVM != null)
+            {
+                vml.MultiRayfinStillVM.StillTaken -= MultiRayfinStillVM_StillTaken;
+                vml.MultiRayfinStillVM.StillTaken += MultiRayfinStillVM_StillTaken;
+            }
         }
 
         private void PictureSavingService_PictureSaved(object? sender, System.IO.FileInfo e)
