@@ -187,11 +187,14 @@ public class MultiChannelRecorder : IRecorder
         this.timer.Stop();
 
         this.RecordingState = RecordingStates.Initializing;
-        // The recorders' own splitting and templating come back only for those still recording at
-        // this point.
-        foreach (SoldeNiaRecorder recorder in this.recorders.Where(r => r.IsRecording))
+        // The recorders' own splitting and templating come back for every channel, including those
+        // that already stopped. Only channels still recording are stopped.
+        foreach (SoldeNiaRecorder recorder in this.recorders)
         {
-            recorder.StopAsync();
+            if (recorder.IsRecording)
+            {
+                await recorder.StopAsync();
+            }
 
             recorder.EnableSplitting();
             recorder.EnableTemplating();
