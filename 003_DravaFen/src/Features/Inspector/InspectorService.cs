@@ -110,7 +110,8 @@ namespace DravaFen.Features.Inspector
                 if (bool.TryParse(config["ReevaluateTags"], out bool reevaluateTags))
                     SetReevaluateTags(reevaluateTags);
 
-            File.WriteAllText(Path.Combine(InspectionDirectory, InspectionConfigFile), JsonConvert.SerializeObject(config));
+            if (InspectionDirectory != null)
+                File.WriteAllText(Path.Combine(InspectionDirectory, InspectionConfigFile), JsonConvert.SerializeObject(config));
         }
 
         public int CountInputs()
@@ -236,7 +237,7 @@ namespace DravaFen.Features.Inspector
 
         public Dictionary<string, string> GetInspectionConfiguration()
         {
-            var configPath = Path.Combine(InspectionDirectory, InspectionConfigFile);
+            var configPath = InspectionDirectory == null ? null : Path.Combine(InspectionDirectory, InspectionConfigFile);
 
             if (!File.Exists(configPath))
             {
