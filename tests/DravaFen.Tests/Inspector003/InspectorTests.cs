@@ -151,7 +151,7 @@ namespace DravaFen.Tests.Inspector003
             var saved = new RecentInspectionService(0);
             saved.RecentInspections.Add("d");
             recent.ApplySettingsAsync(saved);
-            Assert.Equal(new[] { "a", "d" }, recent.RecentInspections);
+            Assert.Equal(new[] { "d" }, recent.RecentInspections);
         }
 
         [Fact]

@@ -34,7 +34,9 @@ namespace DravaFen.Features.Inspector
 
         public async Task ApplySettingsAsync(object clone)
         {
-            RecentInspections.AddRange((clone as RecentInspectionService).RecentInspections);
+            var recentInspections = (clone as RecentInspectionService).RecentInspections.ToArray();
+            RecentInspections.Clear();
+            RecentInspections.AddRange(recentInspections);
         }
 
         public void RemoveRecentInspection(string directory)
