@@ -139,15 +139,14 @@ namespace DravaFen.Features.Output
         await output.StopAsync();
       }
 
-      // Not awaited, so this returns before the output has started; no selection means nothing
-      // starts.
-      SelectedOutput?.StartAsync(SelectedInput);
+      // No selection means nothing starts.
+      await (SelectedOutput?.StartAsync(SelectedInput) ?? Task.CompletedTask);
     }
 
     public async Task StopAsync()
     {
-      // Throws if no output is selected.
-      await SelectedOutput.StopAsync();
+      // Nothing to stop if no output is selected.
+      await (SelectedOutput?.StopAsync() ?? Task.CompletedTask);
     }
 
     /// <summary>
