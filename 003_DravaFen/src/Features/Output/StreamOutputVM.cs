@@ -57,8 +57,9 @@ namespace DravaFen.Features.Output
       }
       set
       {
-        // Setting it here does not change StreamOutput's selection.
-        Set(ref selectedOutput, value);
+        // Setting it here also changes StreamOutput's selection.
+        if (Set(ref selectedOutput, value))
+          streamOutput.SelectedOutput = value as IStreamOutput;
       }
     }
 
