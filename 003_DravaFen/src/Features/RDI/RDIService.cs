@@ -4,6 +4,7 @@ using DravaFen.Features.Stills;
 using SymeBex.Extensions;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -129,7 +130,7 @@ namespace DravaFen.Features.RDI
         }
         public async Task<string> StartInternalRDIAsync()
         {
-            await restHelper.RestGetAsync($"/still/rdi/rate/{RDIRate}");
+            await restHelper.RestGetAsync($"/still/rdi/rate/{RDIRate.ToString(CultureInfo.InvariantCulture)}");
 
             RDIInternalActualRateTimer.Interval = TimeSpan.FromSeconds(RDIRate).TotalMilliseconds;
 
@@ -313,7 +314,7 @@ namespace DravaFen.Features.RDI
 
             RDIPictureSaved?.Invoke(this, null);
 
-            IsRDIing = isRDIing;
+            IsRDIing = isRDIing || IsRDIing;
             IsInternalRDI = true;
             ActualRDIRate = await restHelper.RestGetAsync<double>("/still/rdi/actualrate");
         }
