@@ -363,6 +363,8 @@ namespace DravaFen.Features.RDI
             }
 
             string result = await this.service.StartInternalRDIAsync();
+            this.tokenSource = new CancellationTokenSource();
+            this.token = this.tokenSource.Token;
 
             // Only these two exact service messages are shown to the user; any other result is
             // ignored.
