@@ -50,6 +50,7 @@ namespace DravaFen.Features.Rayfin
                                                                                        // already started, so the group is left in one
                                                                                        // state.
                                                                                        StopRecordingCmd.Execute(null); // Stop all the rayfins to ensure we do not get asynchronous IDs
+                                                                                       break;
                                                                                    }
                                                                                }
                                                                            }));
