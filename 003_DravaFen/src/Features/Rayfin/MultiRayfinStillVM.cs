@@ -53,17 +53,18 @@ namespace DravaFen.Features.Rayfin
 		public RelayCommand TakeInternalPictureCmd => takeInternalPictureCmd ?? (takeInternalPictureCmd = new RelayCommand(async () =>
 		{
 			// Only the first started camera is subscribed, so StillTaken fires once per capture
-			// round rather than once per camera. First() throws if no camera is started.
+			// round rather than once per camera. Nothing happens if no camera is started.
+			if (!GetPictureTakingVMs().Any())
+				return;
 			GetPictureTakingVMs().First().InternalRayfinPictureSaved += MultiRayfinStillVM_InternalRayfinPictureSaved;
 
-			await Task.WhenAll(GetPictureTakingVMs().Select(vm => Task.Run(() =>
+			await Task.WhenAll(GetPictureTakingVMs().Select(vm => Task.Run(async () =>
 			{
 				try
 				{
-					// The returned task is not awaited, so only synchronous exceptions reach the
-					// catch; the WhenAll completes once each call returns, not when each picture
+					// The returned task is awaited, so the WhenAll completes once each picture
 					// is saved.
-					vm.RayfinInternalTakePictureAsync();
+					await vm.RayfinInternalTakePictureAsync();
 				}
 				catch (Exception)
 				{
@@ -98,14 +99,16 @@ namespace DravaFen.Features.Rayfin
 						// Subscribes to both the video-frame save event and the camera-internal
 						// save event, because the selected picture taker decides which of them
 						// will fire.
+						if (!GetPictureTakingVMs().Any())
+							return;
 						mediaCaptureServices.First().PictureSavingService.PictureSaved += PictureSavingService_PictureSaved;
 						GetPictureTakingVMs().First().InternalRayfinPictureSaved += MultiRayfinStillVM_InternalRayfinPictureSaved;
 
-						await Task.WhenAll(GetPictureTakingVMs().Select(vm => Task.Run(() =>
+						await Task.WhenAll(GetPictureTakingVMs().Select(vm => Task.Run(async () =>
 						{
 							try
 							{
-								vm.TakePictureAsync();
+								await vm.TakePictureAsync();
 							}
 							catch (Exception)
 							{
@@ -384,19 +387,28 @@ namespace DravaFen.Features.Rayfin
 				rdivm.IsRDIingChanged += Rdivm_IsRDIingChanged;
 			}
 
-			// These anonymous handlers cannot be removed and add up on every change.
-			mediaCaptureServices.First().PictureSavingService.PictureSaved += (_, _) =>
+			// Earlier handlers are removed first so only one of each stays attached.
+			foreach (var m in mediaCaptureServices)
 			{
-				StillTaken?.Invoke(this, null);
-			};
+				m.PictureSavingService.PictureSaved -= AllRayfins_PictureSaved;
+				m.PictureTakingVM.InternalRayfinPictureSaved -= AllRayfins_InternalRayfinPictureSaved;
+			}
+			mediaCaptureServices.First().PictureSavingService.PictureSaved += AllRayfins_PictureSaved;
 
 			if (!GetPictureTakingVMs().Any())
 				return;
 
-			GetPictureTakingVMs().First().InternalRayfinPictureSaved += (_, _) =>
-			{
-				StillTaken?.Invoke(this, null);
-			};
+			GetPictureTakingVMs().First().InternalRayfinPictureSaved += AllRayfins_InternalRayfinPictureSaved;
+		}
+
+		private void AllRayfins_PictureSaved(object sender, System.IO.FileInfo e)
+		{
+			StillTaken?.Invoke(this, null);
+		}
+
+		private void AllRayfins_InternalRayfinPictureSaved(object sender, EventArgs e)
+		{
+			StillTaken?.Invoke(this, null);
 		}
 
 		private void Rdivm_InternalRayfinPictureSaved(object sender, EventArgs e)
