@@ -83,7 +83,7 @@ public class MultiWhiteBalanceVM
         // Skips the manual sync if the panel went inactive during the delay.
         if (!isActive) return;
         // Only check first
-        if (!rayfins.First().IsAuto)
+        if (rayfins.FirstOrDefault() is { IsAuto: false })
         {
             SwitchToManualAsync();
         }
