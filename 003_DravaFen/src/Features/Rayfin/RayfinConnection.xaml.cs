@@ -67,6 +67,7 @@ public partial class RayfinConnection : UserControl, INotifyPropertyChanged
 
     public RayfinConnection()
     {
+        SetCurrentValue(RayfinsProperty, new ObservableCollection<RayfinCameraControlVM>());
         InitializeComponent();
     }
 
