@@ -605,7 +605,7 @@ namespace DravaFen.Features.Rayfin
             // selection is enabled. The coordinates are sent exactly as received.
             if (!IsManualFocus && IsAFRegionEnabled)
             {
-                await restHelper.RestGetAsync($"/lens/focus/region/{clickCoordinates.X}/{clickCoordinates.Y}", 10000);
+                await restHelper.RestGetAsync(FormattableString.Invariant($"/lens/focus/region/{clickCoordinates.X}/{clickCoordinates.Y}"), 10000);
             }
         }
 
@@ -679,7 +679,7 @@ namespace DravaFen.Features.Rayfin
             // Only an "FCB" lens marks focus as busy during the request. Other lenses never show
             // the busy state.
             IsFocusBusy = lensType == "FCB" ? true : false;
-            var result = await restHelper.RestGetAsync<float>($"/lens/focus/{value}", 10000);
+            var result = await restHelper.RestGetAsync<float>(FormattableString.Invariant($"/lens/focus/{value}"), 10000);
             // The camera's reply replaces the requested value, so any clamping done by the camera
             // is reflected here.
             dispatcher.Invoke(() => FocusValue = result);
@@ -762,7 +762,7 @@ namespace DravaFen.Features.Rayfin
             IsFocusBusy = lensType == "FCB" ? true : false;
             // On this scale "far" lowers the focus value, matching FocusFarCmd's lower bound. With
             // 5.0 the camera is asked for 4.5, and the value it returns replaces FocusValue.
-            var result = await restHelper.RestGetAsync<float>($"/lens/focus/{FocusValue - 0.5}", 10000);
+            var result = await restHelper.RestGetAsync<float>(FormattableString.Invariant($"/lens/focus/{FocusValue - 0.5}"), 10000);
             dispatcher.Invoke(() => FocusValue = result);
             IsFocusBusy = false;
         }
@@ -780,7 +780,7 @@ namespace DravaFen.Features.Rayfin
             IsFocusBusy = lensType == "FCB" ? true : false;
             // Steps half a unit toward near. With 5.0 it requests 5.5, and FocusNearCmd stops
             // allowing this once FocusValue reaches MaxFocus.
-            var result = await restHelper.RestGetAsync<float>($"/lens/focus/{FocusValue + 0.5}", 10000);
+            var result = await restHelper.RestGetAsync<float>(FormattableString.Invariant($"/lens/focus/{FocusValue + 0.5}"), 10000);
             dispatcher.Invoke(() => FocusValue = result);
             IsFocusBusy = false;
         }
