@@ -47,7 +47,17 @@ namespace DravaFen.Features.Rayfin
         {
             get
             {
-                return applyCmd ?? (applyCmd = new RelayCommand(async () => await ApplyFileSettings()));
+                return applyCmd ?? (applyCmd = new RelayCommand(async () =>
+                {
+                    try
+                    {
+                        await ApplyFileSettings();
+                    }
+                    catch (Exception ex)
+                    {
+                        dialogService.ShowDialog(ex.Message, "DeepView", MessageBoxButton.OK);
+                    }
+                }));
             }
         }
 
