@@ -185,8 +185,7 @@ namespace DravaFen.Features.Rayfin
                 // camera that keeps failing makes this retry indefinitely.
                 _ = this.StopAsync();
                 await Task.Delay(3000);
-                await this.StartAsync();
-                return string.Empty;
+                return await this.StartAsync();
             }
         }
 
@@ -270,9 +269,17 @@ namespace DravaFen.Features.Rayfin
                 return;
             }
 
-            // Unlike the isrecording poll, exceptions from this request are not caught, and since
-            // the handler is async void they go unobserved on the timer thread.
-            var durationResponse = await restHelper.RestGetResponseAsync("recording/duration");
+            // As with the isrecording poll, exceptions from this request are caught, since the
+            // handler is async void and runs on the timer thread.
+            HttpResponseMessage durationResponse = null;
+            try
+            {
+                durationResponse = await restHelper.RestGetResponseAsync("recording/duration");
+            }
+            catch (Exception ex)
+            {
+            }
+
             if (durationResponse == null)
             {
                 return;
