@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net.Http;
 using System.Text;
@@ -144,8 +145,8 @@ namespace DravaFen.Features.Rayfin
                 {
                     var gpsAltitude = (double)exifService.Tags[ExifTag.GPSAltitude];
                     // Altitude is sent as a rational over 1, e.g. 12.5 becomes "12.5/1"; the
-                    // double is formatted with the current culture.
-                    tags.Add(ExifTag.GPSAltitude.ToString(), $"{gpsAltitude}/1");
+                    // double is formatted with the invariant culture.
+                    tags.Add(ExifTag.GPSAltitude.ToString(), $"{gpsAltitude.ToString(CultureInfo.InvariantCulture)}/1");
                 }
             }
 
