@@ -107,7 +107,7 @@ namespace DravaFen.Features.Rayfin
             if (exifService.Tags.ContainsKey(ExifTag.GPSAltitude) && exifService.Tags[ExifTag.GPSAltitude] is double gpsAltitude)
             {
                 // Altitude is sent as a rational with denominator 1, e.g. 12.5 becomes "12.5/1".
-                exifDictionary.Add(ExifTag.GPSAltitude.ToString(), $"{gpsAltitude}/1");
+                exifDictionary.Add(ExifTag.GPSAltitude.ToString(), FormattableString.Invariant($"{gpsAltitude}/1"));
             }
 
             if (exifService.Tags.ContainsKey(ExifTag.GPSAltitudeRef) && exifService.Tags[ExifTag.GPSAltitudeRef] is string gpsAltitudeRef)
