@@ -147,6 +147,10 @@ namespace DravaFen.Features.Rayfin
             // Auto means the camera keeps its clock by network time; Manual means network time is
             // disabled.
             ClockMode = ntpEnabled ? RayfinClockMode.Auto : RayfinClockMode.Manual;
+            if (ClockMode == RayfinClockMode.Auto)
+                driftTimer.Start();
+            else
+                driftTimer.Stop();
             NtpClockDriftThreshold = await restHelper.RestGetAsync<double>(@"/time/ntp/driftthreshold");
         }
 
@@ -287,7 +291,7 @@ namespace DravaFen.Features.Rayfin
             };
 
             // ClockMode is still its default at construction, so the drift timer normally starts
-            // later through SetClockMode or SetNtpServer.
+            // later through GetStateAsync, SetClockMode or SetNtpServer.
             if (ClockMode == RayfinClockMode.Auto)
             {
                 driftTimer.Start();
