@@ -61,7 +61,7 @@ namespace DravaFen.Features.Rayfin
             var cameras = await detector.GetCamerasAsync();
             // A camera missing from discovery is removed only if it also fails the connection
             // test.
-            foreach (var camera in Cameras.ToList().Where(c => !cameras.Select(a => a.TCPAddress.Address).Any(a => a.Equals(c.TCPAddress.Address))))
+            foreach (var camera in Cameras.ToList().Where(c => !cameras.Where(a => a.TCPAddress != null).Select(a => a.TCPAddress.Address).Any(a => a.Equals(c.TCPAddress.Address))))
                 await RemoveCamera(camera);
             var newCameras = cameras.Where(c => c.TCPAddress != null &&
             Cameras.ToList().FirstOrDefault(x => x.TCPAddress.Address.ToString() == c.TCPAddress.Address.ToString()) == null &&
