@@ -185,6 +185,9 @@ namespace DravaFen.Tests.Rayfin
             await whiteBalance.ApplyStateAsync(new RayfinState(new Dictionary<string, string> { ["whitebalance.WhiteBalanceMode"] = "auto" }));
             Assert.True(whiteBalance.IsAuto);
             Assert.Equal("Manual", whiteBalance.SelectedWB);
+            // Leaving auto is shown even though the label stays the same.
+            await whiteBalance.ApplyStateAsync(new RayfinState(new Dictionary<string, string> { ["whitebalance.WhiteBalanceMode"] = "manual" }));
+            Assert.False(whiteBalance.IsAuto);
 
             await whiteBalance.SetWhiteBalancePresetsAsync("Reef");
             Assert.Equal(new[] { "/whitebalance/custom", "/whitebalance/mode/Reef" }, camera.Requests.Where(r => r.StartsWith("/white")));

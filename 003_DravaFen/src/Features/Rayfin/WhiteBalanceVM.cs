@@ -8,6 +8,7 @@ using SymeBex.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Json;
@@ -160,7 +161,7 @@ namespace DravaFen.Features.Rayfin
         public RelayCommand<float> UpdateRCmd => updateRCmd ?? (updateRCmd = new RelayCommand<float>(async (s) =>
         {
             // Value is delta number that is set by .03
-            var value = Math.Round((float)s * 0.03, 2);
+            var value = Math.Round((float)s * 0.03, 2).ToString(CultureInfo.InvariantCulture);
             await restHelper.RestGetAsync<float>($"whitebalance/redchannel/{value}");
             // The camera's gain is read back after the step rather than computed locally, so R
             // reflects whatever clamping the camera applied.
@@ -171,7 +172,7 @@ namespace DravaFen.Features.Rayfin
         public RelayCommand<float> UpdateBCmd => updateBCmd ?? (updateBCmd = new RelayCommand<float>(async (s) =>
         {
             // Value is delta number that is set by .03
-            var value = Math.Round((float)s * 0.03, 2);
+            var value = Math.Round((float)s * 0.03, 2).ToString(CultureInfo.InvariantCulture);
             await restHelper.RestGetAsync<float>($"whitebalance/bluechannel/{value}");
             var response = await restHelper.RestGetAsync<float>("whitebalance/bluechannel");
             B = response;
@@ -180,7 +181,7 @@ namespace DravaFen.Features.Rayfin
         public RelayCommand<float> UpdateGCmd => updateGCmd ?? (updateGCmd = new RelayCommand<float>(async (s) =>
         {
             // Value is delta number that is set by .03
-            var value = Math.Round((float)s * 0.03, 2);
+            var value = Math.Round((float)s * 0.03, 2).ToString(CultureInfo.InvariantCulture);
             await restHelper.RestGetAsync<float>($"whitebalance/greenchannel/{value}");
             var response = await restHelper.RestGetAsync<float>("whitebalance/greenchannel");
             G = response;
@@ -468,7 +469,7 @@ namespace DravaFen.Features.Rayfin
             bool skipChannels = false;
             // While the custom-preset entry is selected, incoming state does not overwrite the
             // selection, so a name being typed is not lost.
-            if (SelectedWB != "Add a custom preset" && label != SelectedWB)
+            if (SelectedWB != "Add a custom preset" && (label != SelectedWB || IsAuto != (mode == "auto")))
             {
                 if (!string.IsNullOrEmpty(label))
                 {
