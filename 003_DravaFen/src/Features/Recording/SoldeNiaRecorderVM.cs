@@ -244,6 +244,7 @@ namespace DravaFen.Features.Recording
             FrameRate = other.FrameRate;
             SplitTimeMinutes = other.SplitTimeMinutes;
             ReevaluateTagsOnSplit = other.ReevaluateTagsOnSplit;
+            RestartOnFailure = other.RestartOnFailure;
 
             IsEmbeddingAudio = other.IsEmbeddingAudio;
             MaxBuffer = other.MaxBuffer;
