@@ -101,10 +101,11 @@ public class VideoOutputVM: ObservableObject, ISetting, IId
         if (this.preview != null)
             Output = preview.Output;
 
-        // preview is dereferenced even though the check above allows it to be null.
-        preview.IsStartedChanged += Preview_IsStartedChanged;
+        // preview is null when no previews are supplied.
+        if (preview != null)
+            preview.IsStartedChanged += Preview_IsStartedChanged;
 
-        Outputs = preview.GetOutputs();
+        Outputs = preview?.GetOutputs() ?? Enumerable.Empty<string>();
         // The format list is the file class's preferred resolutions, not everything the renderer
         // supports.
         VideoFormats = mFileClass.GetPreferredResolutions();
