@@ -336,8 +336,8 @@ public class MediaCaptureService : ObservableObject, ISetting, IId
             // throwing.
             return await Task.Run(() =>
             {
-                var streamold = new FileStream(path, FileMode.Open, FileAccess.Read);
-                var img = System.Drawing.Image.FromStream(streamold);
+                using var streamold = new FileStream(path, FileMode.Open, FileAccess.Read);
+                using var img = System.Drawing.Image.FromStream(streamold);
                 var scale = (double)img.Width / img.Height;
                 return SoldeNia.Core.Desktop.Extensions.BitmapExtensions.CropCenter(new System.Drawing.Bitmap(img, (int)(50 * scale), 50), ar);
             });
