@@ -88,7 +88,11 @@ public class AccessCodeService : ObservableObject
         IsDialogOpen = true;
 
         // Entries are added on the UI thread because the collection is bound to the dialog.
-        dispatcher.Invoke(() => Presentations.AddRange(presentations.Select(p => new PresentationAccessCodeEntry { Presentation = p })));
+        dispatcher.Invoke(() =>
+        {
+            Presentations.Clear();
+            Presentations.AddRange(presentations.Select(p => new PresentationAccessCodeEntry { Presentation = p }));
+        });
     }
 
     #endregion Invokers
