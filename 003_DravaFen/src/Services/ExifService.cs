@@ -26,6 +26,7 @@ public class ExifService
     private readonly Timer cleanupTimer = new Timer(1000);
     private readonly Dictionary<ExifTag, DateTime> tagTimestamps = new Dictionary<ExifTag, DateTime>();
     private readonly TimeSpan ttl = TimeSpan.FromSeconds(10);
+    private readonly object tagLock = new object();
 
 
     public ObservableDictionary<ExifTag, object> Tags { get; } = new ObservableDictionary<ExifTag, object>();
@@ -74,19 +75,23 @@ public class ExifService
     {
         // Defaults are stamped with DateTime.MaxValue, so they never expire and are not reset
         // again on each tick.
-        var filteredDict = tagTimestamps.Where(d => d.Value < DateTime.Now - ttl);
-
-        if (filteredDict.Any())
+        lock (tagLock)
         {
-            foreach (var d in filteredDict)
+            var filteredDict = tagTimestamps.Where(d => d.Value < DateTime.Now - ttl).ToList();
+
+            if (filteredDict.Any())
             {
-                SetTagDefault(d.Key);
+                foreach (var d in filteredDict)
+                {
+                    SetTagDefault(d.Key);
+                }
             }
         }
     }
 
     private void ExifParsingService_DataDefined(object sender, Dictionary<string, string> e)
     {
+        lock (tagLock)
         foreach (var o in e)
         {
             switch (o.Key)
@@ -243,6 +248,7 @@ public class ExifService
         }
         catch { }
 
+        lock (tagLock)
         foreach (var t in Tags)
         {
             var val = t.Value;
