@@ -62,8 +62,9 @@ namespace DravaFen.Services
         public static FileInfo GetLatestVersion(IEnumerable<FileInfo> files)
         {
             var chromiumBuilds = files;
-            // An empty sequence leaves this null, and the name access below then throws.
+            // An empty sequence leaves this null, and nothing is returned.
             var latestVersion = chromiumBuilds.FirstOrDefault();
+            if (latestVersion == null) return null;
 
             foreach (var build in chromiumBuilds)
             {
