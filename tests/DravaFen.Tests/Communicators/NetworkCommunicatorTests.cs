@@ -31,7 +31,7 @@ namespace DravaFen.Tests.Communicators
 
         // Below the ephemeral ports: a client that retries a closed port could otherwise be given
         // that same port as its own and connect to itself.
-        private static int FreePort()
+        internal static int FreePort()
         {
             for (var port = Random.Shared.Next(20000, 32000); ; port++)
             {

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using DravaFen.API.Controllers;
@@ -15,7 +16,9 @@ using DravaFen.Services;
 using EmbedIO;
 using EmbedIO.WebApi;
 using MPLATFORMLib;
+using SymeBex.Communicators;
 using SymeBex.DVR.Features.Encoding;
+using SymeBex.DVR.Models;
 using SymeBex.DVR.Services;
 using SymeBex.Enums;
 using SymeBex.FenreRia.Interfaces;
@@ -236,6 +239,26 @@ namespace DravaFen.Tests.Recording
             var stop = await client.PostAsync("recordersettings/stopall", Json("{}"));
             Assert.Equal(HttpStatusCode.OK, stop.StatusCode);
             Assert.All(channels, c => Assert.Equal("Stopped", c.Recorder.GetStatus()));
+        }
+
+        [Fact]
+        public async Task DvrCommandsOverUdpSaveAndLoadTheRecordingPath()
+        {
+            // As ViewModelLocator.5.cs: the first channel's recorder, the anomaly recorder and two
+            // UDP links that answer whoever asked.
+            var channel = new Channel(0);
+            var ports = new[] { Communicators.NetworkCommunicatorTests.FreePort(), Communicators.NetworkCommunicatorTests.FreePort() };
+            _ = new CoabisInterpretation(channel.Recorder, new Channel(1).Recorder, null, new SubCUDP(ports[0]), new SubCUDP(ports[1]));
+            using var peer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            async Task<string> Ask(string command)
+            {
+                await peer.SendAsync(Encoding.UTF8.GetBytes(command), command.Length, new IPEndPoint(IPAddress.Loopback, ports[0]));
+                return Encoding.UTF8.GetString((await peer.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(5))).Buffer);
+            }
+
+            var folder = Path.Combine(dir, "dvr");
+            Assert.Equal($"SOLDENIA: recording_path=>{folder} OK", await Ask($"save recording_path {folder}"));
+            Assert.Equal($"SOLDENIA: recording_path=>{folder}", await Ask("load recording_path"));
         }
     }
 }

@@ -78,6 +78,7 @@ namespace SymeBex.DVR.Models
         {
             switch (args0)
             {
+                case recording_path:
                 case store_path:
                     if (recordingClass.Directory is not null)
                     {
@@ -86,6 +87,7 @@ namespace SymeBex.DVR.Models
 
                     return GetReturnHeader(isSoldeNia) + ": recording_path is not set";
 
+                case recording_prefix:
                 case store_prefix:
                     return GetReturnHeader(isSoldeNia) + ": "+recording_prefix + GetEqualsChar(isSoldeNia) + recordingClass.FilenameTemplate;
 
@@ -129,9 +131,9 @@ namespace SymeBex.DVR.Models
                 
         private async Task<string> Parse(string input)
         {
-            var isSoldeNia = soldeNiaCommands.Contains(input.Contains(" ") ? input[..(input.IndexOf(' '))].Trim() : input);
-
             input = input.Replace("\0", string.Empty).TrimEnd();
+
+            var isSoldeNia = soldeNiaCommands.Contains(input.Contains(" ") ? input[..(input.IndexOf(' '))].Trim() : input);
 
             if (string.IsNullOrEmpty(input))
             {
@@ -290,6 +292,7 @@ namespace SymeBex.DVR.Models
 
                             break;
 
+                        case recording_prefix:
                         case store_prefix:
                             recordingClass.SetPrefix(args1);
                             anomRecording.SetPrefix(args1);
