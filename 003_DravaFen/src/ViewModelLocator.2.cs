@@ -78,7 +78,7 @@ namespace DravaFen
                 sources = await s.GetPresentationSourcesAsync(groupId);
             } catch (ArgumentNullException ex) {
                 System.Console.WriteLine(ex);
-                return;
+                sources = null;
             }
 
             // A null result is treated as no sources, so the loops below can enumerate it without
