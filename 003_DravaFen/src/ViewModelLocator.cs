@@ -546,7 +546,13 @@ namespace DravaFen
             }
             // This writes under a source named from SKUVM.ApplicationTitle, so SKUVM must be
             // assigned before this method runs.
-            System.Diagnostics.EventLog.WriteEntry(SKUVM.ApplicationTitle + ":ConfigureProfiles", "Opening profiles: " + fileInfo.FullName);
+            try
+            {
+                System.Diagnostics.EventLog.WriteEntry(SKUVM.ApplicationTitle + ":ConfigureProfiles", "Opening profiles: " + fileInfo.FullName);
+            }
+            catch (Exception)
+            {
+            }
 
             // Registered before ProfileService is created, so the service receives this exact
             // instance.
@@ -593,7 +599,13 @@ namespace DravaFen
                 // The event log entry holds the full exception text plus the inner exception's
                 // message. The inner message is omitted when it is null, leaving only a trailing
                 // newline.
-                System.Diagnostics.EventLog.WriteEntry(SKUVM.ApplicationTitle + ":LoadSettingsAsync", e.ToString()+"\n"+e.InnerException?.Message);
+                try
+                {
+                    System.Diagnostics.EventLog.WriteEntry(SKUVM.ApplicationTitle + ":LoadSettingsAsync", e.ToString()+"\n"+e.InnerException?.Message);
+                }
+                catch (Exception)
+                {
+                }
             }
 
             // Reached on both success and failure, because the catch does not rethrow. The
