@@ -257,10 +257,9 @@ public class GlobalSettingsVM : ObservableObject, ISetting, IId
 
     private void SetIsGridLayout( bool value )
     {
-        // The layout change is queued through the dispatcher on a worker task, so IsGridLayout is
-        // still unchanged when the command returns. In ToGridModeCmd the auto-align below can run
-        // before the grid layout is set.
-        Task.Run(() => dispatcher.Invoke(() => IsGridLayout = value));
+        // The layout change runs through the dispatcher before this method returns, so in
+        // ToGridModeCmd the grid layout is set before auto-align runs.
+        dispatcher.Invoke(() => IsGridLayout = value);
     }
 
     /// <summary>
