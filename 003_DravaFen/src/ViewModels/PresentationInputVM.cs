@@ -55,6 +55,7 @@ public class PresentationInputVM : ObservableObject, ISetting, IId, IPreviewInpu
     private string resolution;
     private RelayCommand restartCmd;
     private RelayCommand restartInputCmd;
+    private RelayCommand restartInputInputCmd;
     private PresentationSources selectedPresentation;
     private RelayCommand<int> setLatencyCmd;
     private RelayCommand startCmd;
@@ -193,7 +194,7 @@ public class PresentationInputVM : ObservableObject, ISetting, IId, IPreviewInpu
     });
 
     [JsonIgnore]
-    public RelayCommand RestartInputInputCmd => restartInputCmd ??= new(async () =>
+    public RelayCommand RestartInputInputCmd => restartInputInputCmd ??= new(async () =>
     {
         await input.RestartInput();
     });
@@ -569,7 +570,8 @@ public class PresentationInputVM : ObservableObject, ISetting, IId, IPreviewInpu
     private static bool IsOld(string type, string version)
     {
         var regex = new Regex(@"^(\d+)\.(\d+)\.(\d+)");
-        Version? deviceVersion = new(regex.Match(version).Value);
+        var match = regex.Match(version);
+        Version? deviceVersion = match.Success ? new(match.Value) : new Version(0, 0, 0);
 
         // A parsed 0.0.0 is treated as unknown and counted as current, so the room keeps its id
         // prefix.
