@@ -81,6 +81,7 @@ namespace DravaFen.ViewModels
         private StreamClientInfo streamClientInfo;
         private string streamId = string.Empty;
         private bool streamOnStart;
+        private bool stopRequested;
         private IMPlugins videoDeliverable;
         private IMPlugins videoSource;
         private MLCHARGENLib.CoMLCharGenClass watermark;
@@ -534,7 +535,7 @@ namespace DravaFen.ViewModels
 
             // Keeps the current presentation if it is still in the reloaded list, and otherwise
             // falls back to the first one.
-            int? previousId = this.Presentation?.Id;
+            int? previousId = this.PresentationId;
             SoldeNia.Standard.Models.Presentation presentation = this.Presentations.FirstOrDefault(p => p.Id == previousId);
             this.Presentation = presentation ?? this.Presentations.First();
         }
@@ -552,6 +553,10 @@ namespace DravaFen.ViewModels
             string address = string.Empty;
 
                 await logger.LogAsync($"Start attempted");
+            if (retries == 0)
+            {
+                this.stopRequested = false;
+            }
 
             // Null marks the start as in progress. Every early exit below must reset it to false,
             // otherwise the state stays indeterminate.
@@ -630,7 +635,7 @@ namespace DravaFen.ViewModels
             // scaled or raw source.
             this.videoDeliverable = this.mixer?.Mixer ?? this.videoDeliverable;
 
-            (string token, string passcode, _) = ParseSignalingServerUrl(this.StreamClientInfo.SignalingServerUrl);
+            (string token, string passcode, _) = ParseSignalingServerUrl(this.StreamClientInfo?.SignalingServerUrl);
             // The passcode parsed from the URL is discarded. From here on the passcode starts as
             // the token, and the one-time and id-prefix steps below can then replace it.
             passcode = token;
@@ -767,9 +772,15 @@ namespace DravaFen.ViewModels
                 await logger.LogAsync("Attempting reconnected");
                 EventLog.WriteEntry($"{SKUService.ApplicationTitle}:SoldeNiaMultiStreamingVM", $"Attempting reconnect to {address}\nRetry Count: {retries + 1}", EventLogEntryType.Warning);
 
-                // Retries by recursion with no delay and no retry limit. Each failure awaits the
-                // next attempt, so the call chain grows for as long as the connection keeps
-                // failing.
+                // Retries by recursion after waiting the login timeout, with no retry limit. Each
+                // failure awaits the next attempt, so the call chain grows for as long as the
+                // connection keeps failing. A stop requested meanwhile ends the retries.
+                await Task.Delay(TimeSpan.FromSeconds(this.LoginTimeout)).ConfigureAwait(false);
+                if (this.stopRequested)
+                {
+                    return;
+                }
+
                 await this.StartAsync(retries + 1);
             }
         }
@@ -777,6 +788,7 @@ namespace DravaFen.ViewModels
         public async Task StopAsync()
         {
             await logger.LogAsync("stop was called");
+            this.stopRequested = true;
             // Stop only acts on a stream that has fully started. While a start is in progress
             // (null) it returns without doing anything.
             if (this.IsStreaming != true)
