@@ -264,14 +264,20 @@ namespace DravaFen.Views
                 Locator.GridService.PictureSavingService.PictureSaved += PictureSavingService_PictureSaved;
             }
 
-            priorityVideo.MediaCaptureService.PictureSavingService.PictureSaved -= PictureSavingService_PictureSaved;
-            priorityVideo.MediaCaptureService.PictureSavingService.PictureSaved += PictureSavingService_PictureSaved;
+            if (priorityVideo.MediaCaptureService.PictureSavingService != null)
+            {
+                priorityVideo.MediaCaptureService.PictureSavingService.PictureSaved -= PictureSavingService_PictureSaved;
+                priorityVideo.MediaCaptureService.PictureSavingService.PictureSaved += PictureSavingService_PictureSaved;
+            }
 
             priorityVideo.MediaCaptureService.PictureTakingVM.InternalRayfinPictureSaved -= RayfinPathService_InternalRayfinPictureSaved;
             priorityVideo.MediaCaptureService.PictureTakingVM.InternalRayfinPictureSaved += RayfinPathService_InternalRayfinPictureSaved;
 
-            priorityVideo.RDIVM.InternalRayfinPictureSaved -= RayfinPathService_InternalRayfinPictureSaved;
-            priorityVideo.RDIVM.InternalRayfinPictureSaved += RayfinPathService_InternalRayfinPictureSaved;
+            if (priorityVideo.RDIVM != null)
+            {
+                priorityVideo.RDIVM.InternalRayfinPictureSaved -= RayfinPathService_InternalRayfinPictureSaved;
+                priorityVideo.RDIVM.InternalRayfinPictureSaved += RayfinPathService_InternalRayfinPictureSaved;
+            }
 
         }
     }
