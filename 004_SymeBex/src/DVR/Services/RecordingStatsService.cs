@@ -135,8 +135,8 @@ namespace SymeBex.DVR.Services
                 BufferExceeded?.Invoke(this, EventArgs.Empty);
             }
 
-            // Parsed with the current culture, unlike the total time above.
-            if (double.TryParse(currentVideoLenRaw, out var lastVideoLen))
+            // Parsed with invariant culture, like the total time above.
+            if (double.TryParse(currentVideoLenRaw, NumberStyles.Any, CultureInfo.InvariantCulture, out var lastVideoLen))
             {
                 VideoLength = TimeSpan.FromSeconds(lastVideoLen);
             }
