@@ -582,8 +582,7 @@ namespace SymeBex.DVR.ViewModels
                 // Oldest by creation time; one file is removed per event, and later writes raise
                 // the event again while still over the limit.
                 var oldest = directroy.GetFiles().OrderBy(f => f.CreationTimeUtc).FirstOrDefault();
-                if (oldest == null) return; //Directory was empty
-                File.Delete(path: oldest.FullName);
+                if (oldest != null) File.Delete(path: oldest.FullName); //Skipped when directory was empty
             }
             catch
             {
