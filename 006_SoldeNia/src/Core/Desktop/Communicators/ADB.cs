@@ -398,6 +398,10 @@ namespace SoldeNia.Core.Desktop.Communicators
             {
                 var speed = data.Length / Math.Max(1, stopWatch.ElapsedMilliseconds / 1000);
             }
+            else
+            {
+                throw new InvalidDataException("ADB file transfer failed, checksums did not match");
+            }
         }
 
         public static void SetProp(string key, string value, IPAddress ip)
@@ -425,7 +429,7 @@ namespace SoldeNia.Core.Desktop.Communicators
 
             // exec-out with output "-" streams raw H.264 to the process's standard output for the
             // caller to read. The caller owns the process and must end it.
-            string exec = $"-s {target} exec-out screenrecord --size={width}x{height}\n --bit-rate={bitrate} --time-limit=31536000 --output-format=h264 -";
+            string exec = $"-s {target} exec-out screenrecord --size={width}x{height} --bit-rate={bitrate} --time-limit=31536000 --output-format=h264 -";
 
             process.StartInfo.FileName = BinaryDirectory;
             process.StartInfo.Arguments = exec;
@@ -578,8 +582,19 @@ namespace SoldeNia.Core.Desktop.Communicators
                 };
 
                 List<string> returnData = new();
+                subProcess.OutputDataReceived += (sender, e) =>
+                {
+                    if (e.Data != null)
+                    {
+                        lock (returnData)
+                        {
+                            returnData.Add(e.Data);
+                        }
+                    }
+                };
 
                 subProcess.Start();
+                subProcess.BeginOutputReadLine();
                 if (timeout > 0)
                 {
                     subProcess.WaitForExit(timeout);
@@ -593,16 +608,17 @@ namespace SoldeNia.Core.Desktop.Communicators
                 // timed out" line, so callers using First() see partial output.
                 if (!subProcess.HasExited)
                 {
-                    returnData.Add(subProcess.StandardOutput.ReadToEnd());
-                    returnData.Add("Process execution timed out");
-                    return returnData;
+                    List<string> partialData;
+                    lock (returnData)
+                    {
+                        partialData = new List<string>(returnData);
+                    }
+                    partialData.Add("Process execution timed out");
+                    return partialData;
                 }
 
-                while (!subProcess.StandardOutput.EndOfStream)
-                {
-                    string line = subProcess.StandardOutput.ReadLine();
-                    returnData.Add(line);
-                }
+                // Lets the asynchronous reader deliver its last lines.
+                subProcess.WaitForExit();
 
                 return returnData;
             }
@@ -634,16 +650,13 @@ namespace SoldeNia.Core.Desktop.Communicators
                     return returnData.ToArray();
                 }
 
-                subProcess.WaitForExit();
-                while (!subProcess.StandardOutput.EndOfStream)
+                using (MemoryStream rawOutput = new MemoryStream())
                 {
-                    string line = subProcess.StandardOutput.ReadLine();
-                    // Copies each char as two UTF-16 bytes and drops line breaks; "ab" becomes 61
-                    // 00 62 00. The result is not the byte stream adb sent.
-                    byte[] lineBytes = new byte[line.Length * sizeof(char)];
-                    Buffer.BlockCopy(line.ToCharArray(), 0, lineBytes, 0, lineBytes.Length);
-                    returnData.AddRange(lineBytes);
+                    subProcess.StandardOutput.BaseStream.CopyTo(rawOutput);
+                    returnData.AddRange(rawOutput.ToArray());
                 }
+
+                subProcess.WaitForExit();
 
                 return returnData.ToArray();
             }
