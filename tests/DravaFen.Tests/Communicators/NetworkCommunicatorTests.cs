@@ -144,6 +144,9 @@ namespace DravaFen.Tests.Communicators
                 await Task.Delay(100);
             Assert.Equal(new[] { "x;", "x;" }, senders.Select(s => s.data));
             Assert.Equal(2, senders.Select(s => s.sender).Distinct().Count());
+            // The composite stays connected while any one link is.
+            await a.DisconnectAsync();
+            Assert.True(composite.IsConnected);
             await composite.DisconnectAsync();
 
             // The matcher filters what the link raises; changing it takes effect at once.

@@ -109,12 +109,11 @@ namespace SoldeNia.Core.Desktop.Communicators
         }
 
         /// <summary>
-        /// The last child to report wins, so one child disconnecting sets the composite to
-        /// disconnected even if others remain connected.
+        /// The composite stays connected while at least one child remains connected.
         /// </summary>
         private void Item_IsConnectedChanged(object sender, bool e)
         {
-            IsConnected = e;
+            IsConnected = e || communicators.Any(c => !ReferenceEquals(c, sender) && c.IsConnected);
         }
         private void Item_IsSendingChanged(object sender, bool e)
         {
