@@ -22,6 +22,7 @@ namespace SoldeNia.Core.Desktop.Communicators
         private IMatcher matcher;
         private RelayCommand setMatcherCmd;
         private string matcherType = "Custom";
+        private NmeaMatcher subscribedNmea;
 
         [JsonProperty]
         public ICommunicator Communicator { get; private set; }
@@ -84,10 +85,14 @@ namespace SoldeNia.Core.Desktop.Communicators
             // deserialized matcher.
             if (Matcher is NmeaMatcher)
                 MatcherType = "NMEA";
-            if (MatcherType.Contains("NMEA"))
+            if (MatcherType.Contains("NMEA") && Matcher is NmeaMatcher nmea)
             {
                 if (defs is not null) SetDefs(defs);
-                (Matcher as NmeaMatcher).DefinitionUpdated += (_, e) => NmeaDefinitionChanged?.Invoke(this, e);
+                if (!ReferenceEquals(nmea, subscribedNmea))
+                {
+                    subscribedNmea = nmea;
+                    nmea.DefinitionUpdated += (_, e) => NmeaDefinitionChanged?.Invoke(this, e);
+                }
             }
             MatcherChanged?.Invoke(this, EventArgs.Empty);
         }
