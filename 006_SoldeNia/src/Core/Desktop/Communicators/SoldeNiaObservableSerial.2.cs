@@ -254,10 +254,11 @@ namespace SoldeNia.Core.Desktop.Communicators
         }
 
         /// <summary>
-        /// The address argument is ignored; the client's current address is used.
+        /// Stores the given address on the client and connects to it.
         /// </summary>
         public Task<bool> ConnectAsync(CommunicatorAddress address)
         {
+            Address = address;
             return client?.ConnectAsync();
         }
 
