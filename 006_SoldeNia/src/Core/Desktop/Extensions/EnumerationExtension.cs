@@ -38,7 +38,7 @@ namespace SoldeNia.Core.Desktop.Extensions
 
         public override object ProvideValue(IServiceProvider serviceProvider)
         {
-            var enumValues = Enum.GetValues(EnumType)
+            var enumValues = Enum.GetValues(Nullable.GetUnderlyingType(EnumType) ?? EnumType)
                 .Cast<object>()
                 .Select(enumValue => new EnumerationMember
                 {
@@ -53,7 +53,7 @@ namespace SoldeNia.Core.Desktop.Extensions
         {
             // The field named by the value supplies the DescriptionAttribute; without one, the
             // value's own name is shown.
-            var descriptionAttribute = EnumType
+            var descriptionAttribute = (Nullable.GetUnderlyingType(EnumType) ?? EnumType)
                 .GetField(enumValue.ToString())
                 .GetCustomAttributes(typeof(DescriptionAttribute), false)
                 .FirstOrDefault() as DescriptionAttribute;
