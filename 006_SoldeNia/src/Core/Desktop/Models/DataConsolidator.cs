@@ -53,7 +53,7 @@ public class DataConsolidator : ObservableObject, INotifier
     public ObservableCollection<NmeaField> OutputFields { get; } = new();
 
     /// <summary>
-    /// The def argument is not stored, so constructing with a definition leaves Definition null.
+    /// The def argument is stored as the initial Definition.
     /// </summary>
     public DataConsolidator(ObservableCollection<NmeaMatcher> nmeaMatchers,
         NmeaDefinition def)
@@ -62,6 +62,7 @@ public class DataConsolidator : ObservableObject, INotifier
         // The handler subscribes to the passed collection, so swapping NmeaMatchers later would
         // not be observed.
         nmeaMatchers.CollectionChanged += NmeaMatchers_CollectionChanged;
+        Definition = def;
     }
 
     public event EventHandler<NmeaDefinition> DefinitionChanged;
