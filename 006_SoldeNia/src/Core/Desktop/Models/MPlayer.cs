@@ -10,7 +10,7 @@ namespace SoldeNia.Core.Desktop.Models;
 public class MPlayer
 {
     private static readonly string MPlayerPath =
-        @"C:\Users\user\Downloads\mplayer-svn-38017\mplayer-svn-38017\mplayer.exe";
+        "mplayer.exe";
 
     private bool isStarted;
     private Process mPlayer;
