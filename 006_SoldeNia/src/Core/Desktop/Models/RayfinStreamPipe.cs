@@ -27,6 +27,7 @@ public class RayfinStreamPipe
     private readonly     StreamQuality           streamQuality;
     private readonly     IPAddress               target;
     private FileStream?                          baseStream;
+    private Process?                             adb;
     private NamedPipeServerStream?               server;
     private CancellationToken                    token;
     private StreamWriter?                        writer;
@@ -58,7 +59,15 @@ public class RayfinStreamPipe
     /// Closing the server makes any pending read or write throw, which ends the copy loop, so
     /// cancelling alone is not relied on to stop it.
     /// </summary>
-    public void          StopStream()  { source?.Cancel(); server?.Close(); }
+    public void          StopStream()
+    {
+        source?.Cancel();
+        server?.Close();
+        try { adb?.Kill(); }
+        catch (InvalidOperationException) { }
+        catch (System.ComponentModel.Win32Exception) { }
+        adb?.Dispose();
+    }
     private void         ConfigurePipe()
     {
         // The pipe allows one client at a time (max instances is 1).
@@ -68,9 +77,13 @@ public class RayfinStreamPipe
         PipeReady?.Invoke(this, EventArgs.Empty);
         // This blocks the setup thread until a client connects. StopStream closes the server,
         // which is what unblocks it.
-        server.WaitForConnection();
-        try { writer = new StreamWriter(server) { AutoFlush = true }; }
+        try
+        {
+            server.WaitForConnection();
+            writer = new StreamWriter(server) { AutoFlush = true };
+        }
         catch (ObjectDisposedException) { }
+        catch (IOException) { }
     }
     /// <summary>
     /// The 1 second delay, then feed, then pipe order means the ADB output exists before any client
@@ -85,7 +98,7 @@ public class RayfinStreamPipe
     }
     private void StartFeed()
     {
-        Process? adb = new Process();
+        adb = new Process();
         Communicators.ADB.StartStream(adb, target, StreamQuality.Resolution.Width, StreamQuality.Resolution.Height, StreamQuality.Bitrate);
         // The result is null if StandardOutput's base stream is not a FileStream. The copy loop
         // then fails on first read.
