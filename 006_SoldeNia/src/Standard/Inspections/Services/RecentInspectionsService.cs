@@ -100,9 +100,8 @@ namespace SoldeNia.Standard.Inspections.Services
         {
             RecentInspection recentInspection = new RecentInspection { Path = e };
 
-            // DirectoryInfo.Equals is reference equality, so a new DirectoryInfo for the same
-            // folder is never found equal here.
-            if (!RecentInspections.Any(i => i.Path.Equals(recentInspection.Path)))
+            // DirectoryInfo.Equals is reference equality, so the full paths are compared instead.
+            if (!RecentInspections.Any(i => string.Equals(i.Path.FullName, recentInspection.Path.FullName, StringComparison.OrdinalIgnoreCase)))
             {
                 RecentInspections.Add(recentInspection);
                 recentProjectsCRUD.Update(recentInspection);
