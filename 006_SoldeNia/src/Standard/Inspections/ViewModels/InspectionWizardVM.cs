@@ -207,7 +207,7 @@ public class InspectionWizardVM : ObservableObject
                 // Opens the parent directory, not the inspection folder. InspectionDirectory must
                 // be set.
                 Process.Start("explorer.exe", InspectionDirectory.FullName);
-            }));
+            }, () => InspectionDirectory != null));
         }
     }
 
