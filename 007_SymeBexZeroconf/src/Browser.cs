@@ -63,13 +63,20 @@ namespace SymeBex.Zeroconf
 
             var devices = new ConcurrentBag<Dictionary<string, string>>();
 
-            // Set after ResolveWithTimeout, so a resolve that completes before the flag flips
-            // finds it still false and does not finish the task.
+            // Set before ResolveWithTimeout together with the pending count, under sync, so the
+            // wait finishes only once no started resolve is still outstanding.
             bool isFinal = false;
+            int pending = 0;
+            var sync = new object();
             var tcs = new TaskCompletionSource<bool>();
 
             NetServiceBrowser.ServiceFound serviceFoundHandler = (browser, service, moreComing) =>
             {
+                lock(sync)
+                {
+                    pending++;
+                    isFinal = !moreComing;
+                }
                 // Each found service gets its own resolve handler; the result is gathered only
                 // once the service resolves.
                 service.DidResolveService += s =>
@@ -86,18 +93,20 @@ namespace SymeBex.Zeroconf
                     }
 
                     devices.Add(info);
-                    // Only a resolve that sees isFinal set completes the wait; if that resolve
-                    // never arrives, the await below does not return.
-                    if(isFinal)
+                    // Only the last pending resolve after isFinal is set completes the wait; if
+                    // that resolve never arrives, the await below does not return.
+                    lock(sync)
                     {
-                        tcs.TrySetResult(true);
+                        pending--;
+                        if(isFinal && pending == 0)
+                        {
+                            tcs.TrySetResult(true);
+                        }
                     }
                 };
                 // Resolution is asynchronous; the found handler returns before the service is
                 // resolved.
                 service.ResolveWithTimeout(2);
-
-                isFinal = !moreComing;
             };
 
             nsBrowser.DidFindService += serviceFoundHandler;
