@@ -20,7 +20,9 @@ public class NexusTCPServer
 	{
 		Console.WriteLine("Sent: {0}", message);
 		Console.WriteLine();
-		foreach (var client in connectedClients)
+		TcpClient[] clients;
+		lock (connectedClients) clients = connectedClients.ToArray();
+		foreach (var client in clients)
 		{
 			try
 			{
@@ -49,7 +51,7 @@ public class NexusTCPServer
 			{
 				var client = await listener.AcceptTcpClientAsync();
 				Console.WriteLine($"Client connected: {client.Client.RemoteEndPoint}");
-				connectedClients.Add(client);
+				lock (connectedClients) connectedClients.Add(client);
 				HandleClientAsync(client);
 			}
 		}
@@ -79,7 +81,7 @@ public class NexusTCPServer
 		}
 		finally
 		{
-			connectedClients.Remove(client);
+			lock (connectedClients) connectedClients.Remove(client);
 			client.Close();
 			Console.WriteLine($"Client disconnected: {client.Client?.RemoteEndPoint}");
 		}
