@@ -90,7 +90,9 @@ namespace SymeBex.Overlay
             // Ceiling keeps a scaled ring at least 1 pixel wide, e.g. 6 at 10% gives 1.
             double outer = Math.Ceiling(headingOuterSize * PercentScale);
             double inner = Math.Ceiling(headingInnerSize * PercentScale);
+            double middle = Math.Ceiling(headingMiddleSize * PercentScale);
             CharGen.SetItemProperties(id + "-outer", "graphics::outline", outer.ToString());
+            CharGen.SetItemProperties(id + "-middle", "graphics::outline", middle.ToString());
             CharGen.SetItemProperties(id + "-inner", "graphics::outline", inner.ToString());
         }
 
