@@ -68,13 +68,15 @@ namespace SymeBex.Overlay.ViewModels.Overlays
             get => ActiveOverlay = Manager.Instance.ActiveOverlay;
             set
             {
-                // The previous overlay is switched off first; its IsActive setter then sees it is
-                // no longer ActiveVM and does not recurse.
-                if (ActiveOverlay != null)
-                    ActiveOverlay.IsActive = false;
+                // The previous overlay is switched off after the new value is stored; its IsActive
+                // setter then sees it is no longer ActiveVM and does not recurse.
+                var previous = ActiveOverlay;
 
                 // The manager and the static field are set together so both hold the same overlay.
                 Manager.Instance.ActiveOverlay = ActiveOverlay = value;
+
+                if (previous != null && previous != value)
+                    previous.IsActive = false;
 
                 if (value != null)
                     value.IsActive = true;
