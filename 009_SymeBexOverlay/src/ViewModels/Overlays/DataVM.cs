@@ -34,6 +34,7 @@ namespace SymeBex.Overlay.ViewModels.Overlays
 
     private RelayCommand addDefinitionCmd;
     private Dictionary<string, (string, DateTime)> data = new();
+    private readonly object dataLock = new();
     private string lastSelected;
     private MatchTypes matchType;
     private string format = string.Empty;
@@ -196,15 +197,19 @@ namespace SymeBex.Overlay.ViewModels.Overlays
     private void CleanupTimer_Elapsed(object sender, ElapsedEventArgs e)
     {
       // Get elements older than Time to Live
-      var oldData = data.Where((d) => d.Value.Item2 < DateTime.Now - ttl);
-
-      // If there are any
-      if (oldData.Any())
+      List<KeyValuePair<string, (string, DateTime)>> oldData;
+      lock (dataLock)
       {
+        oldData = data.Where((d) => d.Value.Item2 < DateTime.Now - ttl).ToList();
         // Remove them from our dictionary
         foreach (var d in oldData)
           if (d.Key is not null)
             data.Remove(d.Key);
+      }
+
+      // If there are any
+      if (oldData.Any())
+      {
         //Update overlay
         UpdateOverlay();
       }
@@ -245,10 +250,11 @@ namespace SymeBex.Overlay.ViewModels.Overlays
         });
 
       // See if there is new or changed data to update the overlay
-      foreach (var kv in e)
-        if (!string.IsNullOrEmpty(kv.Value))
-          // Update or Add the values in our dictionary
-          data.Update(kv.Key, (kv.Value, DateTime.Now));
+      lock (dataLock)
+        foreach (var kv in e)
+          if (!string.IsNullOrEmpty(kv.Value))
+            // Update or Add the values in our dictionary
+            data.Update(kv.Key, (kv.Value, DateTime.Now));
 
       // Called even when every value was empty, so stale-free text is rebuilt each update.
       UpdateOverlay();
@@ -266,16 +272,19 @@ namespace SymeBex.Overlay.ViewModels.Overlays
     // Defined Data
     private void UpdateOverlay()
     {
+      KeyValuePair<string, (string, DateTime)>[] snapshot;
+      lock (dataLock)
+        snapshot = data.ToArray();
       // Build the string
       if (string.IsNullOrEmpty(Format))
         // set to default
-        Format = string.Join("\n", data.Select(d => $"{d.Key}: {{{d.Key}}}"));
+        Format = string.Join("\n", snapshot.Select(d => $"{d.Key}: {{{d.Key}}}"));
 
       // Works on a copy so Format keeps its placeholders; keys with no current value stay as
       // "{key}" in the output.
       string dFormat = Format;
       // Iterates a snapshot because the cleanup timer can change data at the same time.
-      foreach (var d in data.ToArray())
+      foreach (var d in snapshot)
         dFormat = dFormat.Replace($"{{{d.Key}}}", d.Value.Item1);
       TextOverlay.TextOverlay = dFormat;
     }
