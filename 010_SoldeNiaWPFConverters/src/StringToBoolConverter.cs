@@ -17,7 +17,7 @@ namespace SoldeNia.WPF.Converters
         /// <param name="parameter">Additional parameter</param>
         /// <param name="culture">Culture info.</param>
         /// <returns>The converted value.</returns>
-        public object Convert(object value, Type targetType, object parameter, CultureInfo culture) => System.Convert.ToBoolean(value?.ToString() ?? "false"); // Return a bool
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture) => System.Convert.ToBoolean(string.IsNullOrEmpty(value?.ToString()) ? "false" : value.ToString()); // Return a bool
 
         /// <summary>
         /// Convert back method.
