@@ -196,7 +196,7 @@ namespace DravaFen.Features.Rayfin
         public async Task SetDriftThreshold(double ntpClockDriftThreshold)
         {
             // The threshold is read back after setting, so the property holds the camera's value.
-            await restHelper.RestGetAsync($"/time/ntp/driftthreshold/{ntpClockDriftThreshold}");
+            await restHelper.RestGetAsync(FormattableString.Invariant($"/time/ntp/driftthreshold/{ntpClockDriftThreshold}"));
 
             NtpClockDriftThreshold = await restHelper.RestGetAsync<double>(@"/time/ntp/driftthreshold");
         }
