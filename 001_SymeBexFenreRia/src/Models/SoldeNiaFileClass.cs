@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Timers;
@@ -89,7 +90,7 @@ namespace SymeBex.FenreRia.Models
         {
             PropsGet("file::buffer.video", out string value);
             // A missing or unparsable buffer value yields 0 rather than an exception.
-            double.TryParse(value, out double result);
+            double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double result);
 
             return result;
         }

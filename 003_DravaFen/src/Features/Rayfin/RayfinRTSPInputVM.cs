@@ -5,6 +5,7 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -352,7 +353,7 @@ namespace DravaFen.Features.Rayfin
         private double GetBufferProp(string propName)
         {
             mFileClass.PropsGet($"file::{propName}", out var propStr);
-            return double.TryParse(propStr, out var propVal) ? propVal : 0.0;
+            return double.TryParse(propStr, NumberStyles.Float, CultureInfo.InvariantCulture, out var propVal) ? propVal : 0.0;
         }
 
         private async Task GetConfigAsync(IPAddress? ip)
