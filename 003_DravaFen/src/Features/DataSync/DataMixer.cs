@@ -78,7 +78,7 @@ public class DataMixer : IMixer
             // shifts it left so the free band sits on the right, e.g. scale 0.8 gives x = -0.1.
             var scale = (double)origWidth / vidProps.nWidth;
             mixer.StreamsAdd(streamID, input, "live_src", string.Empty, out var item, 0);
-            ((IMElements)mixerRoot).ElementsAdd(string.Empty, "video", $"stream_id={streamID} w={scale} h=1 x={-0.5 + (scale * 0.5)} y=0 show=1", out _, 0);
+            ((IMElements)mixerRoot).ElementsAdd(string.Empty, "video", FormattableString.Invariant($"stream_id={streamID} w={scale} h=1 x={-0.5 + (scale * 0.5)} y=0 show=1"), out _, 0);
         }
     }
 

@@ -54,7 +54,7 @@ public class TimecodeMixer : IMixer
         {
             var scale = (double)origWidth / vidProps.nWidth;
             mixer.StreamsAdd(streamID, input, "live_src", string.Empty, out var item, 0);
-            ((IMElements)mixerRoot).ElementsAdd(string.Empty, "video", $"stream_id={streamID} w={scale} h=1 x={-0.5 + (scale * 0.5)} y=0 show=1", out _, 0);
+            ((IMElements)mixerRoot).ElementsAdd(string.Empty, "video", FormattableString.Invariant($"stream_id={streamID} w={scale} h=1 x={-0.5 + (scale * 0.5)} y=0 show=1"), out _, 0);
         }
 
         // Example: at 1920 wide each bar is 60 pixels; the item ids "0" to "31" are used by
