@@ -1,6 +1,7 @@
 using MLCHARGENLib;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Windows;
 using Size = System.Drawing.Size;
 
@@ -60,7 +61,7 @@ namespace SymeBex.Overlay
 
             // A label whose position won't parse is skipped, which shifts later indexes and breaks
             // the fixed 0..3 indexes used by UpdateDegrees.
-            if (!double.TryParse(x, out double finalX) || !double.TryParse(y, out double finalY))
+            if (!double.TryParse(x, NumberStyles.Float, CultureInfo.InvariantCulture, out double finalX) || !double.TryParse(y, NumberStyles.Float, CultureInfo.InvariantCulture, out double finalY))
             {
                 return;
             }
@@ -74,8 +75,8 @@ namespace SymeBex.Overlay
             Scale = int.TryParse(scale, out int newScale) ? newScale : Scale;
 
             // At Scale 50 the 192-pixel dial becomes 96.
-            CharGen.SetItemProperties(id, "cg-props::height", (headingDefaultDiameter * PercentScale).ToString());
-            CharGen.SetItemProperties(id, "cg-props::width", (headingDefaultDiameter * PercentScale).ToString());
+            CharGen.SetItemProperties(id, "cg-props::height", (headingDefaultDiameter * PercentScale).ToString(CultureInfo.InvariantCulture));
+            CharGen.SetItemProperties(id, "cg-props::width", (headingDefaultDiameter * PercentScale).ToString(CultureInfo.InvariantCulture));
             UpdateFill(id);
 
             for (int i = 0; i < points.Count; i++)
