@@ -7,6 +7,7 @@ using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using System.Timers;
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -99,7 +100,7 @@ public class ExifService
                 case "Depth":
                     {
                         // A depth value that does not parse leaves the previous altitude in place.
-                        if (!double.TryParse(o.Value, out var result))
+                        if (!double.TryParse(o.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var result))
                             continue;
                         SetTag(ExifTag.GPSAltitude, result);
                         break;
@@ -108,7 +109,7 @@ public class ExifService
                     {
                         // Depth takes priority, and orthometric height fills in the altitude only
                         // when no depth arrives in the same message.
-                        if (e.ContainsKey("Depth") || !double.TryParse(o.Value, out var result))
+                        if (e.ContainsKey("Depth") || !double.TryParse(o.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var result))
                             continue;
                         SetTag(ExifTag.GPSAltitude, result);
                         break;
@@ -129,7 +130,7 @@ public class ExifService
                 case "Altitude":
                 case "AltitudeMeter":
                 case "SubjectDistance":
-                    if (double.TryParse(o.Value, out var result2))
+                    if (double.TryParse(o.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var result2))
                         SetTag(ExifTag.SubjectDistance, result2);
                     break;
             }
@@ -149,9 +150,9 @@ public class ExifService
         // degrees.
         var match = Regex.Match(value, @"(\d?\d?\d)(\d\d)(?:\.(\d+))?");
         if (!match.Success) return 0;
-        var minsAndSecs = double.Parse(match.Groups[2].Value);
+        var minsAndSecs = double.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture);
         if (!string.IsNullOrEmpty(match.Groups[3].Value))
-            minsAndSecs += double.Parse("0." + match.Groups[3].Value);
+            minsAndSecs += double.Parse("0." + match.Groups[3].Value, CultureInfo.InvariantCulture);
         return int.Parse(match.Groups[1].Value) + minsAndSecs / 60.0;
     }
 
@@ -171,7 +172,7 @@ public class ExifService
         if (!uint.TryParse(match.Groups[2].Value, out var min))
             return default; // invalid input
         var sec = 0f;
-        if (!string.IsNullOrEmpty(match.Groups[3].Value) && float.TryParse("0." + match.Groups[3].Value, out sec))
+        if (!string.IsNullOrEmpty(match.Groups[3].Value) && float.TryParse("0." + match.Groups[3].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out sec))
             sec *= 60.0f;
 
         return (deg, min, sec);

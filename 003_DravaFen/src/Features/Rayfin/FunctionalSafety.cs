@@ -1,5 +1,6 @@
 using GalaSoft.MvvmLight.CommandWpf;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace DravaFen.Features.Rayfin;
 
@@ -29,7 +30,7 @@ public class FunctionalSafety
         // Depth arrives as text; a missing or unparsable value leaves everything as it is.
         if (e.ContainsKey("Depth"))
         {
-            if (double.TryParse(e["Depth"], out var depth))
+            if (double.TryParse(e["Depth"], NumberStyles.Float, CultureInfo.InvariantCulture, out var depth))
             {
                 // Exactly 5 m matches neither branch, so nothing changes there.
                 if (IsDepthChecked && depth < 5)
