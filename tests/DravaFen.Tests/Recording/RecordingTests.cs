@@ -244,7 +244,7 @@ namespace DravaFen.Tests.Recording
         [Fact]
         public async Task DvrCommandsOverUdpSaveAndLoadTheRecordingPath()
         {
-            // As ViewModelLocator.5.cs: the first channel's recorder, the anomaly recorder and two
+            // As ViewModelLocator.RegisterVideoServices: the first channel's recorder, the anomaly recorder and two
             // UDP links that answer whoever asked.
             var channel = new Channel(0);
             var ports = new[] { Communicators.NetworkCommunicatorTests.FreePort(), Communicators.NetworkCommunicatorTests.FreePort() };
