@@ -115,8 +115,8 @@ public class MediaCaptureService : ObservableObject, ISetting, IId
         // A missing resource is logged rather than thrown, leaving DataThumbnail null.
         if (File.Exists(dataThumbnailPath))
         {
-            var streamold = new FileStream(dataThumbnailPath, FileMode.Open, FileAccess.Read);
-            var image = System.Drawing.Image.FromStream(streamold);
+            using var streamold = new FileStream(dataThumbnailPath, FileMode.Open, FileAccess.Read);
+            using var image = System.Drawing.Image.FromStream(streamold);
             DataThumbnail = new System.Drawing.Bitmap(image).CropCenter().ToBitmapImage();
         }
         else
