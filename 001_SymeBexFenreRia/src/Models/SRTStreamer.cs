@@ -231,15 +231,15 @@ public class SRTStreamer : ObservableObject, ISoldeNiaStream
         try
         {
             // see if we're able to encode H.265
-            var sninkTest = new MWriterClass();
-            sninkTest.ConfigSet("format", "Auto Select", out IMAttributes _);
+            var sinkTest = new MWriterClass();
+            sinkTest.ConfigSet("format", "Auto Select", out IMAttributes _);
 
-            sninkTest.ConfigGetCount("format::video", out int numElements);
+            sinkTest.ConfigGetCount("format::video", out int numElements);
             var configs = new List<string>();
             for (var i = 0; i < numElements; i++)
             {
                 string config = null;
-                sninkTest.ConfigGetByIndex("format::video", i, ref config);
+                sinkTest.ConfigGetByIndex("format::video", i, ref config);
                 configs.Add(config);
             }
 

@@ -115,8 +115,8 @@ public class MediaCaptureService : ObservableObject, ISetting, IId
         // A missing resource is logged rather than thrown, leaving DataThumbnail null.
         if (File.Exists(dataThumbnailPath))
         {
-            using var streamold = new FileStream(dataThumbnailPath, FileMode.Open, FileAccess.Read);
-            using var image = System.Drawing.Image.FromStream(streamold);
+            using var stream = new FileStream(dataThumbnailPath, FileMode.Open, FileAccess.Read);
+            using var image = System.Drawing.Image.FromStream(stream);
             DataThumbnail = new System.Drawing.Bitmap(image).CropCenter().ToBitmapImage();
         }
         else
@@ -336,8 +336,8 @@ public class MediaCaptureService : ObservableObject, ISetting, IId
             // throwing.
             return await Task.Run(() =>
             {
-                using var streamold = new FileStream(path, FileMode.Open, FileAccess.Read);
-                using var img = System.Drawing.Image.FromStream(streamold);
+                using var stream = new FileStream(path, FileMode.Open, FileAccess.Read);
+                using var img = System.Drawing.Image.FromStream(stream);
                 var scale = (double)img.Width / img.Height;
                 return SoldeNia.Core.Desktop.Extensions.BitmapExtensions.CropCenter(new System.Drawing.Bitmap(img, (int)(50 * scale), 50), ar);
             });

@@ -19,7 +19,7 @@ namespace DravaFen.Features.Rayfin
         readonly IDialogService dialog;
 
         RelayCommand startRecordingCmd;
-        RelayCommand stoptRecordingCmd;
+        RelayCommand stopRecordingCmd;
 
 
         public MultiRayfinRecordingVM(IEnumerable<RecordingSelectionService> recordings, IDialogService dialog)
@@ -58,7 +58,7 @@ namespace DravaFen.Features.Rayfin
         /// <summary>
         /// Stop Rayfin recording for all rayfins that are actively recording
         /// </summary>
-        public RelayCommand StopRecordingCmd => stoptRecordingCmd ?? (stoptRecordingCmd = new RelayCommand(() =>
+        public RelayCommand StopRecordingCmd => stopRecordingCmd ?? (stopRecordingCmd = new RelayCommand(() =>
                                                                           {
                                                                               foreach (var rayfin in GetStartedRayfins())
                                                                               {

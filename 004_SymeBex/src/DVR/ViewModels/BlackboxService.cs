@@ -578,10 +578,10 @@ namespace SymeBex.DVR.ViewModels
 
             try
             {
-                var directroy = new DirectoryInfo(path: System.IO.Path.Combine(BlackBoxDirectory.FullName));
+                var directory = new DirectoryInfo(path: System.IO.Path.Combine(BlackBoxDirectory.FullName));
                 // Oldest by creation time; one file is removed per event, and later writes raise
                 // the event again while still over the limit.
-                var oldest = directroy.GetFiles().OrderBy(f => f.CreationTimeUtc).FirstOrDefault();
+                var oldest = directory.GetFiles().OrderBy(f => f.CreationTimeUtc).FirstOrDefault();
                 if (oldest != null) File.Delete(path: oldest.FullName); //Skipped when directory was empty
             }
             catch
