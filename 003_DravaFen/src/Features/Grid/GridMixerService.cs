@@ -64,10 +64,9 @@ namespace DravaFen.Features.Grid
             // never used as a divisor.
             for (int i = 0; i < streams.Count(); i++)
             {
-                // Despite the names, currentRow is the column index and currentColumn the row
-                // index, filled left to right.
-                int currentRow = (i % columns);
-                int currentColumn = (int)(Math.Floor((double)i / (double)columns));
+                // Filled left to right, one row at a time.
+                int currentColumn = (i % columns);
+                int currentRow = (int)(Math.Floor((double)i / (double)columns));
                 string streamName = $"stream_{i}";
                 if (root != null)
                 {
@@ -77,7 +76,7 @@ namespace DravaFen.Features.Grid
 
                     // Coordinates are centred on zero. With 2 columns, width 0.5: index 0 gets
                     // x=-0.25, index 1 gets x=0.25.
-                    var pos = FormattableString.Invariant($"stream_id={streamName} w={width} h={width} x={(width * (.5 + currentRow)) - .5} y={.5 + (height * (-.5 - currentColumn))} show=1");
+                    var pos = FormattableString.Invariant($"stream_id={streamName} w={width} h={width} x={(width * (.5 + currentColumn)) - .5} y={.5 + (height * (-.5 - currentRow))} show=1");
                     ((IMElements)root).ElementsAdd(
                         string.Empty,
                         "video",
