@@ -60,8 +60,7 @@ namespace SymeBex.FenreRia.Extensions
             for (int i = 0; i < cnt; i++)
             {
                 playlist.PlaylistGetByIndex(i, out var _, out var _, out var item);
-                var (s, e) = item.GetStartStop();
-                var (start, stop) = (s, e);
+                var (start, stop) = item.GetStartStop();
                 var startTimeCode = new TimeSpan(start.nHours, start.nMinutes, start.nSeconds);
                 var endTimeCode = new TimeSpan(stop.nHours, stop.nMinutes, stop.nSeconds);
 

@@ -88,7 +88,7 @@ namespace SymeBex.FenreRia.Helpers
                     // item's file name, so 10:05:30 against a 10:00:00 start gives 330 seconds.
                     var playerPositionTimecode = player.TimecodeToPosition(timecode);
 
-                    try { player.FileFrameGet((double)playerPositionTimecode.TotalSeconds, 0, out currentFrame); }
+                    try { player.FileFrameGet(playerPositionTimecode.TotalSeconds, 0, out currentFrame); }
                     catch { return default(Bitmap);  }
                 }
 

@@ -61,12 +61,11 @@ namespace DravaFen.Services
         /// </summary>
         public static FileInfo GetLatestVersion(IEnumerable<FileInfo> files)
         {
-            var chromiumBuilds = files;
             // An empty sequence leaves this null, and nothing is returned.
-            var latestVersion = chromiumBuilds.FirstOrDefault();
+            var latestVersion = files.FirstOrDefault();
             if (latestVersion == null) return null;
 
-            foreach (var build in chromiumBuilds)
+            foreach (var build in files)
             {
                 if (IsLaterThan(build.Name, latestVersion.Name))
                 {
@@ -78,7 +77,7 @@ namespace DravaFen.Services
             MatchVersionNumber(latestVersion.Name, VersionNumberPattern, out bool success);
             if (!success)
             {
-                latestVersion = chromiumBuilds.OrderByDescending(b => b.CreationTime).FirstOrDefault();
+                latestVersion = files.OrderByDescending(b => b.CreationTime).FirstOrDefault();
             }
 
             return latestVersion;

@@ -161,7 +161,7 @@ namespace DravaFen.Features.Rayfin
         public RelayCommand<float> UpdateRCmd => updateRCmd ?? (updateRCmd = new RelayCommand<float>(async (s) =>
         {
             // Value is delta number that is set by .03
-            var value = Math.Round((float)s * 0.03, 2).ToString(CultureInfo.InvariantCulture);
+            var value = Math.Round(s * 0.03, 2).ToString(CultureInfo.InvariantCulture);
             await restHelper.RestGetAsync<float>($"whitebalance/redchannel/{value}");
             // The camera's gain is read back after the step rather than computed locally, so R
             // reflects whatever clamping the camera applied.
@@ -172,7 +172,7 @@ namespace DravaFen.Features.Rayfin
         public RelayCommand<float> UpdateBCmd => updateBCmd ?? (updateBCmd = new RelayCommand<float>(async (s) =>
         {
             // Value is delta number that is set by .03
-            var value = Math.Round((float)s * 0.03, 2).ToString(CultureInfo.InvariantCulture);
+            var value = Math.Round(s * 0.03, 2).ToString(CultureInfo.InvariantCulture);
             await restHelper.RestGetAsync<float>($"whitebalance/bluechannel/{value}");
             var response = await restHelper.RestGetAsync<float>("whitebalance/bluechannel");
             B = response;
@@ -181,7 +181,7 @@ namespace DravaFen.Features.Rayfin
         public RelayCommand<float> UpdateGCmd => updateGCmd ?? (updateGCmd = new RelayCommand<float>(async (s) =>
         {
             // Value is delta number that is set by .03
-            var value = Math.Round((float)s * 0.03, 2).ToString(CultureInfo.InvariantCulture);
+            var value = Math.Round(s * 0.03, 2).ToString(CultureInfo.InvariantCulture);
             await restHelper.RestGetAsync<float>($"whitebalance/greenchannel/{value}");
             var response = await restHelper.RestGetAsync<float>("whitebalance/greenchannel");
             G = response;
