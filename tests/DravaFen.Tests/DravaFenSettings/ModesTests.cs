@@ -8,7 +8,7 @@ using SymeBex.Interfaces;
 using ToastNotifications;
 using ToastNotifications.Core;
 
-namespace DravaFen.Tests.Settings003
+namespace DravaFen.Tests.DravaFenSettings
 {
     public class ModesTests
     {

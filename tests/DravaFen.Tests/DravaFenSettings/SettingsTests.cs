@@ -9,7 +9,7 @@ using DravaFen.Services;
 using SymeBex.Converters;
 using SymeBex.Settings;
 
-namespace DravaFen.Tests.Settings003
+namespace DravaFen.Tests.DravaFenSettings
 {
     public class SettingsTests : IDisposable
     {

@@ -19,7 +19,7 @@ using SymeBex.FenreRia.Models;
 using SymeBex.FenreRia.Services;
 using SymeBex.Services;
 
-namespace DravaFen.Tests.Inspector003
+namespace DravaFen.Tests.DravaFenInspector
 {
     // The inspector's events, loggers and overlays, joined as the program joins them.
     public class InspectorTests : IDisposable
