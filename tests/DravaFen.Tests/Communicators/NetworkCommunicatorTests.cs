@@ -31,7 +31,7 @@ namespace DravaFen.Tests.Communicators
 
         // Below the ephemeral ports: a client that retries a closed port could otherwise be given
         // that same port as its own and connect to itself.
-        private static int FreePort()
+        internal static int FreePort()
         {
             for (var port = Random.Shared.Next(20000, 32000); ; port++)
             {
@@ -144,6 +144,9 @@ namespace DravaFen.Tests.Communicators
                 await Task.Delay(100);
             Assert.Equal(new[] { "x;", "x;" }, senders.Select(s => s.data));
             Assert.Equal(2, senders.Select(s => s.sender).Distinct().Count());
+            // The composite stays connected while any one link is.
+            await a.DisconnectAsync();
+            Assert.True(composite.IsConnected);
             await composite.DisconnectAsync();
 
             // The matcher filters what the link raises; changing it takes effect at once.
