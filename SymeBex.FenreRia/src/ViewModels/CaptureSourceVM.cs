@@ -184,9 +184,9 @@ namespace SymeBex.FenreRia.ViewModels
             Monitor = item.Monitor;
             if (!string.IsNullOrEmpty(VideoDevice) && VideoDevice == "Window Capture")
             {
-                // The window list is fetched and applied before the window lookup below runs.
-                IEnumerable<WindowDescription> newWindows = (await windowGrabber.GetWindowsAsync()).Select(w => new WindowDescription(w.Value, w.Key.ToString()));
-                dispatcher.Invoke(() => Windows.MakeEqualTo(newWindows));
+                // The refresh is awaited, so the window list is current before the window lookup
+                // below runs.
+                await dispatcher.Invoke(RefreshWindowsAsync);
             }
 
             LoadByWindowName = item.LoadByWindowName;
@@ -225,12 +225,14 @@ namespace SymeBex.FenreRia.ViewModels
 
         public void RefreshWindows()
         {
-            dispatcher.Invoke(async () =>
-            {
-                // Window handles are turned into strings, as PropsSet takes string values.
-                IEnumerable<WindowDescription> newWindows = (await windowGrabber.GetWindowsAsync()).Select(w => new WindowDescription(w.Value, w.Key.ToString()));
-                Windows.MakeEqualTo(newWindows);
-            });
+            dispatcher.Invoke(RefreshWindowsAsync);
+        }
+
+        private async Task RefreshWindowsAsync()
+        {
+            // Window handles are turned into strings, as PropsSet takes string values.
+            IEnumerable<WindowDescription> newWindows = (await windowGrabber.GetWindowsAsync()).Select(w => new WindowDescription(w.Value, w.Key.ToString()));
+            Windows.MakeEqualTo(newWindows);
         }
 
         public async void Start()
