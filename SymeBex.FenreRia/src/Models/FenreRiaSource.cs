@@ -73,13 +73,13 @@ namespace SymeBex.FenreRia.Models
                 throw new ArgumentOutOfRangeException($"{format} doesn't exit");
             }
 
-            // The name is looked up among the device's own formats, skipping those with "Auto"
-            // in their name, to reach the device's own format index.
+            // The name is looked up among the device's own formats, which may include "Auto"
+            // entries, to reach the device's own format index.
             FormatVideoGetCount(eMFormatType.M_FMT_OUTPUT, out var count);
             for (int i = 0; i < count; i++)
             {
                 FormatVideoGetByIndex(eMFormatType.M_FMT_OUTPUT, i, out _, out var name);
-                if (name == format && !name.Contains("Auto"))
+                if (name == format)
                 {
                     index = i;
                     break;
