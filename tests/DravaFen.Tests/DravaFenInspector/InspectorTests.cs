@@ -107,6 +107,11 @@ namespace DravaFen.Tests.DravaFenInspector
             // With no template the file is named by the start time.
             await data.StartAsync(new DirectoryInfo(dir), null);
             Assert.Equal(Path.Combine(dir, "20240305-140709-data.csv"), data.Path);
+
+            // A folder named as the file keeps its name when the file is split.
+            await data.StartAsync(new DirectoryInfo(dir), "${channelname}/${channelname}");
+            await data.SplitAsync();
+            Assert.Equal(Path.Combine(dir, "Cam", "Cam_0001.csv"), data.Path);
         }
 
         [Fact]

@@ -61,9 +61,9 @@ namespace DravaFen.Features.Inspector
             // update with current suffix
             var currentFilename = System.IO.Path.GetFileNameWithoutExtension(path);
             var newFilename = currentFilename + "_" + currentFileIndex.ToString("D4");
-            // Replace acts on the whole path, so a directory that contains the same text as the
-            // file name would be changed as well.
-            path = path.Replace(currentFilename, newFilename);
+            // Only the file name is renamed; the directory stays as it is, even when it contains the
+            // same text.
+            path = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(path), newFilename + System.IO.Path.GetExtension(path));
 
             SetPath(path);
 
