@@ -108,6 +108,17 @@ namespace DravaFen.Tests.Rayfin
         }
 
         [Fact]
+        public async Task Internal_recording_gives_up_on_an_unreachable_camera_and_says_why()
+        {
+            var camera = new FakeCamera();
+            camera.Dispose();
+            var recorder = new RayfinInternalRecorder(camera.Rest, new[] { new StartedInput() }, new InlineDispatcher());
+
+            Assert.NotEmpty(await recorder.StartAsync().WaitAsync(TimeSpan.FromSeconds(30)));
+            Assert.Equal(RecordingStates.Stopped, recorder.RecordingState);
+        }
+
+        [Fact]
         public async Task File_templates_reach_the_camera_with_plain_placeholders()
         {
             using var camera = new FakeCamera();

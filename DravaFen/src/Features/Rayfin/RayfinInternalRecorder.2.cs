@@ -32,6 +32,7 @@ namespace DravaFen.Features.Rayfin
         private RecordingStates recordingState;
         private int responseCheckCounter;
         private int isRecordingCounter;
+        private const int StartAttempts = 3;
 
         public RayfinInternalRecorder(
             RestHelper restHelper,
@@ -138,7 +139,7 @@ namespace DravaFen.Features.Rayfin
             }
         }
 
-        public async Task<string> StartAsync()
+        public async Task<string> StartAsync(int attempt = 1)
         {
             // If any input is still undecided (IsStarted null), waits up to 7 tries of 250 ms,
             // about 1.75 seconds, for one to start; with no started input, nothing is recorded.
@@ -179,13 +180,18 @@ namespace DravaFen.Features.Rayfin
                 isRecordingStarted = true;
                 return string.Empty;
             }
-            catch
+            catch (Exception ex)
             {
-                // Any failure stops, waits 3 seconds and retries with no limit on attempts, so a
-                // camera that keeps failing makes this retry indefinitely.
+                // Any failure stops, waits 3 seconds and retries, up to StartAttempts starts in
+                // all; after the last, the recording stays stopped and the failure is returned.
                 _ = this.StopAsync();
+                if (attempt >= StartAttempts)
+                {
+                    this.RecordingState = RecordingStates.Stopped;
+                    return ex.Message;
+                }
                 await Task.Delay(3000);
-                return await this.StartAsync();
+                return await this.StartAsync(attempt + 1);
             }
         }
 
