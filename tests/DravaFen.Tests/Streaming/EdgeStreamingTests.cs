@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -73,6 +74,11 @@ namespace DravaFen.Tests.Streaming
             // A channel's key is the same every time on this computer, and differs by channel.
             Assert.Equal(edge.Key, Channel(2).Output.Key);
             Assert.NotEqual(edge.Key, Channel(3).Output.Key);
+
+            // A resolution applied from the channel's settings reaches its output.
+            var settings = new EdgeWebRTCOutputVM(edge, null, new InlineDispatcher(), 2);
+            await settings.ApplySettingsAsync(new EdgeWebRTCOutputVM(2) { Resolution = new Size(1280, 720) });
+            Assert.Equal(new Size(1280, 720), edge.Resolution);
         }
 
         [Fact]

@@ -206,16 +206,17 @@ namespace DravaFen.Features.Edge
             }
         }
 
-        /// <summary>
-        /// Unlike the other settings, a new resolution is stored but not forwarded to the service.
-        /// </summary>
         [PropertyConverter(typeof(AutoSettingConverter))]
         public Size Resolution
         {
             get => resolution;
             set
             {
-                Set(nameof(Resolution), ref resolution, value);
+                if (!Set(nameof(Resolution), ref resolution, value))
+                    return;
+
+                if (edgeOutput is not null)
+                    edgeOutput.Resolution = value;
             }
         }
 
