@@ -123,6 +123,7 @@ public class RTSPOutputVM: ObservableObject, ISetting, IId
     {
         Id = id;
         writer = new MWriterClass();
+        writer.OnEventSafe += Writer_OnEventSafe;
         this.inputs = inputs;
         this.scaler = scaler;
         // Offers only IPv4 addresses of this host.
