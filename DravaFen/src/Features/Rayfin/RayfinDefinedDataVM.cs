@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Timers;
 using System.Windows.Threading;
 using GalaSoft.MvvmLight;
@@ -19,8 +20,8 @@ namespace DravaFen.Features.Rayfin
         private readonly RayfinNetworkVM networkVM;
 
         /// <summary>
-        /// Runs every 4 seconds on a thread-pool thread, not the dispatcher, so it can overlap with
-        /// Repo_DataUpdated writing the same collections.
+        /// Runs every 4 seconds on a thread-pool thread, not the dispatcher; the handlers that
+        /// write the same collections are synchronized, so they take turns.
         /// </summary>
         private readonly System.Timers.Timer cleanupTimer = new System.Timers.Timer(TimeSpan.FromSeconds(4).TotalMilliseconds);
 
@@ -46,6 +47,7 @@ namespace DravaFen.Features.Rayfin
 
         public ObservableDictionary<string, string> Data { get; } = new();
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void CleanupTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
             // Check for old data and set it to N/A if so
@@ -104,11 +106,13 @@ namespace DravaFen.Features.Rayfin
         /// Values from the previous camera are cleared, but their timestamps stay and are removed
         /// later by the cleanup pass.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void RayfinNetworkVM_IPChanged(object sender, EventArgs e)
         {
             Data.Clear();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void Repo_DataUpdated(object sender, Dictionary<string, string> e)
         {
             var listener = sender as RayfinDataListener;
