@@ -526,18 +526,18 @@ namespace DravaFen.Features.Recording
             {
                 throw new NullReferenceException(nameof(input));
             }
-            // A mixed input is swapped for its combined object when audio is embedded, or for its
-            // video-only input otherwise. The writer calls below select their source again from
-            // Inputs, so this choice is not what they receive.
+            // A mixed input is recorded from its combined object when audio is embedded, or from
+            // its video-only input otherwise; this is the source that the writer receives.
+            var source = input.GetMObject();
             if (input is MixedInput mixedInput)
             {
                 if (IsEmbeddingAudio)
                 {
-                    input = mixedInput.GetMObject() as IPreviewInput;
+                    source = mixedInput.GetMObject();
                 }
                 else
                 {
-                    input = mixedInput.GetVideoInput() as IPreviewInput;
+                    source = mixedInput.GetVideoInput();
                 }
             }
 
@@ -588,12 +588,12 @@ namespace DravaFen.Features.Recording
                 {
                     // Smart encoding passes only the path callback and the source object. The
                     // encoder, bitrate, resolution and frame rate apply only in the other branch.
-                    await writer.StartAsync(GetRecordingPath, Inputs.FirstOrDefault(i => i.IsStarted.GetValueOrDefault()).GetMObject());
+                    await writer.StartAsync(GetRecordingPath, source);
                 }
                 else
                 {
                     // Bitrate is in megabits and sent as text, for example 5 becomes "5M".
-                    await writer.StartAsync(GetRecordingPath, Inputs.FirstOrDefault(i => i.IsStarted.GetValueOrDefault()).GetMObject(), Encoder, Bitrate + "M", Resolution, FrameRate, string.Empty);
+                    await writer.StartAsync(GetRecordingPath, source, Encoder, Bitrate + "M", Resolution, FrameRate, string.Empty);
                 }
             }
             catch
