@@ -270,7 +270,13 @@ public class SoldeNiaWriter : SymeBex.Interfaces.IRecordingTimer, SymeBex.DVR.Mo
             input = scaledInput;
         }
 
-        if (!ForceScaling && !Transwrap && (UseGPU || input.GetResolution().Width >= 1920)) codec = GetDefaultCodec();
+        try
+        {
+            if (!ForceScaling && !Transwrap && (UseGPU || input.GetResolution().Width >= 1920)) codec = GetDefaultCodec();
+        }
+        catch (NotImplementedException)
+        {
+        }
 
         var proto = protocol;
 
@@ -315,16 +321,18 @@ public class SoldeNiaWriter : SymeBex.Interfaces.IRecordingTimer, SymeBex.DVR.Mo
         SetPath(path);
 
         // Waits for the "start" or "switch" event, which completes encodingStarted, so the
-        // returned transport is actually encoding. The wait is skipped if that event has already
-        // arrived.
+        // returned transport is actually encoding. The source is taken before the writer starts,
+        // because the event replaces it with a fresh one; the wait is skipped if that event has
+        // already arrived.
         await Task.Run(async () =>
         {
             splitNumber = 0;
+            var started = encodingStarted.Task;
 
             writer.ObjectStart(input);
 
-            if (!encodingStarted.Task.IsCompleted)
-                await encodingStarted.Task;
+            if (!started.IsCompleted)
+                await started;
         });
 
         if (IsSplittingEnabled)
