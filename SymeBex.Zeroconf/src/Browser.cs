@@ -27,6 +27,11 @@ namespace SymeBex.Zeroconf
         /// attached to its DidFindService event.
         /// </summary>
         private readonly NetServiceBrowser nsBrowser = new NetServiceBrowser();
+        /// <summary>
+        /// How long GetDevices waits for services to be found and resolved; each resolve has 2
+        /// seconds of its own.
+        /// </summary>
+        private static readonly TimeSpan SearchTimeout = TimeSpan.FromSeconds(5);
 
         public Browser()
         {
@@ -94,7 +99,7 @@ namespace SymeBex.Zeroconf
 
                     devices.Add(info);
                     // Only the last pending resolve after isFinal is set completes the wait; if
-                    // that resolve never arrives, the await below does not return.
+                    // that resolve never arrives, the search timeout below ends the wait.
                     lock(sync)
                     {
                         pending--;
@@ -122,6 +127,9 @@ namespace SymeBex.Zeroconf
                 tcs.TrySetCanceled();
             }
 
+            // With no matching service, or one that never resolves, the wait ends after the
+            // search timeout with the devices found so far.
+            _ = Task.Delay(SearchTimeout).ContinueWith(_ => tcs.TrySetCanceled());
             try
             {
                 await tcs.Task;
