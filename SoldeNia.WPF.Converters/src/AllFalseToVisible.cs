@@ -9,9 +9,9 @@ public class AllFalseToVisible : IMultiValueConverter
 {
     public object Convert(object[] values, Type targetType, object parameter, System.Globalization.CultureInfo culture)
     {
-        // Visible only when every value is a set true; an unset, null or false value collapses it,
-        // and an empty array counts as all true.
-        return values.All(b => b != DependencyProperty.UnsetValue && ((bool?)b).GetValueOrDefault())
+        // Visible only when every value is a set false; an unset, null or true value collapses it,
+        // and an empty array counts as all false.
+        return values.All(b => b != DependencyProperty.UnsetValue && ((bool?)b) == false)
             ? Visibility.Visible
             : Visibility.Collapsed;
     }
