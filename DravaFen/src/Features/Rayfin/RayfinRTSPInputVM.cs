@@ -169,9 +169,8 @@ namespace DravaFen.Features.Rayfin
                                       " use-case.");
             }
 
-            // SelectedEncoder is replaced with the encoder last read from the camera before the
-            // payload is built. The codec sent is therefore RTSPEncoder, not the user's pick.
-            SelectedEncoder = RTSPEncoder;
+            // The user's pick becomes the stream's encoder, and is the codec sent.
+            RTSPEncoder = SelectedEncoder;
             var payload = new Dictionary<string, string>();
             // Throws if no resolution is selected, because SelectedResolution.Value is read
             // directly.
