@@ -103,9 +103,9 @@ namespace DravaFen
                 EventLog.WriteEntry($"{SKUVM.ApplicationTitle}:RegisterWebServices", "Failed to retrieve servers from cloud.", System.Diagnostics.EventLogEntryType.Warning);
             }
 
-            // In the Test environment the entry named exactly "Test Server" is removed from
+            // Outside the Test environment the entry named exactly "Test Server" is removed from
             // whichever list is in use, default or cloud.
-            if (EnvironmentService.DeploymentEnvironment == SymeBex.Enums.DeploymentEnvironments.Test)
+            if (EnvironmentService.DeploymentEnvironment != SymeBex.Enums.DeploymentEnvironments.Test)
             {
                 var testOnly = servers.FirstOrDefault(s => s.Name == "Test Server");
                 if (testOnly != null)
