@@ -32,7 +32,7 @@ namespace DravaFen.Features.Stills
         /// <summary>
         /// Copies the whole stream into memory, then writes it in one call. A timeout only stops
         /// the wait; the background copy keeps running, and the caller still gets a
-        /// TimeoutException.
+        /// TimeoutException. A failed copy or write is thrown to the caller.
         /// </summary>
         public static async Task WriteDngAsync(Stream stream, string path)
         {
@@ -50,6 +50,7 @@ namespace DravaFen.Features.Stills
             {
                 throw new TimeoutException("Failed to write the file to storage:\n" + path);
             }
+            await action;
         }
 
         /// <summary>
