@@ -27,8 +27,8 @@ public class HubConnectionService
             return;
         }
 
-        // A null value during stopping does nothing; false stops the hub even when the output
-        // still uses it.
+        // A null value during stopping does nothing; false stops the hub unless the output still
+        // streams data through it.
         if (e == true && hub.State == HubConnectionState.Disconnected)
         {
             try
@@ -40,7 +40,7 @@ public class HubConnectionService
                 // The hub stays disconnected; a later start tries again.
             }
         }
-        else if (e == false)
+        else if (e == false && !(output.IsStreaming == true && output.Presentation?.IsDataEnabled == true))
         {
             await hub.StopAsync();
         }
@@ -48,8 +48,8 @@ public class HubConnectionService
 
     private async void Output_IsStartedChanged(object? sender, bool? e)
     {
-        // Both the input and the output toggle the same hub, so whichever changes last decides its
-        // state.
+        // Both the input and the output use the same hub, so it stops only when neither still
+        // needs it.
         if (output.Presentation is null || !output.Presentation.IsDataEnabled)
         {
             return;
@@ -66,7 +66,7 @@ public class HubConnectionService
                 // The hub stays disconnected; a later start tries again.
             }
         }
-        else if (e == false)
+        else if (e == false && !(input.IsStarted == true && input.SelectedPresentation?.Presentation.IsDataEnabled == true))
         {
             await hub.StopAsync();
         }
