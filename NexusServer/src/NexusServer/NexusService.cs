@@ -331,7 +331,8 @@ public class NexusService
 
 		buffer.Append(e);
 
-		if (!e.EndsWith("</ServerMessages>")) return;
+		// The whole buffer is checked, since a read can end inside the closing tag.
+		if (!buffer.ToString().EndsWith("</ServerMessages>")) return;
 
 		var messages = buffer.ToString().Split(new[] { "</ServerMessages>" }, StringSplitOptions.RemoveEmptyEntries);
 		buffer.Clear();

@@ -87,7 +87,10 @@ namespace DravaFen.Tests.Nexus
             Assert.Equal((Path.GetTempPath(), "", "${yyyy}-${MM}-${dd} ${HH}${mm}${ss} - Ch A - [ROV_1].mp4"), recorder.Started.Value);
             Assert.Equal("Ch A", overlay.ChannelName);
 
-            Message("<ServerStopMessage/>");
+            // A message split inside its closing tag.
+            Send("<ServerMessages><ServerStopMessage/></Server");
+            await Task.Delay(100);
+            Send("Messages>");
             await Until(() => recorder.Stopped);
         }
 
