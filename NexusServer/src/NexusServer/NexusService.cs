@@ -332,9 +332,10 @@ public class NexusService
 		buffer.Append(e);
 
 		// The whole buffer is checked, since a read can end inside the closing tag.
-		if (!buffer.ToString().EndsWith("</ServerMessages>")) return;
+		var received = buffer.ToString();
+		if (!received.EndsWith("</ServerMessages>")) return;
 
-		var messages = buffer.ToString().Split(new[] { "</ServerMessages>" }, StringSplitOptions.RemoveEmptyEntries);
+		var messages = received.Split(new[] { "</ServerMessages>" }, StringSplitOptions.RemoveEmptyEntries);
 		buffer.Clear();
 
 		foreach (var message in messages)
