@@ -94,8 +94,13 @@ namespace DravaFen.Tests.FenreRia
             Assert.Equal(("WebRTC", "signaling_server=https://signal.example/room", "peer"), (device, server, peer));
             Assert.Equal(true, input.IsStarted);
 
-            // No signal arrives, so the input is closed and started again with a longer wait.
-            await Wait.Until(() => input.WaitForSignal >= TimeSpan.FromSeconds(1));
+            // No signal arrives, so the input is closed and started again with a longer wait;
+            // the stop comes once that restart is running.
+            await Wait.Until(() =>
+            {
+                input.ObjectStateGet(out eMState running);
+                return input.WaitForSignal >= TimeSpan.FromSeconds(1) && running == eMState.eMS_Running;
+            });
             Assert.False(input.HasSignal);
 
             await input.StopAsync();
